@@ -6,7 +6,7 @@ namespace CALDEREN.NextInterface.DataAccess
 {
     public class DAHelp
     {
-        public static void CheckDbObjectContainsKey(DbObject item, string[] array)
+        public static void CheckDbObjectContainsKey(DbObject item, params string[] array)
         {
             // A null or empty parameter object is rejected before any key is checked.
             if (item == null || item.Count == 0)
@@ -63,7 +63,7 @@ namespace CALDEREN.NextInterface.DataAccess
         /// </summary>
         /// <param name="dar">数据集合</param>
         /// <param name="array">检查的key数组</param>
-        public static void CheckContainsPram(DbArray dar, string[] array)
+        public static void CheckContainsPram(DbArray dar, params string[] array)
         {
             if (dar == null || dar.Count == 0)
             {
