@@ -58,7 +58,7 @@ public static class Host
 
     private static MethodInfo[] Jobs()
     {
-        return AppDomain.CurrentDomain.GetAssemblies().Concat(new[] { "CALDEREN.NextInterface.BusinessLogic" }.Select(Assembly.Load)).Distinct()
+        return AppDomain.CurrentDomain.GetAssemblies().Concat(new[] { "CALDEREN.NextInterface.BusinessLogic", "CALDEREN.JSTInterface.BusinessLogic" }.Select(Assembly.Load)).Distinct()
             .SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(BaseBusiness)))
             .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)).ToArray();
     }

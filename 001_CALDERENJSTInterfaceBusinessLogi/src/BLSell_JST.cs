@@ -47,7 +47,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 {
                     throw new ResultException("请检查【系统参数】【P1022053 聚水潭接口token】是否设置！");
                 }
-                if (string.IsNullOrEmpty(partnerid))
+                if (string.IsNullOrEmpty(key))
                 {
                     throw new ResultException("请检查【系统参数】【P1022054 聚水潭接口key】是否设置！");
                 }
