@@ -4,3 +4,8 @@ namespace Cloud.DataService.BusinessLogic
 {
     internal static class NamespacePlaceholder { }
 }
+
+namespace Cloud.Public.DataAccess.business
+{
+    internal static class NamespacePlaceholder { }
+}

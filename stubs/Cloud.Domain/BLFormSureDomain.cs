@@ -1,7 +1,9 @@
 // Stand-in for the platform's document audit and posting service (Cloud.Domain.BusinessLogic.
 // BLFormSureDomain): each step sets the document's flags, dates and users that the project's SQL
-// reads afterwards, inside the caller's transaction, and nothing more.
+// reads afterwards, inside the caller's transaction, and nothing more (no stock is moved).
+using System;
 using Cloud.Public;
+using Cloud.Public.Entity;
 
 namespace Cloud.Domain.BusinessLogic
 {
@@ -11,5 +13,41 @@ namespace Cloud.Domain.BusinessLogic
         private readonly DbBase db;
 
         public BLFormSureDomain(CloudParamEntity p, DbBase db) { this.p = p; this.db = db; }
+
+        /// <summary>零售单: 审核单据 audits, any other type posts.</summary>
+        public void ChkSureRetail(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Set("u_retail", id, date, type == EnumFormSureType.审核单据 ? "check_states = 1, chk_name = @user, chk_date = @date" : "sure = 1, sure_states = 1, sure_name = @user, sure_date = @date");
+        }
+
+        /// <summary>发货单, sending side: Sure audits, Account posts.</summary>
+        public void ChkSureSell(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Set("u_sell", id, date, type == EnumFormSureType.Sure ? "chk_sure = 1" : "sure = 1");
+        }
+
+        /// <summary>发货单, receiving side: GetSure audits, GetAccount posts.</summary>
+        public void ChkSureSellGet(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Set("u_sell", id, date, type == EnumFormSureType.GetSure ? "getchk_sure = 1" : "get_sure = 1");
+        }
+
+        /// <summary>退货发货单: Sure audits, Account posts.</summary>
+        public void ChkSureOutIndentSet(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Set("u_outindentset", id, date, type == EnumFormSureType.Sure ? "chk_sure = 1" : "sure = 1");
+        }
+
+        /// <summary>退货收货单: Sure audits, Account posts.</summary>
+        public void ChkSureOutIndent(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Set("u_outindent", id, date, type == EnumFormSureType.Sure ? "chk_sure = 1" : "sure = 1");
+        }
+
+        private void Set(string table, string id, DateTime date, string set)
+        {
+            if (db.Execute("UPDATE " + table + " SET " + set + " WHERE id = @id", new { id, date, user = p.UserId }) == 0)
+                throw new ResultException("单据不存在:" + id);
+        }
     }
 }
