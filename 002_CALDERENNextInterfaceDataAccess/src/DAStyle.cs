@@ -108,7 +108,7 @@ where a.styleid=@styleid
             return db.QueryItem(sql, new { styleid = p.GetString("styleid"), dl_code = dl_code, xl_code = xl_code });
         }
 
-        private DataTable V_GoodsAttribute(DbFactory db)
+        internal DataTable V_GoodsAttribute(DbFactory db)
         {
             string sql = @" SELECT
                                     [AttributeCode] ,

@@ -133,7 +133,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 }
                 // The store id written is the one read back from the store record, not the raw
                 // depotid from the request.
-                var result = da.EmployeeToShop(db, new { employeeid = this.self.GetDbObject.GetValue("employeeid"), depotid = resultDepot.GetString("id") });
+                var result = da.EmployeeToShop(db, new { employeeid = this.self.GetDbObject.GetValue("employeeid"), id = resultDepot.GetString("id") });
 
                 // A zero count from the move is reported as an unknown or departed employee, since
                 // the store was already confirmed to exist.

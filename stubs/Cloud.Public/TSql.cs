@@ -319,6 +319,7 @@ namespace Cloud.Public
                     if (r != null) { sb.Append(r); i = close; continue; }
                 }
                 if (k.IsSym("+") && (StringOperand(t, Prev(t, i), -1) || StringOperand(t, Next(t, i), 1))) { sb.Append("||"); continue; }
+                if (k.Kind == TokKind.Str && decimal.TryParse(k.Text.Trim('\''), out _) && CaseResult(t, i) is int c0 && NumberCase(t, c0)) { sb.Append(k.Text.Trim('\'')); continue; }
                 sb.Append(k.Text);
             }
             return sb.ToString();
@@ -404,6 +405,32 @@ namespace Cloud.Public
             if (k.Is("CONVERT")) return E(args[0]).ToUpperInvariant().Contains("CHAR");
             if (k.Is("CAST")) return E(args[0]).ToUpperInvariant().Contains("CHAR");
             if (k.Is("ISNULL")) return args.Any(a => a.Any(x => x.Kind == TokKind.Str) || a.Count > 0 && StringOperand(a, Next(a, -1), 1));
+            return false;
+        }
+
+        /// <summary>The CASE whose whole THEN/ELSE result is the token at i, or null.</summary>
+        private static int? CaseResult(List<Tok> t, int i)
+        {
+            if (!(Prev(t, i) is int p && (t[p].Is("THEN") || t[p].Is("ELSE")) && Next(t, i) is int n && (t[n].Is("WHEN") || t[n].Is("ELSE") || t[n].Is("END")))) return null;
+            for (int j = p - 1, depth = 0; j >= 0; j--)
+            {
+                if (t[j].Is("END") || t[j].IsSym(")")) depth++;
+                else if (t[j].IsSym("(") && depth-- == 0) return null;
+                else if (t[j].Is("CASE") && depth-- == 0) return j;
+            }
+            return null;
+        }
+
+        /// <summary>Does a result of the CASE at c stand as a number? SQL Server then gives every
+        /// result that type, so a quoted number among them is a number too.</summary>
+        private static bool NumberCase(List<Tok> t, int c)
+        {
+            for (int j = c + 1, depth = 0; j < t.Count; j++)
+            {
+                if (t[j].Is("CASE") || t[j].IsSym("(")) depth++;
+                else if (t[j].Is("END") || t[j].IsSym(")")) { if (depth-- == 0) return false; }
+                else if (depth == 0 && t[j].Kind == TokKind.Num && CaseResult(t, j) == c) return true;
+            }
             return false;
         }
 
