@@ -24,15 +24,6 @@ public class EmployeeStockStyleTests : JobTest
               insert into b_size (id, sizeid, sizename, states) values (1, 'M', '中', 1), (2, 'L', '大', 1)");
     }
 
-    /// <summary>Calls a job with one system parameter set otherwise than in settings.json.</summary>
-    private CloudDataEntity CallWith(string param, string value, string api, object request)
-    {
-        object old = Host.SystemParams.GetValue(param);
-        Host.SystemParams[param] = value;
-        try { return Call(api, request); }
-        finally { Host.SystemParams[param] = old; }
-    }
-
     private static string Fails(Action call) { return Assert.ThrowsAny<Exception>(call).Message; }
 
     [Fact]

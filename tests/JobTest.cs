@@ -28,6 +28,15 @@ public abstract class JobTest : IDisposable
         return Host.Call(api, JObject.FromObject(request).ToString());
     }
 
+    /// <summary>Calls a job with one system parameter set otherwise than in settings.json.</summary>
+    protected CloudDataEntity CallWith(string param, string value, string api, object request)
+    {
+        object old = Host.SystemParams.GetValue(param);
+        Host.SystemParams[param] = value;
+        try { return Call(api, request); }
+        finally { Host.SystemParams[param] = old; }
+    }
+
     protected static JToken Data(CloudDataEntity r) { return JToken.Parse(r.Data); }
 
     public void Dispose()

@@ -28,13 +28,13 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 BLRefreshSummary bl = new BLRefreshSummary();
                 string retail_code = self.GetDbObject.GetString("retail");
                 //订单是否存在生成订单
-                if (da.ExistsOrder(dbase, new { retail_code }))
+                if (da.ExistsOrder(dbase, new { bill = retail_code }))
                 {
                     result.MessageInfo = retail_code + "此单已生成订单!";
                     return result;
                 }
                 //订单是否存在生成发货单
-                if (da.ExistsSell(dbase, new { retail_code }))
+                if (da.ExistsSell(dbase, new { bill = retail_code }))
                 {
                     result.MessageInfo = retail_code + "此单已生成发货单!";
                     return result;
@@ -90,7 +90,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 foreach (DbObject item in arrysku)
                 {
                     // 校验 sku 是否存在
-                    if (!da.ExistsSku(dbase, new { style_id = item.GetValue("clothingid") }))
+                    if (!da.ExistsSku(dbase, new { clothingid = item.GetValue("clothingid") }))
                     {
                         result.MessageInfo = item.GetValue("clothingid")?.ToString() + ":此商品不存在!";
                         return result;
@@ -108,11 +108,11 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 {
                     id = order_id,
                     chk_sure = 0,
-                    bill = sell_id,
+                    bill = retail_code,
                     retail_code = retail_code,
                     selltype = self.GetDbObject.GetString("selltype"),
                     salestype = self.GetDbObject.GetString("salestype"),
-                    type = enum_u_sell_d_type.线下待捡货发货单,
+                    d_type = enum_u_sell_d_type.线下待捡货发货单,
                     depot_id = depot_id,
                     setdepot_id = setdepot_id,
                     set_date = set_date,
@@ -138,18 +138,18 @@ namespace CALDEREN.NextInterface.BusinessLogic
                     {
                         id = self.NewId,
                         index = 0,
-                        order_id = order_id,
-                        clothing_id = item.GetValue("clothingid"),
+                        code = order_id,
+                        clothingid = item.GetValue("clothingid"),
                         nums = item.GetValue("nums"),
-                        j_cost = item.GetValue("xprice"),
-                        j_price = item.GetValue("discount"),
-                        x_price = item.GetValue("sprice"),
-                        discount = item.GetValue("fcalcprice"),
-                        s_price = Convert.ToDecimal(item.GetValue("fcalcprice")) * Convert.ToInt32(item.GetValue("nums")),
+                        x_price = item.GetValue("xprice"),
+                        discount = item.GetValue("discount"),
+                        s_price = item.GetValue("sprice"),
+                        fcalcprice = item.GetValue("fcalcprice"),
+                        fcalcsums = Convert.ToDecimal(item.GetValue("fcalcprice")) * Convert.ToInt32(item.GetValue("nums")),
                         type_id = 0,
                         comment = item.GetValue("comment"),
-                        user_id = self.UserName,
-                        stamp = self.GetDate
+                        cr_name = self.UserName,
+                        cr_date = self.GetDate
                     };
                     if (da.insertOrderSub(dbase, paramorderdetail) <= 0)
                     {
@@ -238,7 +238,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 order_code = tentity.GetValue("cz_code"),
                 selltype = "调拨发货",
                 salestype = "线上订单",
-                type = enum_u_quota_d_type.调拨发货订单,
+                d_type = enum_u_quota_d_type.调拨发货订单,
                 setmerchant_id = setmerchant_id,
                 setdepot_id = tentity.GetString("setdepot_id"),
                 depot_id = tentity.GetString("depot_id"),
@@ -267,7 +267,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var paramquotastyle = new
                 {
                     id = quotastyleid,
-                    f_id = paramqutoa.id,
+                    code = paramqutoa.id,
                     index = "L" + sindex.ToString().PadLeft(5, '0'),
                     style_id = item.GetValue("style_id"),
                     nums = item.GetValue("nums"),
@@ -287,7 +287,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var paramquotasub = new
                 {
                     id = self.NewId,
-                    f_id = paramqutoa.id,
+                    code = paramqutoa.id,
                     u_style_id = itemp.GetValue(item.GetString("style_id")),
                     clothing_id = item.GetValue("clothing_id"),
                     nums = item.GetInt32("nums"),
@@ -328,9 +328,9 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 chk_sure = 0,
                 code = sellbill,
                 bill = tquota.GetValue("bill"),
-                retail_code = tquota.GetValue("id"),
+                cz_id = tquota.GetValue("id"),
                 cz_code = tquota.GetValue("code"),
-                type = enum_u_sell_d_type.线下待捡货发货单,
+                d_type = enum_u_sell_d_type.线下待捡货发货单,
                 setmerchant_id =tquota.GetString("setmerchant_id"),
                 setdepot_id = tquota.GetString("setdepot_id"),
                 merchant_id = tquota.GetString("merchant_id"),
@@ -367,7 +367,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var paramsellstyle = new
                 {
                     id = sellstyleid,
-                    f_id = paramsell.id,
+                    code = paramsell.id,
                     index = "L" + sindexsell.ToString().PadLeft(5, '0'),
                     style_id = item.GetValue("style_id"),
                     nums = item.GetValue("nums"),
@@ -389,7 +389,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var paramsellsub = new
                 {
                     id = self.NewId,
-                    f_id = paramsell.id,
+                    code = paramsell.id,
                     u_style_id = itempsell.GetValue(item.GetString("style_id")),
                     clothing_id = item.GetValue("clothing_id"),
                     nums = item.GetInt32("nums"),
@@ -440,7 +440,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 cz_code = torder.GetValue("cz_code"),
                 selltype = "调拨发货",
                 salestype = "线上订单",
-                type = enum_u_sell_d_type.线下待捡货发货单,
+                d_type = enum_u_sell_d_type.线下待捡货发货单,
                 setmerchant_id = setmerchant_id,
                 setdepot_id = torder.GetString("setdepot_id"),
                 merchant_id = merchant_id,
@@ -473,7 +473,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var paramsellstyle = new
                 {
                     id = sellstyleid,
-                    f_id = paramsell.id,
+                    code = paramsell.id,
                     index = "L" + sindexsell.ToString().PadLeft(5, '0'),
                     style_id = item.GetValue("style_id"),
                     nums = item.GetValue("nums"),
@@ -493,7 +493,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var paramsellsub = new
                 {
                     id = self.NewId,
-                    f_id = paramsell.id,
+                    code = paramsell.id,
                     u_style_id = itempsell.GetValue(item.GetString("style_id")),
                     clothing_id = item.GetValue("clothing_id"),
                     nums = item.GetInt32("nums"),
@@ -542,7 +542,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 // only in that case; otherwise only the auto print flag changes.
                 if (entity.GetInt32("pick_states") == -1)
                 {
-                    da.insertSellPick(db, new { id = entity.GetString("id"), pick_states = 0, print_states = 0, pick_states1 = 0, print_user = self.UserName, print_date = self.GetDate });
+                    da.insertSellPick(db, new { code = entity.GetString("id"), states = 0, print_states = 0, pick_states1 = 0, print_user = self.UserName, print_date = self.GetDate });
                     if (quota_type == 1)
                     {
                         // Adds a link row if none exists for this allocation, otherwise updates
@@ -553,9 +553,9 @@ namespace CALDEREN.NextInterface.BusinessLogic
                             {
                                 id = self.NewId,
                                 ref_type = 1,
-                                bill = quota_id,
-                                origin_type = 1013,
-                                object_type = 1012,
+                                code = quota_id,
+                                reftype = 1013,
+                                dtype = 1012,
                                 ref_state = 1
                             };
                             da.AddFromRef(db, parambill);
@@ -585,13 +585,13 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 BLRefreshSummary bl = new BLRefreshSummary();
                 string retail_code = self.GetDbObject.GetString("retail");
                 //订单是否存在生成发货单
-                if (da.ExistsDelSell(dbase, new { retail_code }))
+                if (da.ExistsDelSell(dbase, new { bill = retail_code }))
                 {
                     result.MessageInfo = retail_code + "此单已发货，不能删除!";
                     return result;
                 }
                 //订单是否已通知捡货
-                if (da.ExistsDelSellPick(dbase, new { retail_code }))
+                if (da.ExistsDelSellPick(dbase, new { bill = retail_code }))
                 {
                     result.MessageInfo = retail_code + "此单已拣货，不能删除!";
                     return result;
@@ -599,7 +599,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 dbase.BeginTransaction();
                 // The 1013 and 1012 codes must match the ones EditPickState writes, so the link
                 // rows made for the allocation are found and removed.
-                if (da.DelSellandPick(dbase, new { retail_code, origin_type = 1013,object_type = 1012}) > 0)
+                if (da.DelSellandPick(dbase, new { bill = retail_code, reftype = 1013, dtype = 1012}) > 0)
                 {
                     result = new VelretecCloudDataEntity(true, "订单发货取消成功!", 1);
                     // The delete is committed before the allocation is reversed, so a failure in

@@ -44,12 +44,12 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 // Two checks reject a repeat: an order already recorded for this retail id, and an
                 // indent already generated for it. Either one makes a second call for the same
                 // retail id fail.
-                if (dal.ExistsOrder(db, new { retail = retailId }))
+                if (dal.ExistsOrder(db, new { bill = retailId }))
                 {  //订单生成此订货单的订单
                     model.MessageInfo = retailId + "此单已生成订单!";
                     return model;
                 }
-                if (dal.ExistsIndent(db, new { retail = retailId }))
+                if (dal.ExistsIndent(db, new { bill = retailId }))
                 {  //订单生成此订货单的订单
                     model.MessageInfo = retailId + "此单已生成订货单!";
                     return model;
@@ -135,11 +135,11 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 {
                     id = orderId,
                     states = 0,
-                    bill = bill,
+                    bill = retailId,
                     x_bill = retailId,
                     selltype = self.GetDbObject.GetString("selltype"),
                     salestype = self.GetDbObject.GetString("salestype"),//guid --
-                    dtype = enum_u_retail_d_type._ONLINE,
+                    d_type = enum_u_retail_d_type._ONLINE,
                     setdepot_id = setdepotId,//guid --
                     depot_id = depotId,//guid --
                     set_date = setDate,//datetime --
@@ -157,16 +157,15 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 //先删除子表用于存储过程的清空判断!jump订单明细
                 dal.delOrderSub(db, orderId);
 
-                // The clothingid is stored as boxid, and boxid is the key the indent join below
-                // matches on.
+                // The line's SKU (b_clothing id) is the key the indent join below matches on.
                 foreach (DbObject subDbobj in subArray)
                 {
                     var orderr = new
                     {
                         id = self.NewId,
                         states = 0,
-                        order_id = orderId,
-                        boxid = subDbobj.GetValue("clothingid"),
+                        code = orderId,
+                        clothingid = subDbobj.GetValue("clothingid"),
                         nums = subDbobj.GetValue("nums"),//订单数量
                         j_price = subDbobj.GetValue("jprice"),//吊牌价
                         x_price = subDbobj.GetValue("xprice"),//零售价
@@ -294,7 +293,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
             {
                 id = self.NewId,//--id Varchar(36)
                 states = t1.GetInt32("states"),//--
-                boxid = t1.GetValue("boxid"),//--boxid Varchar(36)
+                boxid = t1.GetValue("clothing_id"),//--boxid Varchar(36)
                 style_id = t1.GetString("style_id"),//--style_id
                 code = data.id,// --indent_id Varchar(36)
                 nums = t1.GetInt32("nums"),//--nums      int
@@ -305,10 +304,10 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 discount = t1.GetValue("discount"),//--discount decimal
                 comment = t1.GetValue("comment")
             }).ToList();
-            // Pairs each style row with its source order line by boxid. Duplicate boxids in the
+            // Pairs each style row with its source order line by SKU. Duplicate SKUs in the
             // order lines would pair every matching style row with every matching line, writing
             // more indent sub rows than there are order lines.
-            foreach (var sub in results.Join(orderDbArray, t1 => new { boxid = t1.boxid }, t2 => new { boxid = t2.GetValue("boxid") },
+            foreach (var sub in results.Join(orderDbArray, t1 => new { boxid = t1.boxid }, t2 => new { boxid = t2.GetValue("clothing_id") },
                 (t1, t2) => new
             {
                 id = self.NewId,

@@ -22,7 +22,7 @@ namespace Cloud.Public.Entity
     public enum OrderState { NotCheckOrder = 0, OrderCheck = 1 }
 
     public enum enum_u_retail_d_type { _ONLINE = 1, Customer, 聚水潭推送零售单 }
-    public enum enum_u_sell_d_type { 线下待捡货发货单 = 1, jstorder }
+    public enum enum_u_sell_d_type { 线下待捡货发货单 = 7, jstorder = 2 }
     public enum enum_u_quota_d_type { 调拨发货订单 = 7 }
     public enum enum_u_move_d_type { OrtherMove = 1 }
     public enum enum_u_moveplan_d_type { IndentMove = 1, OrtherMovePlan }
