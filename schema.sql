@@ -34,51 +34,233 @@ CREATE TABLE view_dptype (
     typename NVARCHAR(50)
 );
 
+CREATE TABLE b_employe (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    depot_id BIGINT,
+    st_phone VARCHAR(50),
+    st_dut NVARCHAR(50),
+    st_sex NVARCHAR(10),
+    states INT,
+    updatetime ROWVERSION
+);
+
 CREATE TABLE b_clothing (
     id BIGINT NOT NULL PRIMARY KEY,
     clothingid VARCHAR(50),
-    style_id BIGINT
-);
-
-CREATE TABLE b_style (
-    id BIGINT NOT NULL PRIMARY KEY,
+    oldclothing VARCHAR(50),
+    style_id BIGINT,
+    color_id BIGINT,
+    size_id BIGINT,
     j_cost DECIMAL(18,2),
     j_price DECIMAL(18,2),
-    x_price DECIMAL(18,2)
+    styleid VARCHAR(50),
+    colorid VARCHAR(50),
+    sizeid VARCHAR(50)
 );
 
-CREATE TABLE u_sell (
+-- Besides these, the b_style columns that brilaro_V_GoodsAttribute names as attribute codes hold
+-- the style's attribute values (the major and minor category: st_dl, st_xl here).
+CREATE TABLE b_style (
+    id BIGINT NOT NULL PRIMARY KEY,
+    styleid VARCHAR(50),
+    s_name NVARCHAR(100),
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    st_year VARCHAR(10),
+    st_month VARCHAR(10),
+    st_type NVARCHAR(50),
+    st_dl NVARCHAR(50),
+    st_xl NVARCHAR(50),
+    comment NVARCHAR(500),
+    cr_date DATETIME,
+    states INT,
+    style_label NVARCHAR(500),
+    image_url NVARCHAR(500),
+    updatetime ROWVERSION,
+    ec_next_set INT
+);
+
+CREATE TABLE b_looksub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(100),
+    lookid VARCHAR(50)
+);
+
+CREATE TABLE b_color (
+    id BIGINT NOT NULL PRIMARY KEY,
+    colorid VARCHAR(50),
+    colorname NVARCHAR(50),
+    states INT,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE b_size (
+    id BIGINT NOT NULL PRIMARY KEY,
+    sizeid VARCHAR(50),
+    sizename NVARCHAR(50),
+    states INT,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE view_b_stock (
+    clothing_id BIGINT,
+    depot_id BIGINT,
+    k_num INT,
+    p_num INT,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE brilaro_V_GoodsAttribute (
+    AttributeCode VARCHAR(50),
+    AttributeName NVARCHAR(100),
+    Access INT,
+    Selection INT,
+    Indx INT
+);
+
+CREATE TABLE u_order (
     id BIGINT NOT NULL PRIMARY KEY,
     code VARCHAR(50),
     bill VARCHAR(100),
-    bill_type VARCHAR(100),
-    type INT,
+    states INT,
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    d_type INT,
+    depot_id BIGINT,
+    setdepot_id BIGINT,
+    vipuser_id BIGINT,
+    viptype_id BIGINT,
+    customer_id BIGINT,
+    boxid INT,
+    emp_id BIGINT,
+    set_date DATETIME,
+    deliver_date DATETIME,
+    comment NVARCHAR(500),
+    reserve INT,
+    print_times INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    cr_merchant NVARCHAR(50),
+    cr_id VARCHAR(50),
+    ec_order_code VARCHAR(100),
+    ec_sell_code VARCHAR(100),
+    ec_order_crdate DATETIME,
+    chk_sure INT,
+    retail_code VARCHAR(100),
+    get_date DATETIME,
+    chk_states INT,
+    stamp DATETIME,
+    user_id NVARCHAR(50),
+    user_ids VARCHAR(50),
+    x_bill VARCHAR(100),
+    arr_date DATETIME,
+    arr_enddate DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    ssums DECIMAL(18,2),
+    cxsums DECIMAL(18,2),
+    xjprice DECIMAL(18,2),
+    zlsums DECIMAL(18,2),
+    xssums DECIMAL(18,2),
+    zt_sums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    yhsums DECIMAL(18,2),
+    vip_balance DECIMAL(18,2),
+    vip_waysums DECIMAL(18,2),
+    retail_class NVARCHAR(50),
+    retail_weather NVARCHAR(50),
+    retail_temperature NVARCHAR(50),
+    retail_receipt NVARCHAR(50),
+    retail_card NVARCHAR(50),
+    use_balance DECIMAL(18,2),
+    use_waysums DECIMAL(18,2),
+    use_centum DECIMAL(18,2),
+    sums DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    check_states INT,
+    chk_date DATETIME,
+    chk_name VARCHAR(50),
+    chk_merchant NVARCHAR(50),
+    sure_date DATETIME,
+    sure_name VARCHAR(50),
+    sure_merchant NVARCHAR(50),
+    cz_code VARCHAR(50)
+);
+
+CREATE TABLE u_ordersub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    states INT,
+    boxid INT,
+    clothing_id BIGINT,
+    style_id BIGINT,
+    color_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    fcalcprice DECIMAL(18,2),
+    fssums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    back INT,
+    vipcentum DECIMAL(18,2),
+    vipdiscount DECIMAL(18,4),
+    vips_price DECIMAL(18,2),
+    salex_price DECIMAL(18,2),
+    salediscount DECIMAL(18,4),
+    sales_price DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_name NVARCHAR(50),
+    cr_date DATETIME,
+    emp_id BIGINT,
+    t_dis DECIMAL(18,4),
+    t_price DECIMAL(18,2),
+    t_sums DECIMAL(18,2)
+);
+
+CREATE TABLE u_quota (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    d_type INT,
+    chk_sure INT,
+    sure INT,
+    ov_sure INT,
+    chk_states INT,
+    retail_code BIGINT,
+    order_code VARCHAR(50),
     selltype NVARCHAR(50),
     salestype NVARCHAR(50),
     setmerchant_id BIGINT,
     setdepot_id BIGINT,
-    merchant_id BIGINT,
     depot_id BIGINT,
+    merchant_id BIGINT,
     set_date DATETIME,
     get_date DATETIME,
-    backdate DATETIME,
     comment NVARCHAR(500),
-    chk_sure INT,
-    sure INT,
-    getchk_sure INT,
-    get_sure INT,
+    comment1 NVARCHAR(500),
+    chk_check INT,
+    [check] INT,
+    stamp DATETIME,
+    user_id VARCHAR(50),
+    user_ids NVARCHAR(50),
+    backrate DECIMAL(18,4),
+    backdate DATETIME,
+    djkj_rate DECIMAL(18,4),
     znums INT,
-    spsums DECIMAL(18,2),
-    jcsums DECIMAL(18,2),
-    xpsums DECIMAL(18,2),
-    jpsums DECIMAL(18,2),
-    cr_date DATETIME,
-    cr_user VARCHAR(50),
-    cr_name NVARCHAR(50),
-    ec_io_id INT
+    spsums DECIMAL(18,2)
 );
 
-CREATE TABLE u_sellstyle (
+CREATE TABLE u_quotastyle (
     id BIGINT NOT NULL PRIMARY KEY,
     code BIGINT,
     [index] VARCHAR(20),
@@ -88,8 +270,73 @@ CREATE TABLE u_sellstyle (
     j_price DECIMAL(18,2),
     x_price DECIMAL(18,2),
     discount DECIMAL(18,4),
+    s_price DECIMAL(18,2)
+);
+
+CREATE TABLE u_quotasub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    u_style_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
     s_price DECIMAL(18,2),
     comment NVARCHAR(500)
+);
+
+CREATE TABLE u_sell (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    d_type INT,
+    chk_sure INT,
+    sure INT DEFAULT 0,
+    getchk_sure INT,
+    get_sure INT,
+    znums INT,
+    spsums DECIMAL(18,2),
+    cz_id BIGINT,
+    byref INT,
+    bypick BIT,
+    autoprint BIT,
+    retail_code VARCHAR(100),
+    cz_code VARCHAR(50),
+    setmerchant_id BIGINT,
+    setdepot_id BIGINT,
+    merchant_id BIGINT,
+    depot_id BIGINT,
+    set_date DATETIME,
+    get_date DATETIME,
+    print_date DATETIME,
+    comment NVARCHAR(500),
+    comment1 NVARCHAR(500),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    chk_states INT,
+    states INT,
+    print_stamp DATETIME,
+    print_user_id VARCHAR(50),
+    print_user_ids NVARCHAR(50),
+    auto_pick INT,
+    auto_check INT,
+    chk_pick INT,
+    [check] INT,
+    backrate DECIMAL(18,4),
+    backdate DATETIME,
+    djkj_rate DECIMAL(18,4),
+    chk_check INT,
+    print_states INT,
+    bill_type VARCHAR(100),
+    jcsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    cr_date DATETIME,
+    cr_user VARCHAR(50),
+    cr_name NVARCHAR(50),
+    ec_io_id INT
 );
 
 CREATE TABLE u_sellsub (
@@ -106,7 +353,99 @@ CREATE TABLE u_sellsub (
     comment NVARCHAR(500)
 );
 
--- 退货发货单 (return dispatch) and 退货收货单 (return receipt)
+CREATE TABLE u_sellstyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    [index] VARCHAR(20),
+    style_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_sellpick (
+    code BIGINT,
+    states INT,
+    print_states INT,
+    pick_states1 INT,
+    print_user NVARCHAR(50),
+    print_date DATETIME
+);
+
+CREATE TABLE u_form_ref (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    reftype INT,
+    dtype INT,
+    refcount INT,
+    ref_type INT,
+    ref_state INT
+);
+
+CREATE TABLE u_indent (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    x_bill BIGINT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    selltype NVARCHAR(50),
+    dtype INT,
+    merchant_id BIGINT,
+    setdepot_id BIGINT,
+    depot_id BIGINT,
+    setmerchant_id BIGINT,
+    begin_date DATETIME,
+    end_date DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    set_date DATETIME,
+    comment NVARCHAR(500),
+    print_num INT,
+    validate_date DATETIME,
+    arr_qty INT,
+    arr_status INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    cr_id VARCHAR(50),
+    chk_sure INT,
+    sure INT
+);
+
+CREATE TABLE u_indentsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    style_code BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_indentstyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    styleno VARCHAR(20),
+    style_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    s_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    comment NVARCHAR(500)
+);
+
 CREATE TABLE u_outindentset (
     id BIGINT NOT NULL PRIMARY KEY,
     bill VARCHAR(100),
@@ -304,7 +643,6 @@ CREATE TABLE u_moveplansub (
     nums INT
 );
 
--- 生产制造单 (production order) and 退厂通知单 (return-to-supplier notice): their JST ids
 CREATE TABLE u_make (
     id BIGINT NOT NULL PRIMARY KEY,
     code VARCHAR(50),
@@ -344,8 +682,6 @@ CREATE TABLE u_outdepotplansub (
     nums INT
 );
 
--- JST records waiting to become ERP documents: sales outbound (→ delivery, then retail sale) and
--- shop returns (→ return dispatch and receipt, then negative retail sale); state 0 pending, 1 done
 CREATE TABLE c_jst_sellout (
     order_key VARCHAR(100) NOT NULL,
     io_id VARCHAR(50) NOT NULL,
@@ -399,7 +735,6 @@ CREATE TABLE c_jst_refundsub (
     s_price DECIMAL(18,2)
 );
 
--- on the log database: a batch job's log and progress rows
 CREATE TABLE log_task (
     logid NVARCHAR(100),
     progressid VARCHAR(50),
@@ -423,7 +758,6 @@ CREATE TABLE log_progress (
     nowstatus INT
 );
 
--- on the log database: one row per call to an outside API
 CREATE TABLE log_api_invoke_system (
     type NVARCHAR(50),
     start_date DATETIME,

@@ -35,7 +35,7 @@ public class JstBatchTests : JobTest
         Ran("BLSellAdd.JSTSellSource", 2, 1);
         var sell = Row("select * from u_sell");
         Assert.Equal(sell.GetString("code"), Row("select sellid from c_jst_sellout where io_id = '1001' and issell = 1").GetString("sellid"));
-        Assert.Equal(new[] { "1", "1", "1", "1", "2", "0", "TB1", "1", "3" }, new[] { "chk_sure", "sure", "getchk_sure", "get_sure", "type", "bill", "bill_type", "setmerchant_id", "merchant_id" }.Select(sell.GetString));
+        Assert.Equal(new[] { "1", "1", "1", "1", "2", "0", "TB1", "1", "3" }, new[] { "chk_sure", "sure", "getchk_sure", "get_sure", "d_type", "bill", "bill_type", "setmerchant_id", "merchant_id" }.Select(sell.GetString));
         Assert.Equal(new[] { 6m, 690m, 210m, 900m, 330m }, new[] { "znums", "spsums", "jcsums", "xpsums", "jpsums" }.Select(sell.GetDecimal));
         Assert.Equal(new[] { "L00001|3|0.8", "L00002|3|0.75" }, Sql("select [index] || '|' || nums || '|' || discount as x from u_sellstyle order by [index]").Select(x => x.GetString("x")));
         Assert.Equal(3, Sql("select * from u_sellsub a join u_sellstyle b on a.u_style_id = b.id join b_clothing c on a.clothing_id = c.id and c.style_id = b.style_id").Count);

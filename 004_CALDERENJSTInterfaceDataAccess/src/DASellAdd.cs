@@ -43,7 +43,7 @@ WHERE a.order_key=@order_key AND a.io_id=@io_id", p);
         public void Add_JST_Sell(DbBase db, object p)
         {
             // 审核、登帐及收货审核、收货登帐标识
-            ((DbFactory)db).Execute(@"INSERT INTO u_sell (id,bill,code,bill_type,type,selltype,salestype,setmerchant_id,setdepot_id,depot_id,merchant_id,set_date,get_date,comment,backdate,
+            ((DbFactory)db).Execute(@"INSERT INTO u_sell (id,bill,code,bill_type,d_type,selltype,salestype,setmerchant_id,setdepot_id,depot_id,merchant_id,set_date,get_date,comment,backdate,
     chk_sure,sure,getchk_sure,get_sure,cr_date,cr_user,cr_name)
 VALUES (@id,@bill,@code,@bill_type,@d_type,@selltype,@salestype,@setmerchant_id,@setdepot_id,@depot_id,@merchant_id,@set_date,@get_date,@comment,@backdate,
     @sure,@account,@get_sure,@get_account,@cr_date,@cr_user,@cr_name)", p);

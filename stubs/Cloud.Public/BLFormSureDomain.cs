@@ -1,6 +1,7 @@
 // Stand-in for the platform's document audit and posting service (Cloud.Domain.BusinessLogic.
 // BLFormSureDomain): each step sets the document's flags, dates and users that the project's SQL
-// reads afterwards, inside the caller's transaction, and nothing more (no stock is moved).
+// reads afterwards, inside the caller's transaction, and nothing more (no stock is moved); closing
+// ("over-sure") an allocation marks it closed (u_quota.ov_sure).
 using System;
 using Cloud.Public;
 using Cloud.Public.Entity;
@@ -13,6 +14,13 @@ namespace Cloud.Domain.BusinessLogic
         private readonly DbBase db;
 
         public BLFormSureDomain(CloudParamEntity p, DbBase db) { this.p = p; this.db = db; }
+
+        /// <summary>Closes a confirmed allocation that is still open.</summary>
+        public void OvSureQuota(string quotaId, DateTime date)
+        {
+            if (db.Execute("UPDATE u_quota SET ov_sure = 1 WHERE id = @id AND sure = 1 AND ISNULL(ov_sure, 0) = 0", new { id = quotaId }) == 0)
+                throw new ResultException("配货单未登帐或已结案!");
+        }
 
         /// <summary>零售单: 审核单据 audits, any other type posts.</summary>
         public void ChkSureRetail(EnumFormSureType type, string id, DateTime date, string comment)
