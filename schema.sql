@@ -28,3 +28,217 @@ CREATE TABLE view_dptype (
     d_type INT NOT NULL PRIMARY KEY,
     typename NVARCHAR(50)
 );
+
+CREATE TABLE b_employe (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    depot_id BIGINT,
+    st_phone VARCHAR(50),
+    st_dut NVARCHAR(50),
+    st_sex NVARCHAR(10),
+    states INT,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE b_clothing (
+    id BIGINT NOT NULL PRIMARY KEY,
+    clothingid VARCHAR(50),
+    style_id BIGINT,
+    color_id BIGINT,
+    size_id BIGINT
+);
+
+CREATE TABLE b_style (
+    id BIGINT NOT NULL PRIMARY KEY,
+    styleid VARCHAR(50)
+);
+
+CREATE TABLE b_color (
+    id BIGINT NOT NULL PRIMARY KEY,
+    colorid VARCHAR(50)
+);
+
+CREATE TABLE b_size (
+    id BIGINT NOT NULL PRIMARY KEY,
+    sizeid VARCHAR(50)
+);
+
+CREATE TABLE u_retail (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    d_type INT,
+    depot_id BIGINT,
+    vipuser_id BIGINT,
+    comment NVARCHAR(500),
+    sure INT,
+    sure_date DATETIME
+);
+
+CREATE TABLE u_retailsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    s_price DECIMAL(18,2),
+    fcalcprice DECIMAL(18,2)
+);
+
+CREATE TABLE vip_type (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    states INT,
+    p1001 DECIMAL(18,4),
+    p1002 DECIMAL(18,4),
+    p1003 DECIMAL(18,4),
+    p1004 DECIMAL(18,4),
+    p1017 DECIMAL(18,4),
+    p1019 DECIMAL(18,4),
+    p1021 DECIMAL(18,4)
+);
+
+CREATE TABLE vip_user (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    vipcode VARCHAR(50),
+    mobtel VARCHAR(50),
+    name NVARCHAR(100),
+    depot_id BIGINT,
+    viptype_id BIGINT,
+    vipcard_id BIGINT,
+    employe_id BIGINT,
+    expvip_id BIGINT,
+    states INT,
+    st_sex NVARCHAR(10),
+    st_birthday DATETIME,
+    st_lx_email NVARCHAR(100),
+    st_address NVARCHAR(200),
+    comment NVARCHAR(500),
+    st_weixin NVARCHAR(50),
+    st_lx_qq NVARCHAR(50),
+    st_profession NVARCHAR(50),
+    st_idencard VARCHAR(50),
+    st_birth_year VARCHAR(10),
+    st_birth_month VARCHAR(10),
+    st_birth_day VARCHAR(10),
+    st_byconcern INT,
+    st_concernname NVARCHAR(50),
+    st_first_invitename NVARCHAR(50),
+    st_first_invitemobtel VARCHAR(50),
+    st_second_invitename NVARCHAR(50),
+    st_second_invitemobtel VARCHAR(50),
+    st_chargename NVARCHAR(50),
+    st_changemobtel VARCHAR(50),
+    image_url NVARCHAR(500),
+    centum DECIMAL(18,2),
+    centumall DECIMAL(18,2),
+    hbcount INT,
+    hbconsume DECIMAL(18,2),
+    password VARCHAR(64),
+    register_depotid BIGINT,
+    cr_date DATETIME,
+    createuserid NVARCHAR(50),
+    update_name NVARCHAR(50),
+    update_date DATETIME,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE vip_cardvip (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    cardstate INT,
+    cardtype INT,
+    viptype_id BIGINT,
+    vipuser_id BIGINT,
+    p1001 DECIMAL(18,4),
+    p1002 DECIMAL(18,4),
+    p1003 DECIMAL(18,4),
+    p1004 DECIMAL(18,4),
+    createtime DATETIME,
+    createuserid NVARCHAR(50),
+    update_name NVARCHAR(50),
+    update_date DATETIME
+);
+
+CREATE TABLE vip_account (
+    vipuser_id BIGINT NOT NULL PRIMARY KEY,
+    balance DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    centum DECIMAL(18,2),
+    sssums DECIMAL(18,2)
+);
+
+CREATE TABLE vip_account_records (
+    vipuser_id BIGINT,
+    sure_date DATETIME,
+    formtype INT,
+    centum DECIMAL(18,2),
+    balance DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    bill_id BIGINT
+);
+
+CREATE TABLE vip_jfchange (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    form_state INT,
+    set_text VARCHAR(100),
+    selltype NVARCHAR(50),
+    comment NVARCHAR(500),
+    chksure INT,
+    chkman INT,
+    chkdate DATETIME,
+    chktime DATETIME,
+    chkuserid VARCHAR(50),
+    builddate DATETIME,
+    builduserid NVARCHAR(50),
+    createtime DATETIME,
+    createuserid VARCHAR(50),
+    username NVARCHAR(50),
+    modifyuserid NVARCHAR(50),
+    modifytime DATETIME,
+    sureman NVARCHAR(50)
+);
+
+CREATE TABLE vip_jfchangesub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    jfid BIGINT,
+    vipid BIGINT,
+    centum DECIMAL(18,2),
+    createtime DATETIME,
+    createuserid NVARCHAR(50)
+);
+
+CREATE TABLE vip_balance (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    states INT,
+    typeid INT,
+    depot_id BIGINT,
+    set_date DATETIME,
+    set_text VARCHAR(100),
+    selltype NVARCHAR(50),
+    bill_code VARCHAR(100),
+    zsums DECIMAL(18,2),
+    wsums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    remark NVARCHAR(500),
+    viptype INT,
+    reserve INT,
+    chksure INT,
+    usesure INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50)
+);
+
+CREATE TABLE vip_balancesub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    vipuser_id BIGINT,
+    balance DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_date DATETIME,
+    cr_name NVARCHAR(50)
+);

@@ -68,7 +68,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
 
                 var cardtype = new 
                 {
-                    id=this.self.GetDbObject.GetValue("viptypeid")
+                    code=this.self.GetDbObject.GetValue("viptypeid")
                 };
 
                 
@@ -191,44 +191,44 @@ namespace CALDEREN.NextInterface.BusinessLogic
                  dataBase.BeginTransaction();
                  var addpara = new {
                      id = formId,
-                     form_state = 1,
-                     formno = billCode,
-                     mobtel = this.self.GetDbObject.GetValue("vipcode"),
-                     phone = this.self.GetDbObject.GetValue("mobtel"),
-                     vipname = vipname,
-                     vipid = addvipid,
-                     depotid = depotid,
-                     guideid = userid,
-                     expvipid = expvipid,
+                     states = 1,
+                     code = billCode,
+                     vipcode = this.self.GetDbObject.GetValue("vipcode"),
+                     mobtel = this.self.GetDbObject.GetValue("mobtel"),
+                     name = vipname,
+                     vipcard_id = addvipid,
+                     depot_id = depotid,
+                     employe_id = userid,
+                     expvip_id = expvipid,
                      centum = 0,
                      centumall = 0,
                      hbcount = 0,
                      hbconsume = 0,
-                     sex = this.self.GetDbObject.GetValue("st_sex"),
-                     wchatno = this.self.GetDbObject.GetValue("st_weixin"),
-                     qqno = this.self.GetDbObject.GetValue("st_lx_qq"),
-                     profession = this.self.GetDbObject.GetValue("st_profession"),
-                     emailaddress = this.self.GetDbObject.GetValue("st_lx_email"),
-                     idcode = this.self.GetDbObject.GetValue("st_idencard"),
-                     address = this.self.GetDbObject.GetValue("st_address"),
-                     birthy = this.self.GetDbObject.GetValue("st_birth_year"),
-                     birthm = this.self.GetDbObject.GetValue("st_birth_month"),
-                     birthd = this.self.GetDbObject.GetValue("st_birth_day"),
-                     birth = this.self.GetDbObject.GetValue("vipbirth"),
-                     imageurl = this.self.GetDbObject.GetValue("image_url"),
-                     remark = this.self.GetDbObject.GetValue("comment"),
+                     st_sex = this.self.GetDbObject.GetValue("st_sex"),
+                     st_weixin = this.self.GetDbObject.GetValue("st_weixin"),
+                     st_lx_qq = this.self.GetDbObject.GetValue("st_lx_qq"),
+                     st_profession = this.self.GetDbObject.GetValue("st_profession"),
+                     st_lx_email = this.self.GetDbObject.GetValue("st_lx_email"),
+                     st_idencard = this.self.GetDbObject.GetValue("st_idencard"),
+                     st_address = this.self.GetDbObject.GetValue("st_address"),
+                     st_birth_year = this.self.GetDbObject.GetValue("st_birth_year"),
+                     st_birth_month = this.self.GetDbObject.GetValue("st_birth_month"),
+                     st_birth_day = this.self.GetDbObject.GetValue("st_birth_day"),
+                     st_birthday = this.self.GetDbObject.GetValue("vipbirth"),
+                     image_url = this.self.GetDbObject.GetValue("image_url"),
+                     comment = this.self.GetDbObject.GetValue("comment"),
                      createuserid = this.self.UserName,
-                     createtime = this.self.GetDate,
-                     vipcardid = vipTypeId,
+                     cr_date = this.self.GetDate,
+                     viptype_id = vipTypeId,
                      password = "2076C6C178E2B81B0FA7A5979F82735A",
-                     st_by_concern=this.self.GetDbObject.GetInt32("st_byconcern"),//通过何种途径关注
-                     st_concern_name=this.self.GetDbObject.GetString("st_concernname"),//推荐人姓名
+                     st_byconcern=this.self.GetDbObject.GetInt32("st_byconcern"),//通过何种途径关注
+                     st_concernname=this.self.GetDbObject.GetString("st_concernname"),//推荐人姓名
                      st_first_invitename=this.self.GetDbObject.GetString("st_first_invitename"),//推荐人姓名
                      st_first_invitemobtel =this.self.GetDbObject.GetString("st_first_invitemobtel"),//推荐人电话
                      st_second_invitename =this.self.GetDbObject.GetString("st_second_invitename"),//二级推荐人姓名
                      st_second_invitemobtel =this.self.GetDbObject.GetString("st_second_invitemobtel"),//二级推荐人电话
-                     st_change_name =this.self.GetDbObject.GetString("st_chargename"),//店长姓名
-                     st_change_mobtel =this.self.GetDbObject.GetString("st_changemobtel"),//店长电话
+                     st_chargename =this.self.GetDbObject.GetString("st_chargename"),//店长姓名
+                     st_changemobtel =this.self.GetDbObject.GetString("st_changemobtel"),//店长电话
                      register_depotid = register_guideid
                  };
 
@@ -240,14 +240,14 @@ namespace CALDEREN.NextInterface.BusinessLogic
                  {
                      id = addvipid,
                      cardstate = 1,
-                     cardno = this.self.GetDbObject.GetValue("vipcode"),
+                     code = this.self.GetDbObject.GetValue("vipcode"),
                      cardtype = 1,
-                     cardtypeid = vipTypeId,
-                     vipid = formId,
-                     discount = viptype.GetString("p1001"),
-                     coupon = viptype.GetString("p1002"),
-                     turnover = viptype.GetString("p1003"),
-                     gift = viptype.GetString("p1004"),
+                     viptype_id = vipTypeId,
+                     vipuser_id = formId,
+                     p1001 = viptype.GetString("p1001"),
+                     p1002 = viptype.GetString("p1002"),
+                     p1003 = viptype.GetString("p1003"),
+                     p1004 = viptype.GetString("p1004"),
                      createtime = this.self.GetDate,
                      createuserid = this.self.UserName
                  };
@@ -415,33 +415,33 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var addpara = new
                 {
                     id = vipid,
-                    phone = this.self.GetDbObject.GetValue("mobtel"),
-                    vipname = this.self.GetDbObject.GetValue("vipname"),
-                    guideid =userid,
-                    expvipid = expvipid,
-                    sex = this.self.GetDbObject.GetValue("st_sex"),
-                    wchatno = this.self.GetDbObject.GetValue("st_weixin"),
-                    qqno = this.self.GetDbObject.GetValue("st_lx_qq"),
-                    profession = this.self.GetDbObject.GetValue("st_profession"),
-                    emailaddress = this.self.GetDbObject.GetValue("st_lx_email"),
-                    idcode = this.self.GetDbObject.GetValue("st_idencard"),
-                    address = this.self.GetDbObject.GetValue("st_address"),
-                    birthy = this.self.GetDbObject.GetValue("st_birth_year"),
-                    birthm = this.self.GetDbObject.GetValue("st_birth_month"),
-                    birthd = this.self.GetDbObject.GetValue("st_birth_day"),
-                    birth = this.self.GetDbObject.GetValue("vipbirth"),
-                    imageurl = this.self.GetDbObject.GetValue("image_url"),
+                    mobtel = this.self.GetDbObject.GetValue("mobtel"),
+                    name = this.self.GetDbObject.GetValue("vipname"),
+                    employe_id =userid,
+                    expvip_id = expvipid,
+                    st_sex = this.self.GetDbObject.GetValue("st_sex"),
+                    st_weixin = this.self.GetDbObject.GetValue("st_weixin"),
+                    st_lx_qq = this.self.GetDbObject.GetValue("st_lx_qq"),
+                    st_profession = this.self.GetDbObject.GetValue("st_profession"),
+                    st_lx_email = this.self.GetDbObject.GetValue("st_lx_email"),
+                    st_idencard = this.self.GetDbObject.GetValue("st_idencard"),
+                    st_address = this.self.GetDbObject.GetValue("st_address"),
+                    st_birth_year = this.self.GetDbObject.GetValue("st_birth_year"),
+                    st_birth_month = this.self.GetDbObject.GetValue("st_birth_month"),
+                    st_birth_day = this.self.GetDbObject.GetValue("st_birth_day"),
+                    st_birthday = this.self.GetDbObject.GetValue("vipbirth"),
+                    image_url = this.self.GetDbObject.GetValue("image_url"),
                     remark = this.self.GetDbObject.GetValue("comment"),
-                    modifyuserid =this.self.UserName,
-                    modifytime = this.self.GetDate,
-                    st_by_concern = this.self.GetDbObject.GetString("st_byconcern"),//通过何种途径关注
-                    st_concern_name = this.self.GetDbObject.GetString("st_concernname"),//推荐人姓名
+                    update_name =this.self.UserName,
+                    update_date = this.self.GetDate,
+                    st_byconcern = this.self.GetDbObject.GetString("st_byconcern"),//通过何种途径关注
+                    st_concernname = this.self.GetDbObject.GetString("st_concernname"),//推荐人姓名
                     st_first_invitename = this.self.GetDbObject.GetString("st_first_invitename"),//推荐人姓名 
                     st_first_invitemobtel = this.self.GetDbObject.GetString("st_first_invitemobtel"),//推荐人电话
                     st_second_invitename = this.self.GetDbObject.GetString("st_second_invitename"),//二级推荐人姓名
                     st_second_invitemobtel = this.self.GetDbObject.GetString("st_second_invitemobtel"),//二级推荐人电话
-                    st_change_name = this.self.GetDbObject.GetString("st_chargename"),//店长姓名
-                    st_change_mobtel = this.self.GetDbObject.GetString("st_changemobtel")//店长电话
+                    st_chargename = this.self.GetDbObject.GetString("st_chargename"),//店长姓名
+                    st_changemobtel = this.self.GetDbObject.GetString("st_changemobtel")//店长电话
                 };
 
                 davip.edituser(dataBase, addpara);
@@ -498,7 +498,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 string viptypeid = "";
                 var cardtype = new
                 {
-                    id = this.self.GetDbObject.GetValue("viptypeid")
+                    code = this.self.GetDbObject.GetValue("viptypeid")
                 };
 
 
@@ -527,13 +527,13 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var addcardTyppara = new
                 {
                     id = vipid,
-                    cardtypeid = viptypeid,
-                    discount = viptype.GetString("p1001"),
-                    coupon = viptype.GetString("p1002"),
-                    turnover = viptype.GetString("p1003"),
-                    gift = viptype.GetString("p1004"),
-                    modifyuserid = this.self.UserName,
-                    modifytime = this.self.GetDate
+                    viptype_id = viptypeid,
+                    p1001 = viptype.GetString("p1001"),
+                    p1002 = viptype.GetString("p1002"),
+                    p1003 = viptype.GetString("p1003"),
+                    p1004 = viptype.GetString("p1004"),
+                    update_name = this.self.UserName,
+                    update_date = this.self.GetDate
                 };
 
                 // The commit and the success result happen only when at least one row was updated.
@@ -790,9 +790,9 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 davip.addJfChange(dataBase, new {
                     id=formId,
                 form_state=2,
-                formno=billCode,
+                code=billCode,
                 chkdate=this.self.GetDate,
-                orderid=this.self.GetDbObject.GetValue("orderid"),
+                set_text=this.self.GetDbObject.GetValue("orderid"),
                 builddate = this.self.GetDate,
                 builduserid = this.self.UserName,
                 chksure=1,
@@ -805,8 +805,8 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 modifyuserid=this.self.UserName,
                 modifytime=this.self.GetDate,
                 sureman=this.self.UserName,
-                from="next接口",
-                remark=this.self.GetDbObject.GetValue("comment")
+                selltype="next接口",
+                comment=this.self.GetDbObject.GetValue("comment")
                 });
                 // One detail row per call. The centum value is taken as sent, so a negative value
                 // lowers the member's points.
@@ -969,16 +969,16 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var billPara = new
                 {
                     id = formId,
-                    form_state=0,
-                    depotid = depotid,
-                    formno = dabill.GetID(dataBase, EnumFormType.线上充值记录, this.self.UserId, formId),
-                    balance = this.self.GetDbObject.GetDecimal("balance")>= 0 ? 0 :1,
-                    orderid = this.self.GetDbObject.GetValue("orderid"),
-                    createtime = this.self.GetDate,
-                    createuserid = "线上充值",
-                    remark=this.self.GetDbObject.GetValue("comment"),
-                    sys_builddate =this.self.GetDate,
-                    sys_builduserid = this.self.UserName,
+                    states=0,
+                    depot_id = depotid,
+                    code = dabill.GetID(dataBase, EnumFormType.线上充值记录, this.self.UserId, formId),
+                    typeid = this.self.GetDbObject.GetDecimal("balance")>= 0 ? 0 :1,
+                    set_text = this.self.GetDbObject.GetValue("orderid"),
+                    set_date = this.self.GetDate,
+                    selltype = "线上充值",
+                    comment=this.self.GetDbObject.GetValue("comment"),
+                    cr_date =this.self.GetDate,
+                    cr_name = this.self.UserName,
                     chksure = 0,
                     usesure = 0
                 };
@@ -992,12 +992,12 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 var subPara = new
                 {
                     id=this.self.NewId,
-                    record_id=formId,
-                    vipid=vipid,
+                    code=formId,
+                    vipuser_id=vipid,
                     balance = this.self.GetDbObject.GetDecimal("balance"),
                     waysums=this.self.GetDbObject.GetDecimal("waysums"),
-                    createtime = this.self.GetDate,
-                    createuserid = this.self.UserName
+                    cr_date = this.self.GetDate,
+                    cr_name = this.self.UserName
                 };
                 davip.VipBalanceAddSub(dataBase, subPara);
 

@@ -347,12 +347,12 @@ namespace Cloud.Public
                     {
                         int asAt = a[0].FindLastIndex(x => x.Is("AS"));
                         string type = string.Concat(a[0].Skip(asAt + 1).Select(x => x.Text)).Trim();
-                        return Cast(Emit(a[0], 0, asAt).Trim(), type);
+                        return Cast(Emit(a[0], 0, asAt).Trim(), type, a[0].Take(asAt).ToList());
                     }
                 case "CONVERT":
                     {
                         string type = E(a[0]), x = E(a[1]);
-                        if (a.Count < 3) return Cast(x, type);
+                        if (a.Count < 3) return Cast(x, type, a[1]);
                         string fmt;
                         switch (E(a[2]))
                         {
@@ -370,14 +370,26 @@ namespace Cloud.Public
             return null;
         }
 
-        private static string Cast(string x, string type)
+        private static string Cast(string x, string type, List<Tok> operand = null)
         {
             string up = type.ToUpperInvariant();
             if (up == "DATE") return "date(" + x + ")";
             if (up == "DATETIME" || up == "SMALLDATETIME") return "datetime(" + x + ")";
-            if (up.Contains("CHAR") || up.Contains("TEXT")) return "CAST(" + x + " AS TEXT)";
+            // a DECIMAL(p,s) value turned into text shows its s places
+            if (up.Contains("CHAR") || up.Contains("TEXT")) return Scale(operand) is int s ? "printf('%." + s + "f', " + x + ")" : "CAST(" + x + " AS TEXT)";
             if (up.StartsWith("DECIMAL") || up.StartsWith("NUMERIC") || up == "MONEY" || up == "FLOAT") return "CAST(" + x + " AS REAL)";
             return "CAST(" + x + " AS " + type + ")";
+        }
+
+        /// <summary>The scale s of an operand that is a conversion to DECIMAL(p,s), else null.</summary>
+        private static int? Scale(List<Tok> t)
+        {
+            if (t == null || !(Next(t, -1) is int f) || !(t[f].Is("CAST") || t[f].Is("CONVERT")) || !(Next(t, f) is int open)
+                || !t[open].IsSym("(") || Close(t, open) != Prev(t, t.Count)) return null;
+            var a = SplitArgs(t, open + 1, Close(t, open))[0];
+            var m = System.Text.RegularExpressions.Regex.Match(E(t[f].Is("CAST") ? a.Skip(a.FindLastIndex(x => x.Is("AS")) + 1).ToList() : a).Replace(" ", ""),
+                @"^(?i:DECIMAL|NUMERIC)\(\d+,(\d+)\)$");
+            return m.Success ? int.Parse(m.Groups[1].Value) : (int?)null;
         }
 
         /// <summary>Is the operand next to a + a string (a literal or a conversion to text)?</summary>

@@ -1,0 +1,3 @@
+// The platform's namespaces that the project imports without using a type of them: each holds a
+// marker, so that its using directive compiles.
+namespace Cloud.Public.Domain.business { internal static class Marker { } }
