@@ -242,3 +242,91 @@ CREATE TABLE vip_balancesub (
     cr_date DATETIME,
     cr_name NVARCHAR(50)
 );
+
+-- A coupon definition is made by hand (d_type 1), valid over a date range (set_type 1) and for
+-- members only (usetype 0) unless it says otherwise.
+CREATE TABLE vip_ticktype (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    states INT,
+    dtype INT,
+    tick_shut NVARCHAR(50),
+    bycentun INT,
+    fxuetick INT,
+    byxprice INT,
+    cr_date DATETIME DEFAULT (GETDATE())
+);
+
+CREATE TABLE vip_ticket (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    ticktype_id BIGINT,
+    name NVARCHAR(100),
+    states INT,
+    d_type INT DEFAULT 1,
+    set_type INT DEFAULT 1,
+    usetype INT DEFAULT 0,
+    byprg INT,
+    max_nums INT,
+    ticket_value DECIMAL(18,2),
+    ticket_nums INT,
+    ticket_used INT,
+    ticket_surplus INT,
+    begdate DATETIME,
+    enddate DATETIME,
+    comment NVARCHAR(500),
+    by_depot INT,
+    by_style INT,
+    min_spsums DECIMAL(18,2),
+    get_nums INT,
+    cr_date DATETIME DEFAULT (GETDATE()),
+    upd_date DATETIME,
+    upd_user NVARCHAR(50)
+);
+
+CREATE TABLE vip_ticketsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    ticket_box VARCHAR(50),
+    ticket_code VARCHAR(50),
+    states INT,
+    sure INT,
+    byprg INT,
+    value DECIMAL(18,2),
+    ticktype_id BIGINT,
+    vipuser_id BIGINT,
+    begdate DATETIME,
+    enddate DATETIME,
+    ticket_used INT,
+    valid INT,
+    use_type INT,
+    use_date DATETIME,
+    use_depot_id BIGINT,
+    use_retail_id BIGINT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(100),
+    upd_date DATETIME,
+    upd_user NVARCHAR(50)
+);
+
+CREATE TABLE VIP_TICKET_DEPOT (
+    CODE BIGINT,
+    DEPOT_ID BIGINT
+);
+
+CREATE TABLE VIP_TICKET_STYLE (
+    CODE BIGINT,
+    style_ID BIGINT
+);
+GO
+CREATE VIEW view_vip_ticktype AS SELECT * FROM vip_ticktype
+GO
+CREATE VIEW view_vip_ticket AS SELECT * FROM vip_ticket
+GO
+CREATE VIEW view_vip_ticketsub AS SELECT * FROM vip_ticketsub
+GO
+CREATE VIEW view_b_depot AS SELECT * FROM b_depot
+GO
+CREATE VIEW view_u_retail AS SELECT * FROM u_retail
+GO

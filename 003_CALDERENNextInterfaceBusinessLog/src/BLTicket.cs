@@ -111,12 +111,13 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 // same field values.
                 if (db.ExistsSql("select top 1 1 from vip_ticket where code=@code", new { code = self.GetDbObject.GetString("code") }))
                 {
+                    ticket_id = da.GetTicketParentInfo(db, self.GetDbObject.GetString("code")).GetString("id");
                     da.UpdateVipTicket(db, new
                     {
                         states = states,
                         name = self.GetDbObject.GetString("name"),
                         byprg = 1,
-                        vip_ticktype_id = tickettype.GetString("id"),
+                        ticktype_id = tickettype.GetString("id"),
                         max_nums = self.GetDbObject.GetInt32("max_nums"),
                         ticket_value = self.GetDbObject.GetDecimal("ticket_value"),
                         ticket_nums = 1,
@@ -124,7 +125,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                         ticket_surplus = 0,
                         begdate = self.GetDbObject.GetString("begdate"),
                         enddate = self.GetDbObject.GetString("enddate"),
-                        memo = self.GetDbObject.GetString("memo"),
+                        comment = self.GetDbObject.GetString("memo"),
                         upd_date = self.GetDate,
                         upd_user = self.UserName,
                         by_depot = by_depot,
@@ -143,7 +144,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                         code = self.GetDbObject.GetString("code"),
                         name = self.GetDbObject.GetString("name"),
                         byprg = 1,
-                        vip_ticktype_id = tickettype.GetString("id"),
+                        ticktype_id = tickettype.GetString("id"),
                         max_nums = self.GetDbObject.GetInt32("max_nums"),
                         ticket_value = self.GetDbObject.GetDecimal("ticket_value"),
                         ticket_nums = 1,
@@ -151,7 +152,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                         ticket_surplus = 0,
                         begdate = self.GetDbObject.GetString("begdate"),
                         enddate = self.GetDbObject.GetString("enddate"),
-                        memo = self.GetDbObject.GetString("memo"),
+                        comment = self.GetDbObject.GetString("memo"),
                         upd_date = self.GetDate,
                         upd_user = self.UserName,
                         by_depot = by_depot,
@@ -166,19 +167,19 @@ namespace CALDEREN.NextInterface.BusinessLogic
 
                     StringBuilder sbsql = new StringBuilder();
                     // The temp table is dropped first so a #temp1 left on this connection by an
-                    // earlier step cannot make CREATE TABLE fail; the store rows are appended
-                    // after the INSERT header.
+                    // earlier step cannot make CREATE TABLE fail; each store row is appended
+                    // as an INSERT of its own.
                     sbsql.Append(@"
 IF OBJECT_ID(N'tempdb.dbo.#temp1') IS NOT NULL DROP TABLE #temp1;
 CREATE TABLE #temp1(depotid VARCHAR(1000));
-INSERT INTO #temp1(depotid)");
+");
 
                     foreach (DbObject item in depots)
                     {
                         // Each store id goes into the SQL text as a literal, so a single quote is
                         // doubled to keep it inside the string; a missing depotid becomes an empty
                         // string rather than a null.
-                        sbsql.AppendLine(string.Format("values('{0}')", (item.GetString("depotid") ?? "").Replace("'", "''")));
+                        sbsql.AppendLine(string.Format("INSERT INTO #temp1(depotid) values('{0}')", (item.GetString("depotid") ?? "").Replace("'", "''")));
                     }
 
                     da.AddTicketDepot(db, sbsql, ticket_id);
@@ -197,13 +198,13 @@ INSERT INTO #temp1(depotid)");
                     sbsql.Append(@"
 IF OBJECT_ID(N'tempdb.dbo.#temp1') IS NOT NULL DROP TABLE #temp1;
 CREATE TABLE #temp1(styleid VARCHAR(1000));
-INSERT INTO #temp1(styleid)");
+");
 
                     foreach (DbObject item in styles)
                     {
                         // Same quoting rule as the store list: each quote is doubled and a missing
                         // styleid becomes an empty string before it is placed in the literal.
-                        sbsql.AppendLine(string.Format("values('{0}')", (item.GetString("styleid") ?? "").Replace("'", "''")));
+                        sbsql.AppendLine(string.Format("INSERT INTO #temp1(styleid) values('{0}')", (item.GetString("styleid") ?? "").Replace("'", "''")));
                     }
 
                     da.AddTicketStyle(db, sbsql, ticket_id);
@@ -237,8 +238,8 @@ INSERT INTO #temp1(styleid)");
 
                 var getinfo = new
                 {
-                    ticketCode = self.GetDbObject.GetValue("ticket_code"),
-                    sourceobilno = self.GetDbObject.GetValue("ticket_code")
+                    ticket_code = self.GetDbObject.GetValue("ticket_code"),
+                    ticket_box = self.GetDbObject.GetValue("ticket_code")
                 };
                 // Mode 0 looks the code up both as a ticket code and as a source bill number. A
                 // hit counts as a repeat issue, so the call reports success without adding a
@@ -353,18 +354,18 @@ INSERT INTO #temp1(styleid)");
                 {
                     id = id,
                     states = EnumTicketStates.YF,
-                    vip_ticket_id = vipticket_id,
+                    code = vipticket_id,
                     ticket_code = this.self.GetDbObject.GetValue("ticket_code"),
-                    sourceobilno = this.self.GetDbObject.GetValue("ticket_code"),
-                    vip_ticktype_id = vip_ticktype_id,
+                    ticket_box = this.self.GetDbObject.GetValue("ticket_code"),
+                    ticktype_id = vip_ticktype_id,
                     byprg = 0,
-                    ticket_value = ticket_value,
+                    value = ticket_value,
                     begdate = this.self.GetDbObject.GetDateTime("begdate"),
                     enddate = this.self.GetDbObject.GetDateTime("enddate"),
                     ticket_used = 0,
-                    vip_id = vip_id,
+                    vipuser_id = vip_id,
                     cr_date = this.self.GetDate,
-                    cr_user = this.self.UserName,
+                    cr_name = this.self.UserName,
                     valid = 1,
                 };
 
@@ -400,7 +401,7 @@ INSERT INTO #temp1(styleid)");
                 code = da2.GetID(db, EnumFormType.XJQSY, this.self.UserId, ticket_id),
                 name = "线上接口专用券",
                 byprg = 1,
-                vip_ticktype_id = vip_ticktype_id,
+                ticktype_id = vip_ticktype_id,
                 max_nums = 0,
                 ticket_value = 1,
                 ticket_nums = 1,
@@ -408,7 +409,7 @@ INSERT INTO #temp1(styleid)");
                 ticket_surplus = 0,
                 begdate = this.self.GetDate,
                 enddate = this.self.GetDate.AddYears(100),
-                memo = "接口自动创建,勿删！",
+                comment = "接口自动创建,勿删！",
                 upd_date = this.self.GetDate,
                 upd_user = this.self.UserName,
             };
@@ -433,11 +434,11 @@ INSERT INTO #temp1(styleid)");
                 DataAccess.DATicket da = new DataAccess.DATicket();
                 var getvipticketsub = new
                 {
-                    id = self.GetDbObject.GetValue("ticket_code")
+                    ticket_code = self.GetDbObject.GetValue("ticket_code")
                 };
-                // The ticket code is passed as the id lookup together with the YH state value. A
+                // The ticket code is looked up as the online coupon number (query type 2). A
                 // null or empty result is reported as an unknown code.
-                DbObject ttt = da.Get_vip_ticket_sub(db, getvipticketsub, (int)EnumTicketStates.YH);
+                DbObject ttt = da.Get_vip_ticket_sub(db, getvipticketsub, 2);
                 if (ttt != null && ttt.Count > 0)
                 {
                     result = new DataAccess.VelretecCloudDataEntity(true, "调用成功!");
@@ -471,8 +472,8 @@ INSERT INTO #temp1(styleid)");
 
                 var getinfo = new
                 {
-                    ticketCode = self.GetDbObject.GetValue("ticket_code"),
-                    sourceobilno = self.GetDbObject.GetValue("ticket_code")
+                    ticket_code = self.GetDbObject.GetValue("ticket_code"),
+                    ticket_box = self.GetDbObject.GetValue("ticket_code")
                 };
 
                 // Mode 1 returns true when the code cannot be redeemed, whether it is missing or
@@ -484,7 +485,7 @@ INSERT INTO #temp1(styleid)");
                 }
 
                 // The store is resolved from the whole request body; only a row with a non-empty
-                // id is accepted as use_depotid.
+                // id is accepted as use_depot_id.
                 DbObject depotinfo = dadepot.getDepotInfo(db, this.self.GetDbObject);
                 if (depotinfo == null || depotinfo.Count == 0)
                 {
@@ -506,7 +507,7 @@ INSERT INTO #temp1(styleid)");
                 {
                     states = EnumTicketStates.YY,
                     use_type = 1,
-                    use_depotid = depotinfo.GetString("id"),
+                    use_depot_id = depotinfo.GetString("id"),
                     use_date = this.self.GetDbObject.GetValue("use_date"),
                     upd_date = this.self.GetDate,
                     upd_user = this.self.UserName,
@@ -563,8 +564,8 @@ INSERT INTO #temp1(styleid)");
                 // value must lie in 0..2.
                 if (self.GetDbObject.GetValue("tickState") != null && !string.IsNullOrEmpty(self.GetDbObject.GetValue("tickState").ToString()))
                 {
-                    self.CheckIntParams("券状态", tickState, true, 301);
                     tickState = self.GetDbObject.GetInt32("tickState");
+                    self.CheckIntParams("券状态", tickState, true, 301);
                     if (tickState < 0 || tickState > 2)
                     {
                         result.MessageInfo = "券状态tickState范围无效,请在0-2之间!";
@@ -634,8 +635,8 @@ INSERT INTO #temp1(styleid)");
    
                 var getinfo = new
                 {
-                    ticketCode = self.GetDbObject.GetValue("ticket_code"),
-                    sourceobilno = self.GetDbObject.GetValue("ticket_code")
+                    ticket_code = self.GetDbObject.GetValue("ticket_code"),
+                    ticket_box = self.GetDbObject.GetValue("ticket_code")
                 };
 
                 // Only a coupon that exists and is unused can be passed on; the same mode-1 check
@@ -676,7 +677,7 @@ INSERT INTO #temp1(styleid)");
                 db.BeginTransaction();
                 var takeinfo = new
                 {
-                    ticket_code = getinfo.ticketCode,
+                    ticket_code = getinfo.ticket_code,
                     vip_id = vip_id,
                     upd_date = this.self.GetDate,
                     upd_user = this.self.UserName,

@@ -38,7 +38,7 @@ namespace Cloud.Public.Entity
 namespace Cloud.Public.BusinessLogic.enums
 {
     public enum EnumHyStates { YX = 1 }
-    public enum EnumTicketStates { CG = 0, YF = 1, YY = 2, YH = 3 }
+    public enum EnumTicketStates { CG = 0, YF = 2, YY = 9, YH = 3 }
 }
 
 namespace Cloud.Public.BusinessLogic.RabbitMQ
