@@ -14,6 +14,13 @@ namespace Cloud.Public.BusinessLogic.domain
 
         public void RefreshSell(DbBase db, string sellId) { Refresh(db, "u_sell", "u_sellsub", sellId, ""); }
 
+        /// <summary>A stored-value record's top-up (zsums) and gift (wsums) totals from its lines.</summary>
+        public void RefreshVipBalanceRecord(DbBase db, string id)
+        {
+            db.Execute(@"UPDATE vip_balance SET zsums = ISNULL((SELECT SUM(balance) FROM vip_balancesub WHERE code = @id), 0),
+                         wsums = ISNULL((SELECT SUM(waysums) FROM vip_balancesub WHERE code = @id), 0) WHERE id = @id", new { id });
+        }
+
         private static void Refresh(DbBase db, string table, string lines, string id, string more)
         {
             db.Execute("UPDATE " + table + " SET znums = s.znums, spsums = s.spsums" + more + @" FROM (SELECT ISNULL(SUM(nums), 0) AS znums,

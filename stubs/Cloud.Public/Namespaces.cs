@@ -2,3 +2,4 @@
 // marker, so that its using directive compiles.
 namespace Cloud.Public.Domain { internal static class Marker { } }
 namespace Cloud.Public.BusinessLogic.store { internal static class Marker { } }
+namespace Cloud.Public.Domain.business { internal static class Marker { } }
