@@ -446,6 +446,299 @@ CREATE TABLE u_indentstyle (
     comment NVARCHAR(500)
 );
 
+CREATE TABLE u_retail (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    d_type INT,
+    depot_id BIGINT,
+    vipuser_id BIGINT,
+    comment NVARCHAR(500),
+    sure INT,
+    sure_date DATETIME,
+    states INT,
+    bill VARCHAR(100),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    set_date DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    zt_sums DECIMAL(18,2),
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    check_states INT,
+    chk_name VARCHAR(50),
+    chk_date DATETIME,
+    sure_states INT,
+    sure_name VARCHAR(50)
+);
+
+CREATE TABLE u_retailsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    s_price DECIMAL(18,2),
+    fcalcprice DECIMAL(18,2),
+    retailstyle_id BIGINT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    t_price DECIMAL(18,2),
+    t_sums DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE vip_type (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    states INT,
+    p1001 DECIMAL(18,4),
+    p1002 DECIMAL(18,4),
+    p1003 DECIMAL(18,4),
+    p1004 DECIMAL(18,4),
+    p1017 DECIMAL(18,4),
+    p1019 DECIMAL(18,4),
+    p1021 DECIMAL(18,4)
+);
+
+CREATE TABLE vip_user (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    vipcode VARCHAR(50),
+    mobtel VARCHAR(50),
+    name NVARCHAR(100),
+    depot_id BIGINT,
+    viptype_id BIGINT,
+    vipcard_id BIGINT,
+    employe_id BIGINT,
+    expvip_id BIGINT,
+    states INT,
+    st_sex NVARCHAR(10),
+    st_birthday DATETIME,
+    st_lx_email NVARCHAR(100),
+    st_address NVARCHAR(200),
+    comment NVARCHAR(500),
+    st_weixin NVARCHAR(50),
+    st_lx_qq NVARCHAR(50),
+    st_profession NVARCHAR(50),
+    st_idencard VARCHAR(50),
+    st_birth_year VARCHAR(10),
+    st_birth_month VARCHAR(10),
+    st_birth_day VARCHAR(10),
+    st_byconcern INT,
+    st_concernname NVARCHAR(50),
+    st_first_invitename NVARCHAR(50),
+    st_first_invitemobtel VARCHAR(50),
+    st_second_invitename NVARCHAR(50),
+    st_second_invitemobtel VARCHAR(50),
+    st_chargename NVARCHAR(50),
+    st_changemobtel VARCHAR(50),
+    image_url NVARCHAR(500),
+    centum DECIMAL(18,2),
+    centumall DECIMAL(18,2),
+    hbcount INT,
+    hbconsume DECIMAL(18,2),
+    password VARCHAR(64),
+    register_depotid BIGINT,
+    cr_date DATETIME,
+    createuserid NVARCHAR(50),
+    update_name NVARCHAR(50),
+    update_date DATETIME,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE vip_cardvip (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    cardstate INT,
+    cardtype INT,
+    viptype_id BIGINT,
+    vipuser_id BIGINT,
+    p1001 DECIMAL(18,4),
+    p1002 DECIMAL(18,4),
+    p1003 DECIMAL(18,4),
+    p1004 DECIMAL(18,4),
+    createtime DATETIME,
+    createuserid NVARCHAR(50),
+    update_name NVARCHAR(50),
+    update_date DATETIME
+);
+
+CREATE TABLE vip_account (
+    vipuser_id BIGINT NOT NULL PRIMARY KEY,
+    balance DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    centum DECIMAL(18,2),
+    sssums DECIMAL(18,2)
+);
+
+CREATE TABLE vip_account_records (
+    vipuser_id BIGINT,
+    sure_date DATETIME,
+    formtype INT,
+    centum DECIMAL(18,2),
+    balance DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    bill_id BIGINT
+);
+
+CREATE TABLE vip_jfchange (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    form_state INT,
+    set_text VARCHAR(100),
+    selltype NVARCHAR(50),
+    comment NVARCHAR(500),
+    chksure INT,
+    chkman INT,
+    chkdate DATETIME,
+    chktime DATETIME,
+    chkuserid VARCHAR(50),
+    builddate DATETIME,
+    builduserid NVARCHAR(50),
+    createtime DATETIME,
+    createuserid VARCHAR(50),
+    username NVARCHAR(50),
+    modifyuserid NVARCHAR(50),
+    modifytime DATETIME,
+    sureman NVARCHAR(50)
+);
+
+CREATE TABLE vip_jfchangesub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    jfid BIGINT,
+    vipid BIGINT,
+    centum DECIMAL(18,2),
+    createtime DATETIME,
+    createuserid NVARCHAR(50)
+);
+
+CREATE TABLE vip_balance (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    states INT,
+    typeid INT,
+    depot_id BIGINT,
+    set_date DATETIME,
+    set_text VARCHAR(100),
+    selltype NVARCHAR(50),
+    bill_code VARCHAR(100),
+    zsums DECIMAL(18,2),
+    wsums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    remark NVARCHAR(500),
+    viptype INT,
+    reserve INT,
+    chksure INT,
+    usesure INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50)
+);
+
+CREATE TABLE vip_balancesub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    vipuser_id BIGINT,
+    balance DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_date DATETIME,
+    cr_name NVARCHAR(50)
+);
+
+-- A coupon definition is made by hand (d_type 1), valid over a date range (set_type 1) and for
+-- members only (usetype 0) unless it says otherwise.
+CREATE TABLE vip_ticktype (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    states INT,
+    dtype INT,
+    tick_shut NVARCHAR(50),
+    bycentun INT,
+    fxuetick INT,
+    byxprice INT,
+    cr_date DATETIME DEFAULT (GETDATE())
+);
+
+CREATE TABLE vip_ticket (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    ticktype_id BIGINT,
+    name NVARCHAR(100),
+    states INT,
+    d_type INT DEFAULT 1,
+    set_type INT DEFAULT 1,
+    usetype INT DEFAULT 0,
+    byprg INT,
+    max_nums INT,
+    ticket_value DECIMAL(18,2),
+    ticket_nums INT,
+    ticket_used INT,
+    ticket_surplus INT,
+    begdate DATETIME,
+    enddate DATETIME,
+    comment NVARCHAR(500),
+    by_depot INT,
+    by_style INT,
+    min_spsums DECIMAL(18,2),
+    get_nums INT,
+    cr_date DATETIME DEFAULT (GETDATE()),
+    upd_date DATETIME,
+    upd_user NVARCHAR(50)
+);
+
+CREATE TABLE vip_ticketsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    ticket_box VARCHAR(50),
+    ticket_code VARCHAR(50),
+    states INT,
+    sure INT,
+    byprg INT,
+    value DECIMAL(18,2),
+    ticktype_id BIGINT,
+    vipuser_id BIGINT,
+    begdate DATETIME,
+    enddate DATETIME,
+    ticket_used INT,
+    valid INT,
+    use_type INT,
+    use_date DATETIME,
+    use_depot_id BIGINT,
+    use_retail_id BIGINT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(100),
+    upd_date DATETIME,
+    upd_user NVARCHAR(50)
+);
+
+CREATE TABLE VIP_TICKET_DEPOT (
+    CODE BIGINT,
+    DEPOT_ID BIGINT
+);
+
+CREATE TABLE VIP_TICKET_STYLE (
+    CODE BIGINT,
+    style_ID BIGINT
+);
+GO
+CREATE VIEW view_vip_ticktype AS SELECT * FROM vip_ticktype
+GO
+CREATE VIEW view_vip_ticket AS SELECT * FROM vip_ticket
+GO
+CREATE VIEW view_vip_ticketsub AS SELECT * FROM vip_ticketsub
+GO
+CREATE VIEW view_b_depot AS SELECT * FROM b_depot
+GO
+CREATE VIEW view_u_retail AS SELECT * FROM u_retail
+GO
+
 CREATE TABLE u_outindentset (
     id BIGINT NOT NULL PRIMARY KEY,
     bill VARCHAR(100),
@@ -566,34 +859,6 @@ CREATE TABLE u_outindentsub (
     comment NVARCHAR(500)
 );
 
-CREATE TABLE u_retail (
-    id BIGINT NOT NULL PRIMARY KEY,
-    states INT,
-    code VARCHAR(50),
-    bill VARCHAR(100),
-    selltype NVARCHAR(50),
-    salestype NVARCHAR(50),
-    d_type INT,
-    depot_id BIGINT,
-    set_date DATETIME,
-    znums INT,
-    spsums DECIMAL(18,2),
-    jcsums DECIMAL(18,2),
-    xpsums DECIMAL(18,2),
-    jpsums DECIMAL(18,2),
-    zt_sums DECIMAL(18,2),
-    comment NVARCHAR(500),
-    cr_date DATETIME,
-    cr_name NVARCHAR(50),
-    check_states INT,
-    chk_name VARCHAR(50),
-    chk_date DATETIME,
-    sure_states INT,
-    sure_name VARCHAR(50),
-    sure_date DATETIME,
-    sure INT
-);
-
 CREATE TABLE u_retailstyle (
     id BIGINT NOT NULL PRIMARY KEY,
     pid BIGINT,
@@ -605,22 +870,6 @@ CREATE TABLE u_retailstyle (
     x_price DECIMAL(18,2),
     discount DECIMAL(18,4),
     s_price DECIMAL(18,2),
-    comment NVARCHAR(500)
-);
-
-CREATE TABLE u_retailsub (
-    id BIGINT NOT NULL PRIMARY KEY,
-    code BIGINT,
-    retailstyle_id BIGINT,
-    clothing_id BIGINT,
-    nums INT,
-    j_cost DECIMAL(18,2),
-    j_price DECIMAL(18,2),
-    x_price DECIMAL(18,2),
-    discount DECIMAL(18,4),
-    s_price DECIMAL(18,2),
-    t_price DECIMAL(18,2),
-    t_sums DECIMAL(18,2),
     comment NVARCHAR(500)
 );
 

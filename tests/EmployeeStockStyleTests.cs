@@ -128,6 +128,6 @@ public class EmployeeStockStyleTests : JobTest
         Assert.Equal(new[] { "R" }, Data(Call("next.color.page.get", new { PageIndex = 1 })).Select(x => (string)x["colorid"]));
         var r = Call("next.size.page.get", new { PageIndex = 1, PageSize = 1 });
         Assert.Equal("2:L", r.RecordCount + ":" + Data(r).Single()["sizeid"]);
-        Assert.Equal("页码必须大于0", Fails(() => Call("next.color.page.get", new { PageIndex = 0 })));
+        Assert.Equal("页码不能小于0", Fails(() => Call("next.color.page.get", new { PageIndex = -1 })));
     }
 }

@@ -77,7 +77,7 @@ namespace Cloud.Public
 
         public void CheckIntParams(string name, int value, bool required = false, int code = 0)
         {
-            if (required && value <= 0) throw new ResultException(name + "必须大于0");
+            if (required && value < 0) throw new ResultException(name + "不能小于0");
         }
 
         public void CheckStringParams(string name, string value, bool required = true, int code = 0)

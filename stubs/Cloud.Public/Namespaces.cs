@@ -2,5 +2,6 @@
 // marker, so that its using directive compiles.
 namespace Cloud.Public.Domain { internal static class Marker { } }
 namespace Cloud.Public.BusinessLogic.store { internal static class Marker { } }
+namespace Cloud.Public.Domain.business { internal static class Marker { } }
 namespace Cloud.DataService.BusinessLogic { internal static class Marker { } }
 namespace Cloud.Public.DataAccess.business { internal static class Marker { } }
