@@ -336,7 +336,15 @@ CREATE TABLE u_sell (
     cr_date DATETIME,
     cr_user VARCHAR(50),
     cr_name NVARCHAR(50),
-    ec_io_id INT
+    ec_io_id INT,
+    chk_date DATETIME,
+    chk_user VARCHAR(50),
+    chk_name NVARCHAR(50),
+    chk_comment NVARCHAR(500),
+    sure_date DATETIME,
+    sure_user VARCHAR(50),
+    sure_name NVARCHAR(50),
+    sure_comment NVARCHAR(500)
 );
 
 CREATE TABLE u_sellsub (
@@ -882,14 +890,157 @@ CREATE TABLE u_moveplan (
     merchant_id BIGINT,
     set_date DATETIME,
     comment NVARCHAR(500),
-    ec_sync INT
+    ec_sync INT,
+    ov_sure INT
 );
 
 CREATE TABLE u_moveplansub (
     id BIGINT NOT NULL PRIMARY KEY,
     code BIGINT,
     clothing_id BIGINT,
-    nums INT
+    nums INT,
+    s_price DECIMAL(18,2)
+);
+
+CREATE TABLE u_move (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    pid BIGINT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    cz_id BIGINT,
+    cz_code VARCHAR(50),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    source NVARCHAR(50),
+    d_type INT,
+    setmerchant_id BIGINT,
+    setdepot_id BIGINT,
+    depot_id BIGINT,
+    merchant_id BIGINT,
+    set_date DATETIME,
+    act_date DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    chk_sure INT,
+    sure INT,
+    getchk_sure INT,
+    get_sure INT,
+    cr_date DATETIME,
+    comment NVARCHAR(500),
+    zt_sums DECIMAL(18,2),
+    reserve INT,
+    print_times INT,
+    sure_times INT,
+    share_times INT,
+    price_date DATETIME,
+    cr_user VARCHAR(50),
+    cr_name VARCHAR(50),
+    cr_merchant NVARCHAR(50)
+);
+
+CREATE TABLE u_movesub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    movestyle_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_movestyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(20),
+    style_id BIGINT,
+    pid BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    s_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_msell (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    pid BIGINT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    cz_id BIGINT,
+    cz_code VARCHAR(50),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    source NVARCHAR(50),
+    d_type INT,
+    setmerchant_id BIGINT,
+    setdepot_id BIGINT,
+    depot_id BIGINT,
+    merchant_id BIGINT,
+    set_date DATETIME,
+    act_date DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    chk_sure INT,
+    sure INT,
+    getchk_sure INT,
+    get_sure INT,
+    cr_date DATETIME,
+    comment NVARCHAR(500),
+    zt_sums DECIMAL(18,2),
+    reserve INT,
+    print_times INT,
+    sure_times INT,
+    share_times INT,
+    price_date DATETIME,
+    cr_user VARCHAR(50),
+    cr_name VARCHAR(50),
+    cr_merchant NVARCHAR(50)
+);
+
+CREATE TABLE u_msellsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    msellstyle_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_msellstyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(20),
+    style_id BIGINT,
+    pid BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    s_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_logistics (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT
 );
 
 CREATE TABLE u_make (
@@ -928,7 +1079,8 @@ CREATE TABLE u_outdepotplansub (
     id BIGINT NOT NULL PRIMARY KEY,
     code BIGINT,
     clothing_id BIGINT,
-    nums INT
+    nums INT,
+    s_price DECIMAL(18,2)
 );
 
 CREATE TABLE c_jst_sellout (
@@ -982,6 +1134,222 @@ CREATE TABLE c_jst_refundsub (
     clothingid VARCHAR(50),
     nums INT,
     s_price DECIMAL(18,2)
+);
+
+-- 聚水潭进出仓流水: so_id is the ERP code the movement was pushed with; issell 0 pending, 1 done,
+-- below 0 failed (sellid then holds the reason)
+CREATE TABLE c_jst_inout (
+    order_key VARCHAR(100) NOT NULL,
+    io_id VARCHAR(50) NOT NULL,
+    so_id VARCHAR(100),
+    type NVARCHAR(20),
+    modified DATETIME,
+    bill VARCHAR(100),
+    set_date DATETIME,
+    setdepot_id BIGINT,
+    depot_id BIGINT,
+    supplier_id BIGINT,
+    freight DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_user VARCHAR(50),
+    cr_name NVARCHAR(50),
+    cr_date DATETIME,
+    issell INT,
+    sellid NVARCHAR(500),
+    PRIMARY KEY (order_key, io_id)
+);
+
+CREATE TABLE c_jst_inoutsub (
+    order_key VARCHAR(100),
+    io_id VARCHAR(50),
+    clothingid VARCHAR(50),
+    nums INT,
+    s_price DECIMAL(18,2)
+);
+
+CREATE TABLE u_indepot (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    cz_id BIGINT,
+    cz_code VARCHAR(50),
+    selltype NVARCHAR(50),
+    d_type INT,
+    depot_id BIGINT,
+    merchant_id BIGINT,
+    supplier_id BIGINT,
+    set_date DATETIME,
+    act_date DATETIME,
+    price_date DATETIME,
+    comment NVARCHAR(500),
+    znums INT,
+    spsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    chk_sure INT,
+    chk_date DATETIME,
+    chk_user VARCHAR(50),
+    chk_name NVARCHAR(50),
+    chk_comment NVARCHAR(500),
+    sure INT,
+    sure_date DATETIME,
+    sure_user VARCHAR(50),
+    sure_name NVARCHAR(50),
+    sure_comment NVARCHAR(500),
+    cr_date DATETIME,
+    cr_user VARCHAR(50),
+    cr_name NVARCHAR(50)
+);
+
+CREATE TABLE u_indepotstyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    [index] VARCHAR(20),
+    style_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_indepotsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    u_style_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_outdepot (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    cz_id BIGINT,
+    cz_code VARCHAR(50),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    d_type INT,
+    depot_id BIGINT,
+    merchant_id BIGINT,
+    supplier_id BIGINT,
+    set_date DATETIME,
+    act_date DATETIME,
+    price_date DATETIME,
+    comment NVARCHAR(500),
+    znums INT,
+    spsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    chk_sure INT,
+    chk_date DATETIME,
+    chk_user VARCHAR(50),
+    chk_name NVARCHAR(50),
+    chk_comment NVARCHAR(500),
+    sure INT,
+    sure_date DATETIME,
+    sure_user VARCHAR(50),
+    sure_name NVARCHAR(50),
+    sure_comment NVARCHAR(500),
+    cr_date DATETIME,
+    cr_user VARCHAR(50),
+    cr_name NVARCHAR(50)
+);
+
+CREATE TABLE u_outdepotstyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    [index] VARCHAR(20),
+    style_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_outdepotsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    u_style_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_inventory (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    d_type INT,
+    cy_states INT,
+    depot_id BIGINT,
+    merchant_id BIGINT,
+    set_date DATETIME,
+    price_date DATETIME,
+    comment NVARCHAR(500),
+    znums INT,
+    spsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    chk_sure INT,
+    sure INT,
+    cr_date DATETIME,
+    cr_user VARCHAR(50),
+    cr_name NVARCHAR(50)
+);
+
+CREATE TABLE u_inventorystyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    [index] VARCHAR(20),
+    style_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_inventorysub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    u_style_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    kc_nums INT,
+    states INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
 );
 
 CREATE TABLE log_task (

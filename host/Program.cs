@@ -5,6 +5,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Cloud.Public;
 using Cloud.Public.Entity;
 using Newtonsoft.Json;
@@ -47,7 +49,9 @@ public static class Host
             bl.Params.Set(p.Name, p.Value.Type == JTokenType.String ? (string)p.Value : p.Value.Type == JTokenType.Null ? null : p.Value.ToString(Formatting.None));
         try
         {
-            return (CloudDataEntity)job.Invoke(bl, null);
+            // the job runs as a task of a scheduler that runs each task at once, so the tasks the job
+            // starts (Task.Factory.StartNew takes the running task's scheduler) are done when it returns
+            return (CloudDataEntity)Task.Factory.StartNew(() => job.Invoke(bl, null), CancellationToken.None, TaskCreationOptions.None, new InlineScheduler()).GetAwaiter().GetResult();
         }
         catch (TargetInvocationException e)
         {
@@ -61,5 +65,15 @@ public static class Host
         return AppDomain.CurrentDomain.GetAssemblies().Concat(new[] { "CALDEREN.NextInterface.BusinessLogic", "CALDEREN.JSTInterface.BusinessLogic" }.Select(Assembly.Load)).Distinct()
             .SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(BaseBusiness)))
             .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)).ToArray();
+    }
+
+    /// <summary>Runs every task on the thread that starts it, when it is started.</summary>
+    private class InlineScheduler : TaskScheduler
+    {
+        protected override void QueueTask(Task task) { TryExecuteTask(task); }
+
+        protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) { return TryExecuteTask(task); }
+
+        protected override System.Collections.Generic.IEnumerable<Task> GetScheduledTasks() { return new Task[0]; }
     }
 }

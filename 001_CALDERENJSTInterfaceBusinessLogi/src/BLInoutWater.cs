@@ -341,11 +341,11 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 // catch records it.
                 DateTime dtThisSetDate = Convert.ToDateTime(dbData.GetValue("set_date"));
                 string lockZMTargetDepot=dbData.GetString("depot_id").ToString();
-                b<string, int, string, object, object, object, object, enum_u_indepot_d_type, string, string, string, object, object, DateTime, object, int,int, int, int, int, object, string, string> dbDataHead =
-                    new b<string, int, string, object, object, object, object, enum_u_indepot_d_type, string, string, string, object, object, DateTime, object, int,int, int, int, int, object, string, string>(strNewID, 0, strThisNewCode,
-                    dbData.GetValue("bill"), dbData.GetValue("cz_id"), dbData.GetValue("cz_code"), dbData.GetValue("selltype"), enum_u_indepot_d_type.None, dbData.GetString("depot_id"), dbData.GetString("merchant_id"),
-                      dbData.GetString("supplier_id"), dbData.GetValue("set_date"), dbData.GetValue("set_date"), self.GetDate, dbData.GetValue("comment"),0,0,0,0,0,
-                     dbData.GetValue("cr_date"), UserID, UserName);
+                var dbDataHead =
+                    new { id = strNewID, states = 0, code = strThisNewCode,
+                    bill = dbData.GetValue("bill"), cz_id = dbData.GetValue("cz_id"), cz_code = dbData.GetValue("cz_code"), selltype = dbData.GetValue("selltype"), d_type = enum_u_indepot_d_type.None, depot_id = dbData.GetString("depot_id"), merchant_id = dbData.GetString("merchant_id"),
+                      supplier_id = dbData.GetString("supplier_id"), set_date = dbData.GetValue("set_date"), act_date = dbData.GetValue("set_date"), price_date = self.GetDate, comment = dbData.GetValue("comment"), znums = 0, spsums = 0, jcsums = 0, xpsums = 0, jpsums = 0,
+                     cr_date = dbData.GetValue("cr_date"), cr_user = UserID, cr_name = UserName };
                 // The header is inserted with all totals at 0. The real totals are written only
                 // after the details exist, further below.
                 daInoutWater.AddIndepot(db, dbDataHead);
@@ -377,10 +377,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     dbDataStyle.Set(dbRow.GetString("style_id"), strThisStyeDetailId);
 
                     //明细数据
-                    c<string, string, string, object, object, object, object, object, object, object, object> dbDetail =
-                         new c<string, string, string, object, object, object, object, object, object, object, object>(strThisStyeDetailId, strNewID, "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
-                         dbRow.GetValue("style_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                           dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetail =
+                         new { id = strThisStyeDetailId, code = strNewID, index = "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
+                         style_id = dbRow.GetValue("style_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                           discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
 
                     daInoutWater.AddIndepotStyle(db, dbDetail);
                 }
@@ -401,10 +401,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 // read after all style rows have been inserted.
                 foreach (DbObject dbRow in dbDataIndepotSKU)
                 {
-                    d<string, string, object, object, object, object, object, object, object, object, object> dbDetailSku =
-                                  new d<string, string, object, object, object, object, object, object, object, object, object>(self.NewId,
-                                  strNewID, dbDataStyle.GetValue(dbRow.GetString("style_id")), dbRow.GetValue("clothing_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                           dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetailSku =
+                                  new { id = self.NewId,
+                                  code = strNewID, u_style_id = dbDataStyle.GetValue(dbRow.GetString("style_id")), clothing_id = dbRow.GetValue("clothing_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                           discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
                     daInoutWater.AddIndepotSub(db, dbDetailSku);
                 }
 
@@ -413,7 +413,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 if (dbData.GetValue("cz_id") != null && !string.IsNullOrEmpty(dbData.GetValue("cz_id").ToString()))
                 {
                     //生成入库通知单后刷新CZID
-                    e<string, string> dbDetailPrice = new e<string, string>(strNewID, dbData.GetValue("cz_id").ToString());
+                    var dbDetailPrice = new { id = strNewID, cz_id = dbData.GetValue("cz_id").ToString() };
                     // Prices are refreshed from the order only when the source carries a cz_id. A
                     // receipt without an order keeps the prices from the source rows.
                     daInoutWater.RefreshIndepotPrice(db, dbDetailPrice);
@@ -423,8 +423,8 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 DbObject dbDataInSummany = daInoutWater.GetIndepotSummany(db, strNewID);
 
                 //更新单据合计
-                f<object, object, object, object, object> dbDataHeadSummany =
-                    new f<object, object, object, object, object>(dbDataInSummany.GetValue("znums"), dbDataInSummany.GetValue("spsums"), dbDataInSummany.GetValue("jcsums"), dbDataInSummany.GetValue("xpsums"), dbDataInSummany.GetValue("jpsums")); daInoutWater.UpdateIndepotSummany(db, dbDataHeadSummany, strNewID);
+                var dbDataHeadSummany =
+                    new { znums = dbDataInSummany.GetValue("znums"), spsums = dbDataInSummany.GetValue("spsums"), jcsums = dbDataInSummany.GetValue("jcsums"), xpsums = dbDataInSummany.GetValue("xpsums"), jpsums = dbDataInSummany.GetValue("jpsums") }; daInoutWater.UpdateIndepotSummany(db, dbDataHeadSummany, strNewID);
 
                 CloudParamEntity cParams = new CloudParamEntity();
                 cParams.UserId = UserID;
@@ -442,14 +442,14 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
 
                 //4审核备案 u_indepot
-                g<int, int, DateTime, string, string, string> sureparams =
-                    new g<int, int, DateTime, string, string, string>(1, 1, self.GetDate, self.UserId, self.UserName, "聚水潭接口审核");
+                var sureparams =
+                    new { states = 1, chk_sure = 1, chk_date = self.GetDate, chk_user = self.UserId, chk_name = self.UserName, chk_comment = "聚水潭接口审核" };
                 // Approval (mode 1) must come before posting (mode 2) on the same table. The
                 // posting step runs against an approved document.
                 daInoutWater.chkSure(db, "u_indepot", sureparams, strNewID);
                 //4登帐
-                h<int, int, DateTime, string, string, string> sureparams2 =
-                    new h<int, int, DateTime, string, string, string>(2, 1, self.GetDate, self.UserId, self.UserName, "聚水潭接口登账");
+                var sureparams2 =
+                    new { states = 2, sure = 1, sure_date = self.GetDate, sure_user = self.UserId, sure_name = self.UserName, sure_comment = "聚水潭接口登账" };
                 daInoutWater.chkSure(db, "u_indepot", sureparams2, strNewID);
 
 
@@ -564,11 +564,11 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 string strThisNewCode = Bdasfb.GetID(db, EnumFormType.MRuOutdepot, UserID, strNewID); //指定的静态类型无法强制转化成泛型
                 DateTime dtThisSetDate = Convert.ToDateTime(dbData.GetValue("set_date"));
                 string lockZMTargetDepot = dbData.GetString("depot_id").ToString();
-                j<string, int, string, object, object, object, object, object, int, string, string, string, object, object, DateTime, object, int, int,int,int,int, object, string, string> dbDataHead =
-                     new j< string, int, string, object, object, object, object, object, int, string, string, string, object, object, DateTime, object, int, int, int, int, int, object, string, string>(strNewID, 0, strThisNewCode,
-                     dbData.GetValue("bill"), dbData.GetValue("cz_id"), dbData.GetValue("cz_code"), dbData.GetValue("selltype"), dbData.GetValue("salestype"), 0, dbData.GetString("depot_id"), dbData.GetString("merchant_id"),
-                      dbData.GetString("supplier_id"), dbData.GetValue("set_date"), dbData.GetValue("set_date"), self.GetDate, dbData.GetValue("comment"),0,0,0,0,0,
-                     dbData.GetValue("cr_date"), UserID, UserName);
+                var dbDataHead =
+                     new { id = strNewID, states = 0, code = strThisNewCode,
+                     bill = dbData.GetValue("bill"), cz_id = dbData.GetValue("cz_id"), cz_code = dbData.GetValue("cz_code"), selltype = dbData.GetValue("selltype"), salestype = dbData.GetValue("salestype"), d_type = 0, depot_id = dbData.GetString("depot_id"), merchant_id = dbData.GetString("merchant_id"),
+                      supplier_id = dbData.GetString("supplier_id"), set_date = dbData.GetValue("set_date"), act_date = dbData.GetValue("set_date"), price_date = self.GetDate, comment = dbData.GetValue("comment"), znums = 0, spsums = 0, jcsums = 0, xpsums = 0, jpsums = 0,
+                     cr_date = dbData.GetValue("cr_date"), cr_user = UserID, cr_name = UserName };
                 // The header is inserted with totals at 0, and UpdateOutdepotSummany fills them in
                 // after the details.
                 daInoutWater.AddOutdepot(db, dbDataHead);
@@ -592,10 +592,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     dbDataStyle.Set(dbRow.GetString("style_id"), strThisStyeDetailId);
 
                     //明细数据
-                    c<string, string, string, object, object, object, object, object, object, object, object> dbDetail =
-                         new c<string, string, string, object, object, object, object, object, object, object, object>(strThisStyeDetailId, strNewID, "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
-                         dbRow.GetValue("style_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                           dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetail =
+                         new { id = strThisStyeDetailId, code = strNewID, index = "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
+                         style_id = dbRow.GetValue("style_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                           discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
                     daInoutWater.AddOutdepotStyle(db, dbDetail);
                 }
 
@@ -611,17 +611,17 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
                 foreach (DbObject dbRow in dbDataOutdepotSKU)
                 {
-                    d<string, string, object, object, object, object, object, object, object, object, object> dbDetailSku =
-                                  new d<string, string, object, object, object, object, object, object, object, object, object>(self.NewId,
-                                  strNewID, dbDataStyle.GetValue(dbRow.GetString("style_id")), dbRow.GetValue("clothing_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                           dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetailSku =
+                                  new { id = self.NewId,
+                                  code = strNewID, u_style_id = dbDataStyle.GetValue(dbRow.GetString("style_id")), clothing_id = dbRow.GetValue("clothing_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                           discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
                     daInoutWater.AddOutdepotSub(db, dbDetailSku);
                 }
 
                 //刷新货品销售价
                 if (dbData.GetValue("cz_id") != null && !string.IsNullOrEmpty(dbData.GetValue("cz_id").ToString()))
                 {
-                    e<string, string> dbDetailPrice = new e<string, string>(strNewID, dbData.GetValue("cz_id").ToString());
+                    var dbDetailPrice = new { id = strNewID, cz_id = dbData.GetValue("cz_id").ToString() };
                     daInoutWater.RefreshOutdepotPrice(db, dbDetailPrice);
                 }
 
@@ -629,8 +629,8 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 DbObject dbDataOutSummany = daInoutWater.GetOutdepotSummany(db, strNewID);
 
                 //更新单据合计
-                f<object, object, object, object, object> dbDataHeadSummany =
-                    new f<object, object, object, object, object>(dbDataOutSummany.GetValue("znums"), dbDataOutSummany.GetValue("spsums"), dbDataOutSummany.GetValue("jcsums"), dbDataOutSummany.GetValue("xpsums"), dbDataOutSummany.GetValue("jpsums")); daInoutWater.UpdateOutdepotSummany(db, dbDataHeadSummany, strNewID);
+                var dbDataHeadSummany =
+                    new { znums = dbDataOutSummany.GetValue("znums"), spsums = dbDataOutSummany.GetValue("spsums"), jcsums = dbDataOutSummany.GetValue("jcsums"), xpsums = dbDataOutSummany.GetValue("xpsums"), jpsums = dbDataOutSummany.GetValue("jpsums") }; daInoutWater.UpdateOutdepotSummany(db, dbDataHeadSummany, strNewID);
 
                 CloudParamEntity cParams = new CloudParamEntity();
                 cParams.UserId = UserID;
@@ -647,14 +647,14 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
 
                 //4审核备案 u_Outdepot
-                g<int, int, DateTime, string, string, string> sureparams =
-                    new g<int, int, DateTime, string, string, string>(1, 1, self.GetDate, self.UserId, self.UserName, "聚水潭接口审核");
+                var sureparams =
+                    new { states = 1, chk_sure = 1, chk_date = self.GetDate, chk_user = self.UserId, chk_name = self.UserName, chk_comment = "聚水潭接口审核" };
                 // Approve with mode 1, then post with mode 2 on u_Outdepot. This order must not be
                 // swapped.
                 daInoutWater.chkSure(db, "u_Outdepot", sureparams, strNewID);
                 //4登帐 chk
-                h<int, int, DateTime, string, string, string> sureparams2 =
-                    new h<int, int, DateTime, string, string, string>(2, 1, self.GetDate, self.UserId, self.UserName, "聚水潭接口登账");
+                var sureparams2 =
+                    new { states = 2, sure = 1, sure_date = self.GetDate, sure_user = self.UserId, sure_name = self.UserName, sure_comment = "聚水潭接口登账" };
                 daInoutWater.chkSure(db, "u_Outdepot", sureparams2, strNewID);
 
                 //登账出库
@@ -778,10 +778,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     dbDataStyle.Set(dbRow.GetString("style_id"), strThisStyeDetailId);
 
                     //明细数据
-                    c<string, string, string, object, object, object, object, object, object, object, object> dbDetail =
-                        new c<string, string, string, object, object, object, object, object, object, object, object>(strThisStyeDetailId, strNewID, "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
-                        dbRow.GetValue("style_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                          dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetail =
+                        new { id = strThisStyeDetailId, code = strNewID, index = "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
+                        style_id = dbRow.GetValue("style_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                          discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
 
                     daInoutWater.AddSellStyle(db, dbDetail);
                 }
@@ -799,23 +799,23 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
                 foreach (DbObject dbRow in dbDataSellSKU)
                 {
-                    d<string, string, object, object, object, object, object, object, object, object, object> dbDetailSku =
-                                  new d<string, string, object, object, object, object, object, object, object, object, object>(self.NewId,
-                                  strNewID, dbDataStyle.GetValue(dbRow.GetString("style_id")), dbRow.GetValue("clothing_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                           dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetailSku =
+                                  new { id = self.NewId,
+                                  code = strNewID, u_style_id = dbDataStyle.GetValue(dbRow.GetString("style_id")), clothing_id = dbRow.GetValue("clothing_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                           discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
                     daInoutWater.AddSellSub(db, dbDetailSku);
                 }
 
                 //刷新货品销售价
-                e<string, string> dbDetailPrice = new e<string, string>(strNewID, dbData.GetValue("cz_id").ToString());
+                var dbDetailPrice = new { id = strNewID, cz_id = dbData.GetValue("cz_id").ToString() };
                 daInoutWater.RefreshSellPrice(db, dbDetailPrice);
 
                 //更新单据合计
                 DbObject dbDataSellSummany = daInoutWater.GetSellSummany(db, strNewID);
 
                 //更新单据合计
-                k<object, object, object, object, object, object, object, object> dbDataHeadSummany =
-                    new k<object, object, object, object, object, object, object, object>(dbDataSellSummany.GetValue("znums"), dbDataSellSummany.GetValue("spsums"), dbDataSellSummany.GetValue("jcsums"), dbDataSellSummany.GetValue("xpsums"), dbDataSellSummany.GetValue("jpsums"),dbData.GetValue("bill"),dbData.GetValue("comment"), dbData.GetValue("selltype"));
+                var dbDataHeadSummany =
+                    new { znums = dbDataSellSummany.GetValue("znums"), spsums = dbDataSellSummany.GetValue("spsums"), jcsums = dbDataSellSummany.GetValue("jcsums"), xpsums = dbDataSellSummany.GetValue("xpsums"), jpsums = dbDataSellSummany.GetValue("jpsums"), bill = dbData.GetValue("bill"), comment = dbData.GetValue("comment"), selltype = dbData.GetValue("selltype") };
                 // Besides the totals, this writes bill, comment and selltype from the source back
                 // onto the header.
                 daInoutWater.UpdateSellSummany(db, dbDataHeadSummany, strNewID);
@@ -949,10 +949,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     dbDataStyle.Set(dbRow.GetString("style_id"), strThisStyeDetailId);
 
                     //明细数据
-                    c<string, string, string, object, object, object, object, object, object, object, object> dbDetail =
-                        new c<string, string, string, object, object, object, object, object, object, object, object>(strThisStyeDetailId, strNewID, "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
-                        dbRow.GetValue("style_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                          dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetail =
+                        new { id = strThisStyeDetailId, code = strNewID, index = "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
+                        style_id = dbRow.GetValue("style_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                          discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
 
                     daInoutWater.AddOutindentStyle(db, dbDetail);
                 }
@@ -969,17 +969,17 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
                 foreach (DbObject dbRow in dbDataSellSKU)
                 {
-                    d<string, string, object, object, object, object, object, object, object, object, object> dbDetailSku =
-                                  new d<string, string, object, object, object, object, object, object, object, object, object>(self.NewId,
-                                  strNewID, dbDataStyle.GetValue(dbRow.GetString("style_id")), dbRow.GetValue("clothing_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                           dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetailSku =
+                                  new { id = self.NewId,
+                                  code = strNewID, u_style_id = dbDataStyle.GetValue(dbRow.GetString("style_id")), clothing_id = dbRow.GetValue("clothing_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                           discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
                     daInoutWater.AddOutindentSub(db, dbDetailSku);
                 }
 
                 //刷新货品销售价
                 if (dbData.GetValue("cz_id") != null && !string.IsNullOrEmpty(dbData.GetValue("cz_id").ToString()))
                 {
-                    e<string, string> dbDetailPrice = new e<string, string>(strNewID, dbData.GetValue("cz_id").ToString());
+                    var dbDetailPrice = new { id = strNewID, cz_id = dbData.GetValue("cz_id").ToString() };
                     daInoutWater.RefreshOutindentPrice(db, dbDetailPrice);
                 }
 
@@ -987,8 +987,8 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 DbObject dbDataSellSummany = daInoutWater.GetOutindentSummany(db, strNewID);
 
                 //更新单据合计
-                l<object, object, object, object, object, object, object> dbDataHeadSummany =
-                    new l<object, object, object, object, object, object, object>(dbDataSellSummany.GetValue("znums"), dbDataSellSummany.GetValue("spsums"), dbDataSellSummany.GetValue("jcsums"), dbDataSellSummany.GetValue("xpsums"), dbDataSellSummany.GetValue("jpsums"), dbData.GetValue("bill"), dbData.GetValue("comment"));
+                var dbDataHeadSummany =
+                    new { znums = dbDataSellSummany.GetValue("znums"), spsums = dbDataSellSummany.GetValue("spsums"), jcsums = dbDataSellSummany.GetValue("jcsums"), xpsums = dbDataSellSummany.GetValue("xpsums"), jpsums = dbDataSellSummany.GetValue("jpsums"), bill = dbData.GetValue("bill"), comment = dbData.GetValue("comment") };
                 daInoutWater.UpdateOutindentSummany(db, dbDataHeadSummany, strNewID);
 
                 CloudParamEntity cParams = new CloudParamEntity();
@@ -1040,11 +1040,11 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     diffOut = "，检查到收货差异，已自动生成差异发货单：" + diffNewCode;
                     // The difference delivery is typed "退收差异" with -1. It refers back to the
                     // return's id and code and swaps the receiving depot and merchant.
-                    m<string, int, string, object, string, int, string, string, string, string, string, string, DateTime, DateTime, DateTime, string, int, int, int, int, bool, DateTime, string, string> dbdata =
-                        new m<string, int, string, object, string, int, string, string, string, string, string, string, DateTime, DateTime, DateTime, string, int, int, int, int, bool, DateTime, string, string>(diffNewID, 0, diffNewCode,
-                        dbData.GetValue("bill"),"退收差异", -1, strNewID, strThisNewCode,dbData.GetString("merchant_id"),dbData.GetString("depot_id"),dbData.GetString("setdepot_id"),
-                        dbData.GetString("setmerchant_id"),self.GetDate,dtThisSetDate,self.GetDate,"退货收货单["+ strThisNewCode+"]收货差异处理",0,0,0,0,true,
-                        self.GetDate, self.UserId, self.UserName);
+                    var dbdata =
+                        new { id = diffNewID, states = 0, code = diffNewCode,
+                        bill = dbData.GetValue("bill"), selltype = "退收差异", d_type = -1, cz_id = strNewID, cz_code = strThisNewCode, setmerchant_id = dbData.GetString("merchant_id"), setdepot_id = dbData.GetString("depot_id"), depot_id = dbData.GetString("setdepot_id"),
+                        merchant_id = dbData.GetString("setmerchant_id"), print_date = self.GetDate, set_date = dtThisSetDate, get_date = self.GetDate, comment = "退货收货单["+ strThisNewCode+"]收货差异处理", chk_sure = 0, sure = 0, getchk_sure = 0, get_sure = 0, byref = true,
+                        cr_date = self.GetDate, cr_user = self.UserId, cr_name = self.UserName };
                     
                     self.TableInsert(db, "u_sell", dbdata);
                     daInoutWater.insertOutsetStyle(db, settable, dbdata.id);
@@ -1226,11 +1226,11 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     if (existsBill > 0)
                     {
                         //删除明细
-                        ((DbFactory)db).Delete("u_logistics", new n<string>(ds_main.GetString("id")));
-                        ((DbFactory)db).Delete(move_sub_table_name, new n<string>(ds_main.GetString("id")));
-                        ((DbFactory)db).Delete(move_style_table_name, new n<string>(ds_main.GetString("id")));
+                        ((DbFactory)db).Delete("u_logistics", new { code = ds_main.GetString("id") });
+                        ((DbFactory)db).Delete(move_sub_table_name, new { code = ds_main.GetString("id") });
+                        ((DbFactory)db).Delete(move_style_table_name, new { code = ds_main.GetString("id") });
                         //删除u_msell 或 u_move
-                        ((DbFactory)db).Delete(move_body_table_name, new o<string>(ds_main.GetString("id")));
+                        ((DbFactory)db).Delete(move_body_table_name, new { id = ds_main.GetString("id") });
 
                     }
 
@@ -1240,16 +1240,16 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     string strThisNewCode = Bdasfb.GetID(db, d_type == 0 ? EnumFormType.MRuMoveApp : EnumFormType.MRuMsellApp, UserID, strNewID); //指定的静态类型无法强制转化成泛型
 
                     step = 1;
-                    p<string, int, string, object, object, object, object, object, string, string, string, string, object, object, DateTime, object, int, int, int, int, int, int, int, int, int, object, string, string> dbDataHead =
-                        new p<string, int, string, object, object, object, object, object, string, string, string, string, object, object, DateTime, object, int, int, int, int, int, int, int, int, int, object, string, string>(strNewID,
-                            0, strThisNewCode,
-                            main_data.GetValue("bill"), main_data.GetValue("cz_id"), main_data.GetValue("cz_code"),
-                            main_data.GetValue("selltype"), main_data.GetValue("d_type"),
-                            main_data.GetString("setmerchant_id"), main_data.GetString("setdepot_id"),
-                            main_data.GetString("depot_id"), main_data.GetString("merchant_id"),
-                            main_data.GetValue("set_date"), main_data.GetValue("set_date"), self.GetDate, main_data.GetValue("comment"),
-                            0, 0, 0, 0, 0, 0, 0, 0, 0,
-                            main_data.GetValue("cr_date"), UserID, UserName);
+                    var dbDataHead =
+                        new { id = strNewID,
+                            states = 0, code = strThisNewCode,
+                            bill = main_data.GetValue("bill"), cz_id = main_data.GetValue("cz_id"), cz_code = main_data.GetValue("cz_code"),
+                            selltype = main_data.GetValue("selltype"), d_type = main_data.GetValue("d_type"),
+                            setmerchant_id = main_data.GetString("setmerchant_id"), setdepot_id = main_data.GetString("setdepot_id"),
+                            depot_id = main_data.GetString("depot_id"), merchant_id = main_data.GetString("merchant_id"),
+                            set_date = main_data.GetValue("set_date"), act_date = main_data.GetValue("set_date"), price_date = self.GetDate, comment = main_data.GetValue("comment"),
+                            znums = 0, spsums = 0, jcsums = 0, xpsums = 0, jpsums = 0, chk_sure = 0, sure = 0, getchk_sure = 0, get_sure = 0,
+                            cr_date = main_data.GetValue("cr_date"), cr_user = UserID, cr_name = UserName };
 
 
 
@@ -1279,10 +1279,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                         dbDataStyle.Set(dbRow.GetString("style_id"), strThisStyeDetailId);
 
                         //明细数据
-                        c<string, string, string, object, object, object, object, object, object, object, object> dbDetail =
-                             new c<string, string, string, object, object, object, object, object, object, object, object>(strThisStyeDetailId, strNewID, "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
-                             dbRow.GetValue("style_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                               dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                        var dbDetail =
+                             new { id = strThisStyeDetailId, code = strNewID, index = "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
+                             style_id = dbRow.GetValue("style_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                               discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
 
                         daInoutWater.AddMoveMSellStyle(db, move_style_table_name, dbDetail);
                     }
@@ -1301,10 +1301,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
                     foreach (DbObject dbRow in dbDataMoveMSellSKU)
                     {
-                        d<string, string, object, object, object, object, object, object, object, object, object> dbDetailSku =
-                                      new d<string, string, object, object, object, object, object, object, object, object, object>(self.NewId,
-                                      strNewID, dbDataStyle.GetValue(dbRow.GetString("style_id")), dbRow.GetValue("clothing_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                               dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                        var dbDetailSku =
+                                      new { id = self.NewId,
+                                      code = strNewID, u_style_id = dbDataStyle.GetValue(dbRow.GetString("style_id")), clothing_id = dbRow.GetValue("clothing_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                               discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
                         daInoutWater.AddMoveMSellSub(db, move_sub_table_name, dbDetailSku);
                     }
 
@@ -1312,7 +1312,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
                     if (main_data.GetValue("cz_id") != null && !string.IsNullOrEmpty(main_data.GetValue("cz_id").ToString()))
                     {
-                        e<string, string> dbDetailPrice = new e<string, string>(strNewID, main_data.GetValue("cz_id").ToString());
+                        var dbDetailPrice = new { id = strNewID, cz_id = main_data.GetValue("cz_id").ToString() };
                         daInoutWater.RefreshMoveMSellPrice(db, move_style_table_name, move_sub_table_name, dbDetailPrice);
                     }
 
@@ -1321,8 +1321,8 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     DbObject dbDataMoveMSellSummany = daInoutWater.GetMoveMSellSummany(db, move_sub_table_name, strNewID);
 
                     //更新单据合计
-                    l<object, object, object, object, object, object, object> dbDataHeadSummany =
-                        new l<object, object, object, object, object, object, object>(dbDataMoveMSellSummany.GetValue("znums"), dbDataMoveMSellSummany.GetValue("spsums"), dbDataMoveMSellSummany.GetValue("jcsums"), dbDataMoveMSellSummany.GetValue("xpsums"), dbDataMoveMSellSummany.GetValue("jpsums"), main_data.GetValue("bill"), main_data.GetValue("comment"));
+                    var dbDataHeadSummany =
+                        new { znums = dbDataMoveMSellSummany.GetValue("znums"), spsums = dbDataMoveMSellSummany.GetValue("spsums"), jcsums = dbDataMoveMSellSummany.GetValue("jcsums"), xpsums = dbDataMoveMSellSummany.GetValue("xpsums"), jpsums = dbDataMoveMSellSummany.GetValue("jpsums"), bill = main_data.GetValue("bill"), comment = main_data.GetValue("comment") };
 
                     step = 5;
                     daInoutWater.UpdateMoveMSellSummany(db, move_body_table_name, dbDataHeadSummany, strNewID);
@@ -1482,11 +1482,11 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 string strThisNewCode = Bdasfb.GetID(db, EnumFormType.NSPANDING, UserID, strNewID); //指定的静态类型无法强制转化成泛型
                 DateTime dtThisSetDate = Convert.ToDateTime(dbData.GetValue("set_date"));
                 string lockZMTargetDepot = dbData.GetString("depot_id").ToString();
-                q<string, int, string, object, object, object, int,int, string, string, object, DateTime, object, int, int, int, object, string, string> dbDataHead =
-                   new q<string, int, string, object, object, object, int,int, string, string, object, DateTime, object, int, int, int, object, string, string>(strNewID, 0, strThisNewCode,
-                   dbData.GetValue("bill"), dbData.GetValue("selltype"),dbData.GetValue("salestype"),1,0, dbData.GetString("depot_id"), dbData.GetString("merchant_id"),
-                      dbData.GetValue("set_date"), self.GetDate, dbData.GetValue("comment"),0,0,0,
-                     dbData.GetValue("cr_date"), UserID, UserName);
+                var dbDataHead =
+                   new { id = strNewID, states = 0, code = strThisNewCode,
+                   bill = dbData.GetValue("bill"), selltype = dbData.GetValue("selltype"), salestype = dbData.GetValue("salestype"), d_type = 1, cy_states = 0, depot_id = dbData.GetString("depot_id"), merchant_id = dbData.GetString("merchant_id"),
+                      set_date = dbData.GetValue("set_date"), price_date = self.GetDate, comment = dbData.GetValue("comment"), chk_sure = 0, sure = 0, znums = 0,
+                     cr_date = dbData.GetValue("cr_date"), cr_user = UserID, cr_name = UserName };
                 daInoutWater.AddInventory(db, dbDataHead);
 
                 //2.2 明细表数据
@@ -1509,10 +1509,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     dbDataStyle.Set(dbRow.GetString("style_id"), strThisStyeDetailId);
 
                     //明细数据
-                    c<string, string, string, object, object, object, object, object, object, object, object> dbDetail =
-                        new c<string, string, string, object, object, object, object, object, object, object, object>(strThisStyeDetailId, strNewID, "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
-                        dbRow.GetValue("style_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                          dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetail =
+                        new { id = strThisStyeDetailId, code = strNewID, index = "L" + dbRow.GetString("boxid").PadLeft(5, '0'),
+                        style_id = dbRow.GetValue("style_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                          discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
 
                     daInoutWater.AddInventoryStyle(db, dbDetail);
                 }
@@ -1530,10 +1530,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
                 foreach (DbObject dbRow in dbDataIndepotSKU)
                 {
-                    d<string, string, object, object, object, object, object, object, object, object, object> dbDetailSku =
-                                  new d<string, string, object, object, object, object, object, object, object, object, object>(self.NewId,
-                                  strNewID, dbDataStyle.GetValue(dbRow.GetString("style_id")), dbRow.GetValue("clothing_id"), dbRow.GetValue("nums"), dbRow.GetValue("j_cost"), dbRow.GetValue("j_price"), dbRow.GetValue("x_price"),
-                           dbRow.GetValue("discount"), dbRow.GetValue("s_price"), dbRow.GetValue("comment"));
+                    var dbDetailSku =
+                                  new { id = self.NewId,
+                                  code = strNewID, u_style_id = dbDataStyle.GetValue(dbRow.GetString("style_id")), clothing_id = dbRow.GetValue("clothing_id"), nums = dbRow.GetValue("nums"), j_cost = dbRow.GetValue("j_cost"), j_price = dbRow.GetValue("j_price"), x_price = dbRow.GetValue("x_price"),
+                           discount = dbRow.GetValue("discount"), s_price = dbRow.GetValue("s_price"), comment = dbRow.GetValue("comment") };
                     daInoutWater.AddInventorySub(db, dbDetailSku);
                 }
                 
@@ -1554,8 +1554,8 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 DbObject dbDataInSummany = daInoutWater.GetInventoryummany(db, strNewID);
 
                 //更新单据合计
-                f<object, object, object, object, object> dbDataHeadSummany =
-                    new f<object, object, object, object, object>(dbDataInSummany.GetValue("znums"), dbDataInSummany.GetValue("spsums"), dbDataInSummany.GetValue("jcsums"), dbDataInSummany.GetValue("xpsums"), dbDataInSummany.GetValue("jpsums")); daInoutWater.UpdateInventorySummany(db, dbDataHeadSummany, strNewID);
+                var dbDataHeadSummany =
+                    new { znums = dbDataInSummany.GetValue("znums"), spsums = dbDataInSummany.GetValue("spsums"), jcsums = dbDataInSummany.GetValue("jcsums"), xpsums = dbDataInSummany.GetValue("xpsums"), jpsums = dbDataInSummany.GetValue("jpsums") }; daInoutWater.UpdateInventorySummany(db, dbDataHeadSummany, strNewID);
 
                 
                 //登账 账面库存 防止为0的数据

@@ -1,7 +1,8 @@
 // Stand-in for the platform's document audit and posting service (Cloud.Domain.BusinessLogic.
 // BLFormSureDomain): each step sets the document's flags, dates and users that the project's SQL
 // reads afterwards, inside the caller's transaction, and nothing more (no stock is moved); closing
-// ("over-sure") an allocation marks it closed (u_quota.ov_sure).
+// ("over-sure") an allocation or a transfer notice marks it closed (u_quota.ov_sure,
+// u_moveplan.ov_sure).
 using System;
 using Cloud.Public;
 using Cloud.Public.Entity;
@@ -50,6 +51,42 @@ namespace Cloud.Domain.BusinessLogic
         public void ChkSureOutIndent(EnumFormSureType type, string id, DateTime date, string comment)
         {
             Set("u_outindent", id, date, type == EnumFormSureType.Sure ? "chk_sure = 1" : "sure = 1");
+        }
+
+        /// <summary>同区调拨单, sending side: Sure audits, Exe posts.</summary>
+        public void ChkSureMove(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Set("u_move", id, date, type == EnumFormSureType.Sure ? "chk_sure = 1" : "sure = 1");
+        }
+
+        /// <summary>同区调拨单, receiving side: Sure5 audits, Exe6 posts.</summary>
+        public void ChkSureMoveGet(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Set("u_move", id, date, type == EnumFormSureType.Sure5 ? "getchk_sure = 1" : "get_sure = 1");
+        }
+
+        /// <summary>跨区调拨单, sending side: Sure audits, Exe posts.</summary>
+        public void ChkSureMoveSell(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Set("u_msell", id, date, type == EnumFormSureType.Sure ? "chk_sure = 1" : "sure = 1");
+        }
+
+        /// <summary>跨区调拨单, receiving side: Sure5 audits, Exe6 posts.</summary>
+        public void ChkSureMoveSellGet(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Set("u_msell", id, date, type == EnumFormSureType.Sure5 ? "getchk_sure = 1" : "get_sure = 1");
+        }
+
+        /// <summary>Closes a same-area transfer notice that is still open.</summary>
+        public void OvSureMoveplan(string planId, DateTime date) { OvSurePlan(planId); }
+
+        /// <summary>Closes a cross-area transfer notice (also a u_moveplan row here) that is still open.</summary>
+        public void OvSureMsellplan(string planId, DateTime date) { OvSurePlan(planId); }
+
+        private void OvSurePlan(string planId)
+        {
+            if (db.Execute("UPDATE u_moveplan SET ov_sure = 1 WHERE id = @id AND ISNULL(ov_sure, 0) = 0", new { id = planId }) == 0)
+                throw new ResultException("调拨通知单不存在或已结案!");
         }
 
         private void Set(string table, string id, DateTime date, string set)

@@ -42,6 +42,8 @@ namespace Cloud.Public.Entity
         public string WorkInfo { get; set; }
         public string ZhxOrder { get; set; }
         public int NowStatus { get; set; }
+        /// <summary>The state written back to the JST record.</summary>
+        public int UpStatus { get; set; }
 
         public en_Progress(string progressId, string taskName, string stepName, int total, int index, int state, string workInfo)
             : this(progressId, taskName, stepName, total, index, state, workInfo, "", "", "") { }

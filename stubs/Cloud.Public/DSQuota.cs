@@ -1,6 +1,7 @@
 // Stand-ins for the platform's data services (Cloud.DataService.BusinessLogic): checking and
-// confirming an allocation (u_quota) sets its check flag, then its confirm flag, which the
-// project's SQL reads; DSFormPublic tells a store from a warehouse by its type (view_dptype).
+// confirming an allocation (u_quota) or a stock-take (u_inventory) sets its check flag, then its
+// confirm flag, which the project's SQL reads; DSFormPublic tells a store from a warehouse by its
+// type (view_dptype).
 using System;
 using Cloud.Public;
 
@@ -10,15 +11,24 @@ namespace Cloud.DataService.BusinessLogic
     {
         public DSQuota(CloudParamEntity p) { }
 
-        public void ChkSure(DbBase db, string id, DateTime date, string comment) { Set(db, id, "chk_sure = 1", "ISNULL(chk_sure, 0) = 0", "配货单不存在或已审核!"); }
+        public void ChkSure(DbBase db, string id, DateTime date, string comment) { Set(db, "u_quota", id, "chk_sure = 1", "ISNULL(chk_sure, 0) = 0", "配货单不存在或已审核!"); }
 
-        public void Sure(DbBase db, string id, DateTime date, string comment) { Set(db, id, "sure = 1", "chk_sure = 1 AND ISNULL(sure, 0) = 0", "配货单未审核或已登帐!"); }
+        public void Sure(DbBase db, string id, DateTime date, string comment) { Set(db, "u_quota", id, "sure = 1", "chk_sure = 1 AND ISNULL(sure, 0) = 0", "配货单未审核或已登帐!"); }
 
-        private static void Set(DbBase db, string id, string set, string state, string message)
+        internal static void Set(DbBase db, string table, string id, string set, string state, string message)
         {
-            if (db.Execute("UPDATE u_quota SET " + set + " WHERE id = @id AND " + state, new { id }) == 0)
+            if (db.Execute("UPDATE " + table + " SET " + set + " WHERE id = @id AND " + state, new { id }) == 0)
                 throw new ResultException(message);
         }
+    }
+
+    public class DSInventory
+    {
+        public DSInventory(CloudParamEntity p) { }
+
+        public void Chksure(DbBase db, string id, DateTime date, string comment) { DSQuota.Set(db, "u_inventory", id, "chk_sure = 1", "ISNULL(chk_sure, 0) = 0", "盘点单不存在或已审核!"); }
+
+        public void Sure(DbBase db, string id, DateTime date, string comment) { DSQuota.Set(db, "u_inventory", id, "sure = 1", "chk_sure = 1 AND ISNULL(sure, 0) = 0", "盘点单未审核或已登帐!"); }
     }
 
     public class DSFormPublic

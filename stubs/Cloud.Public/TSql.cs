@@ -336,6 +336,7 @@ namespace Cloud.Public
                 case "GETDATE": return "datetime('now','localtime')";
                 case "LEN": return "length(" + E(a[0]) + ")";
                 case "SUBSTRING": return "substr(" + string.Join(", ", a.Select(E)) + ")";
+                case "RIGHT": return "substr(" + E(a[0]) + ", -(" + E(a[1]) + "))";
                 case "CHARINDEX": return "instr(" + E(a[1]) + ", " + E(a[0]) + ")";
                 case "OBJECT_ID":
                     {
