@@ -28,3 +28,513 @@ CREATE TABLE view_dptype (
     d_type INT NOT NULL PRIMARY KEY,
     typename NVARCHAR(50)
 );
+
+CREATE TABLE b_clothing (
+    id BIGINT NOT NULL PRIMARY KEY,
+    clothingid VARCHAR(50),
+    oldclothing VARCHAR(50),
+    style_id BIGINT,
+    color_id BIGINT,
+    size_id BIGINT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    styleid VARCHAR(50),
+    colorid VARCHAR(50),
+    sizeid VARCHAR(50)
+);
+
+CREATE TABLE b_employe (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    depot_id BIGINT,
+    st_phone VARCHAR(50),
+    st_dut NVARCHAR(50),
+    st_sex NVARCHAR(10),
+    states INT,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE b_style (
+    id BIGINT NOT NULL PRIMARY KEY,
+    styleid VARCHAR(50),
+    s_name NVARCHAR(100),
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    st_year VARCHAR(10),
+    st_month VARCHAR(10),
+    st_type NVARCHAR(50),
+    comment NVARCHAR(500),
+    cr_date DATETIME,
+    states INT,
+    style_label NVARCHAR(500),
+    image_url NVARCHAR(500),
+    updatetime ROWVERSION,
+    ec_next_set INT
+);
+
+CREATE TABLE b_looksub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code INT,
+    name NVARCHAR(100),
+    lookid VARCHAR(50)
+);
+
+CREATE TABLE b_stock_share_records (
+    bill_code VARCHAR(100),
+    itemname NVARCHAR(50),
+    clothing_id BIGINT
+);
+
+CREATE TABLE c_next_stockshare_hjhistory (
+    id BIGINT NOT NULL PRIMARY KEY,
+    typeid INT,
+    _type NVARCHAR(50),
+    billcode VARCHAR(100),
+    clothingid VARCHAR(50),
+    nums INT,
+    cr_date DATETIME
+);
+
+CREATE TABLE log_api_invoke_system (
+    type NVARCHAR(50),
+    start_date DATETIME,
+    end_date DATETIME,
+    global_id BIGINT,
+    remark NVARCHAR(500)
+);
+
+CREATE TABLE h_customer (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(100),
+    mobtel VARCHAR(50),
+    discount DECIMAL(18,4) DEFAULT 1,
+    vipuser_id BIGINT,
+    states INT,
+    fulladdress NVARCHAR(200),
+    depotid BIGINT,
+    emp_id BIGINT,
+    cr_date DATETIME
+);
+
+CREATE TABLE h_customer_brand (
+    customer_id BIGINT,
+    brand_id BIGINT,
+    selection INT
+);
+
+CREATE TABLE tm_formlist (
+    id BIGINT NOT NULL PRIMARY KEY,
+    menuid INT,
+    code VARCHAR(50),
+    tmid VARCHAR(100),
+    clothingid VARCHAR(50),
+    clothing_id BIGINT,
+    nums INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50)
+);
+
+CREATE TABLE view_skfs (
+    id BIGINT NOT NULL PRIMARY KEY,
+    name NVARCHAR(50),
+    byfcalc INT,
+    by_set3 INT
+);
+
+CREATE TABLE u_order (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    states INT,
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    d_type INT,
+    depot_id BIGINT,
+    setdepot_id BIGINT,
+    vipuser_id BIGINT,
+    viptype_id BIGINT,
+    customer_id BIGINT,
+    boxid INT,
+    emp_id BIGINT,
+    set_date DATETIME,
+    deliver_date DATETIME,
+    comment NVARCHAR(500),
+    reserve INT,
+    print_times INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    cr_merchant NVARCHAR(50),
+    ec_order_code VARCHAR(100),
+    ec_sell_code VARCHAR(100),
+    ec_order_crdate DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    ssums DECIMAL(18,2),
+    cxsums DECIMAL(18,2),
+    xjprice DECIMAL(18,2),
+    zlsums DECIMAL(18,2),
+    xssums DECIMAL(18,2),
+    zt_sums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    yhsums DECIMAL(18,2),
+    vip_balance DECIMAL(18,2),
+    vip_waysums DECIMAL(18,2),
+    retail_class NVARCHAR(50),
+    retail_weather NVARCHAR(50),
+    retail_temperature NVARCHAR(50),
+    retail_receipt NVARCHAR(50),
+    retail_card NVARCHAR(50),
+    use_balance DECIMAL(18,2),
+    use_waysums DECIMAL(18,2),
+    use_centum DECIMAL(18,2),
+    sums DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    check_states INT,
+    chk_date DATETIME,
+    chk_name VARCHAR(50),
+    chk_merchant NVARCHAR(50),
+    sure_date DATETIME,
+    sure_name VARCHAR(50),
+    sure_merchant NVARCHAR(50)
+);
+
+CREATE TABLE u_ordersub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    states INT,
+    boxid INT IDENTITY(1,1),
+    clothing_id BIGINT,
+    style_id BIGINT,
+    color_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    fcalcprice DECIMAL(18,2),
+    fssums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    back INT,
+    vipcentum DECIMAL(18,2),
+    vipdiscount DECIMAL(18,4),
+    vips_price DECIMAL(18,2),
+    salex_price DECIMAL(18,2),
+    salediscount DECIMAL(18,4),
+    sales_price DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_name NVARCHAR(50),
+    cr_date DATETIME,
+    emp_id BIGINT,
+    t_dis DECIMAL(18,4),
+    t_price DECIMAL(18,2),
+    t_sums DECIMAL(18,2)
+);
+
+CREATE TABLE u_orderemp (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    emp_id BIGINT,
+    sums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_name NVARCHAR(50),
+    cr_date DATETIME
+);
+
+CREATE TABLE u_orderskfs (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    skfs_id BIGINT,
+    sums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_name NVARCHAR(50),
+    cr_date DATETIME,
+    byfcalc INT,
+    byfacc INT,
+    card_sums DECIMAL(18,2),
+    card_way NVARCHAR(50),
+    bycard INT,
+    card_balance DECIMAL(18,2)
+);
+
+CREATE TABLE u_order_online (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    d_type INT,
+    code BIGINT,
+    order_id BIGINT,
+    outstockorder_id BIGINT,
+    setdepot_id BIGINT,
+    depot_id BIGINT,
+    next_sell_code VARCHAR(100),
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    chk_sure INT
+);
+
+CREATE TABLE u_ordersub_online (
+    id BIGINT NOT NULL PRIMARY KEY,
+    pid BIGINT,
+    clothing_id BIGINT,
+    nums INT
+);
+
+CREATE TABLE u_orderoutstock (
+    id BIGINT NOT NULL PRIMARY KEY,
+    order_id BIGINT,
+    depot_id BIGINT
+);
+
+CREATE TABLE u_retail (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    pid BIGINT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    d_type INT,
+    depot_id BIGINT,
+    vipuser_id BIGINT,
+    viptype_id BIGINT,
+    set_date DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    ssums DECIMAL(18,2),
+    cxsums DECIMAL(18,2),
+    xjprice DECIMAL(18,2),
+    zlsums DECIMAL(18,2),
+    xssums DECIMAL(18,2),
+    zt_sums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    yhsums DECIMAL(18,2),
+    vip_balance DECIMAL(18,2),
+    vip_waysums DECIMAL(18,2),
+    act_date DATETIME,
+    retail_class NVARCHAR(50),
+    retail_weather NVARCHAR(50),
+    retail_temperature NVARCHAR(50),
+    retail_receipt NVARCHAR(50),
+    retail_card NVARCHAR(50),
+    comment NVARCHAR(500),
+    reserve INT,
+    print_times INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    cr_merchant NVARCHAR(50),
+    use_balance DECIMAL(18,2),
+    use_waysums DECIMAL(18,2),
+    use_centum DECIMAL(18,2),
+    ec_order_code VARCHAR(100),
+    ec_sell_code VARCHAR(100),
+    ec_order_crdate DATETIME,
+    f_after INT,
+    check_states INT,
+    chk_name VARCHAR(50),
+    chk_merchant NVARCHAR(50),
+    chk_date DATETIME,
+    sure_states INT,
+    sure_name VARCHAR(50),
+    sure_merchant NVARCHAR(50),
+    sure_date DATETIME,
+    price_date DATETIME,
+    share_bill NVARCHAR(50),
+    sure INT
+);
+
+CREATE TABLE u_retailsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    retailstyle_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    fcalcprice DECIMAL(18,2),
+    fssums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    back INT,
+    vipcentum DECIMAL(18,2),
+    vips_price DECIMAL(18,2),
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    comment NVARCHAR(500),
+    emp_id BIGINT,
+    t_dis DECIMAL(18,4),
+    t_price DECIMAL(18,2),
+    t_sums DECIMAL(18,2),
+    states INT
+);
+
+CREATE TABLE u_retailstyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    code VARCHAR(20),
+    style_id BIGINT,
+    pid BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    s_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_retailskfs (
+    id BIGINT NOT NULL PRIMARY KEY,
+    pid BIGINT,
+    skfs_id BIGINT,
+    sums DECIMAL(18,2),
+    bycard INT,
+    card_sums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_name NVARCHAR(50),
+    cr_date DATETIME,
+    byfcalc INT,
+    byfacc INT
+);
+
+CREATE TABLE u_retailemp (
+    id BIGINT NOT NULL PRIMARY KEY,
+    pid BIGINT,
+    emp_id BIGINT,
+    sums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_name NVARCHAR(50),
+    cr_date DATETIME
+);
+
+CREATE TABLE u_move (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    pid BIGINT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    source NVARCHAR(50),
+    d_type INT,
+    setmerchant_id BIGINT,
+    setdepot_id BIGINT,
+    depot_id BIGINT,
+    merchant_id BIGINT,
+    set_date DATETIME,
+    act_date DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    cr_date DATETIME,
+    comment NVARCHAR(500),
+    zt_sums DECIMAL(18,2),
+    reserve INT,
+    print_times INT,
+    sure_times INT,
+    share_times INT,
+    price_date DATETIME,
+    cr_name VARCHAR(50),
+    cr_merchant NVARCHAR(50)
+);
+
+CREATE TABLE u_movesub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    movestyle_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_movestyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(20),
+    style_id BIGINT,
+    pid BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    s_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_msell (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    pid BIGINT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    source NVARCHAR(50),
+    d_type INT,
+    setmerchant_id BIGINT,
+    setdepot_id BIGINT,
+    depot_id BIGINT,
+    merchant_id BIGINT,
+    set_date DATETIME,
+    act_date DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    cr_date DATETIME,
+    comment NVARCHAR(500),
+    zt_sums DECIMAL(18,2),
+    reserve INT,
+    print_times INT,
+    sure_times INT,
+    share_times INT,
+    price_date DATETIME,
+    cr_name VARCHAR(50),
+    cr_merchant NVARCHAR(50)
+);
+
+CREATE TABLE u_msellsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    msellstyle_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_msellstyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(20),
+    style_id BIGINT,
+    pid BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    s_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    comment NVARCHAR(500)
+);

@@ -15,7 +15,7 @@ public static class Host
     private static readonly JObject settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "settings.json")));
 
     /// <summary>The system parameters (P-codes) handed to every job.</summary>
-    public static DbObject SystemParams = (DbObject)JsonHelper.ToValue(settings["system"]);
+    public static DbObject SystemParams = Cloud.Public.BusinessLogic.system.SystemParamsHelper.Params = (DbObject)JsonHelper.ToValue(settings["system"]);
 
     public static int Main(string[] args)
     {

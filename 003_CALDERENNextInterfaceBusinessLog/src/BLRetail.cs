@@ -299,7 +299,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                         fulladdress = "批发客户",
                         depotid = depotid,
                         emp_id = empid,
-                        pkey = vipuser_id,
+                        vipuser_id = vipuser_id,
                         cr_date = base.self.GetDate
                     };
                     db.Insert("h_customer", cusomer_obj);
@@ -416,14 +416,14 @@ values(bb.customer_id,bb.brand_id,bb.selection);
 
                 // A code that already has an order or a sales slip counts as success. A retry of a
                 // finished request therefore returns Success without creating anything twice.
-                if (da.ExistsOrder(db, new { code = rekey }))
+                if (da.ExistsOrder(db, new { bill = rekey }))
                 {
                     r.MessageInfo = rekey + "此单已生成订单!";
                     r.Success = true;
                     return r;
                 }
 
-                if (da.ExistsRetail(db, new { code = rekey }))
+                if (da.ExistsRetail(db, new { bill = rekey }))
                 {
                     r.MessageInfo = rekey + "此单已生成销售单!";
                     r.Success = true;
@@ -442,7 +442,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                         r.MessageInfo = "vip_sign不为空,需要传vipcode,但vipcode为空,请核查!";
                         return r;
                     }
-                    var _paramObj = new { code = base.self.GetDbObject.GetString("vipcode"), mobtel = base.self.GetDbObject.GetString("mobtel") };
+                    var _paramObj = new { vipcode = base.self.GetDbObject.GetString("vipcode"), mobtel = base.self.GetDbObject.GetString("mobtel") };
                     vip_dbObj = da_vip.GetExpVipUser(db, _paramObj);//根据手机号校验vip是否存在
                     if (vip_dbObj == null || vip_dbObj.Count == 0)
                     {
@@ -584,7 +584,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
 
                 foreach (DbObject sub in retailskfs_dbArray)
                 {
-                    if (!da.ExistsSkfs(db, new { code = sub.GetValue("skfs") }))
+                    if (!da.ExistsSkfs(db, new { name = sub.GetValue("skfs") }))
                     {
                         r.MessageInfo = sub.GetValue("skfs") + ":此收款方式不存在!";
                         return r;
@@ -656,8 +656,8 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                     {
                         id = base.self.NewId,
                         states = Convert.ToInt32(sub.GetValue("nums")) < 0 ? -3 : 0,
-                        order_id = order_id,
-                        clothing_id = sub.GetValue("clothingid"),
+                        code = order_id,
+                        clothingid = sub.GetValue("clothingid"),
                         nums = sub.GetValue("nums"),
                         x_price = sub.GetValue("xprice"),
                         discount = sub.GetValue("discount"),
@@ -698,14 +698,14 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 {
                     // Clears staff credit lines for this order before inserting, to avoid key
                     // collisions.
-                    da.delOrderEmp(db, new { order_id = order_id });//营业员业绩明细先删除，防止主键冲突
+                    da.delOrderEmp(db, new { code = order_id });//营业员业绩明细先删除，防止主键冲突
                     foreach (DbObject sub in retailemp_dbArray)
                     {
                         dynamic o = new
                         {
                             id = base.self.NewId,
-                            order_id = order_id,
-                            emp_id = sub.GetValue("employeeid"),
+                            code = order_id,
+                            employee_code = sub.GetValue("employeeid"),
                             sums = sub.GetValue("amount"),
                             comment = sub.GetValue("comment"),
                             cr_name = base.self.UserName,
@@ -722,11 +722,11 @@ values(bb.customer_id,bb.brand_id,bb.selection);
 
                 da.getSubSummany(db, order_id);
                 //判断是否有储值充值的记录
-                if (da.ExistsVipBalancer(db, -1, new { ec_order_code = xOrder.ec_order_code }) &&
-                       !da.ExistsVipBalancer(db, 1, new { ec_order_code = xOrder.ec_order_code }) && !xOrder.salestype.Contains("退货"))
+                if (da.ExistsVipBalancer(db, -1, new { set_text = xOrder.ec_order_code }) &&
+                       !da.ExistsVipBalancer(db, 1, new { set_text = xOrder.ec_order_code }) && !xOrder.salestype.Contains("退货"))
                 {
                     //线上下单时需要自动冲销储值充值的记录
-                    var vc = da.VipBalancer(db, new { ec_order_code = xOrder.ec_order_code });
+                    var vc = da.VipBalancer(db, new { set_text = xOrder.ec_order_code });
                     if (!vc.IsEmpty())
                     {
                         var balanceRecordId = base.self.NewId;
@@ -819,8 +819,8 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                         dynamic o = new
                         {
                             id = base.self.NewId,
-                            order_id = order_id,
-                            skfs = sub.GetString("skfs"),
+                            code = order_id,
+                            skfs_name = sub.GetString("skfs"),
                             sums = sub.GetValue("sums"),
                             comment = sub.GetValue("comment"),
                             byfcalc = sub.GetValue("byfcalc"),
@@ -1106,7 +1106,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 da.AddRetailSub(db, new
                 {
                     id = one1.id,
-                    pid = one1.retail_id,
+                    code = one1.retail_id,
                     retailstyle_id = one1.retailsub_id,
                     clothing_id = one1.clothing_id,
                     nums = one1.nums,
@@ -1334,7 +1334,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                             };
                 foreach (var one1 in subsm)
                 {
-                    this.self.TableInsert(db, "u_movesub", new { id = one1.id, pid = one1.pid, movestyle_id = one1.movesub_id, clothing_id = one1.clothing_id, nums = one1.nums, j_cost = one1.j_cost, j_price = one1.j_price, x_price = one1.x_price, discount = one1.discount, s_price = one1.s_price });
+                    this.self.TableInsert(db, "u_movesub", new { id = one1.id, code = one1.pid, movestyle_id = one1.movesub_id, clothing_id = one1.clothing_id, nums = one1.nums, j_cost = one1.j_cost, j_price = one1.j_price, x_price = one1.x_price, discount = one1.discount, s_price = one1.s_price });
                 }
 
                 //销售汇总明细序号生成
@@ -1732,7 +1732,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                             };
                 foreach (var one1 in subsm)
                 {
-                    this.self.TableInsert(db, "u_msellsub", new { id = one1.id, pid = one1.pid, msellstyle_id = one1.msellsub_id, clothing_id = one1.clothing_id, nums = one1.nums, j_cost = one1.j_cost, j_price = one1.j_price, x_price = one1.x_price, discount = one1.discount, s_price = one1.s_price });
+                    this.self.TableInsert(db, "u_msellsub", new { id = one1.id, code = one1.pid, msellstyle_id = one1.msellsub_id, clothing_id = one1.clothing_id, nums = one1.nums, j_cost = one1.j_cost, j_price = one1.j_price, x_price = one1.x_price, discount = one1.discount, s_price = one1.s_price });
                 }
 
                 //销售汇总明细序号生成

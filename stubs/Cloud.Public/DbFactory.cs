@@ -18,10 +18,30 @@ namespace Cloud.Public
     public class DbFactory : IDisposable
     {
         internal readonly SqliteConnection Connection;
-        internal SqliteTransaction Transaction;
+        private SqliteTransaction transaction;
+        /// <summary>The open transaction of this thread on the same database that this connection
+        /// takes part in. SQL Server lets a second connection write beside an open transaction;
+        /// SQLite would wait for it, on the thread that holds it.</summary>
+        private readonly DbFactory outer;
+        [ThreadStatic] private static List<DbFactory> open;
+        private readonly string connectionString;
+
+        internal SqliteTransaction Transaction
+        {
+            get { return outer != null ? outer.Transaction : transaction; }
+            set
+            {
+                transaction = value;
+                open = open ?? new List<DbFactory>();
+                if (value != null) open.Add(this); else open.Remove(this);
+            }
+        }
 
         public DbFactory(string connectionString)
         {
+            this.connectionString = connectionString;
+            outer = open?.LastOrDefault(f => f.connectionString == connectionString);
+            if (outer != null) { Connection = outer.Connection; return; }
             Connection = new SqliteConnection(connectionString);
             Connection.Open();
             Connection.CreateFunction("func_newid", () => BaseBusiness.NextId());
@@ -43,6 +63,9 @@ namespace Cloud.Public
                 foreach (string ev in new[] { "INSERT", "UPDATE" })
                     sql.AppendFormat("CREATE TRIGGER stub_rv_{1}_{0} AFTER {1} ON {0} {2} BEGIN UPDATE stub_rowversion SET v = v + 1; UPDATE {0} SET updatetime = (SELECT v FROM stub_rowversion) WHERE rowid = NEW.rowid; END;", t.GetString("name"), ev,
                         ev == "UPDATE" ? "WHEN NEW.updatetime IS OLD.updatetime" : "");
+            // an IDENTITY column takes the row's number when a row is inserted without it
+            foreach (DbObject c in Run("SELECT m.name AS t, c.name AS c FROM sqlite_master m, pragma_table_info(m.name) c WHERE m.type = 'table' AND c.type LIKE '%IDENTITY%'", null).Rows)
+                sql.AppendFormat("CREATE TRIGGER stub_id_{0}_{1} AFTER INSERT ON {0} WHEN NEW.{1} IS NULL BEGIN UPDATE {0} SET {1} = NEW.rowid WHERE rowid = NEW.rowid; END;", c.GetString("t"), c.GetString("c"));
             new SqliteCommand(sql.ToString(), Connection).ExecuteNonQuery();
         }
 
@@ -136,6 +159,7 @@ namespace Cloud.Public
 
         public void Dispose()
         {
+            if (outer != null) return;
             if (Transaction != null) { Transaction.Rollback(); Transaction = null; }
             Connection.Dispose();
         }
