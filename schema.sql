@@ -29,6 +29,18 @@ CREATE TABLE view_dptype (
     typename NVARCHAR(50)
 );
 
+CREATE TABLE b_employe (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    depot_id BIGINT,
+    st_phone VARCHAR(50),
+    st_dut NVARCHAR(50),
+    st_sex NVARCHAR(10),
+    states INT,
+    updatetime ROWVERSION
+);
+
 CREATE TABLE b_clothing (
     id BIGINT NOT NULL PRIMARY KEY,
     clothingid VARCHAR(50),
@@ -41,18 +53,6 @@ CREATE TABLE b_clothing (
     styleid VARCHAR(50),
     colorid VARCHAR(50),
     sizeid VARCHAR(50)
-);
-
-CREATE TABLE b_employe (
-    id BIGINT NOT NULL PRIMARY KEY,
-    code VARCHAR(50),
-    name NVARCHAR(50),
-    depot_id BIGINT,
-    st_phone VARCHAR(50),
-    st_dut NVARCHAR(50),
-    st_sex NVARCHAR(10),
-    states INT,
-    updatetime ROWVERSION
 );
 
 CREATE TABLE b_style (
@@ -72,6 +72,262 @@ CREATE TABLE b_style (
     image_url NVARCHAR(500),
     updatetime ROWVERSION,
     ec_next_set INT
+);
+
+CREATE TABLE b_color (
+    id BIGINT NOT NULL PRIMARY KEY,
+    colorid VARCHAR(50)
+);
+
+CREATE TABLE b_size (
+    id BIGINT NOT NULL PRIMARY KEY,
+    sizeid VARCHAR(50)
+);
+
+CREATE TABLE u_retail (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    pid BIGINT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    d_type INT,
+    depot_id BIGINT,
+    vipuser_id BIGINT,
+    viptype_id BIGINT,
+    set_date DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    ssums DECIMAL(18,2),
+    cxsums DECIMAL(18,2),
+    xjprice DECIMAL(18,2),
+    zlsums DECIMAL(18,2),
+    xssums DECIMAL(18,2),
+    zt_sums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    yhsums DECIMAL(18,2),
+    vip_balance DECIMAL(18,2),
+    vip_waysums DECIMAL(18,2),
+    act_date DATETIME,
+    retail_class NVARCHAR(50),
+    retail_weather NVARCHAR(50),
+    retail_temperature NVARCHAR(50),
+    retail_receipt NVARCHAR(50),
+    retail_card NVARCHAR(50),
+    comment NVARCHAR(500),
+    reserve INT,
+    print_times INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    cr_merchant NVARCHAR(50),
+    use_balance DECIMAL(18,2),
+    use_waysums DECIMAL(18,2),
+    use_centum DECIMAL(18,2),
+    ec_order_code VARCHAR(100),
+    ec_sell_code VARCHAR(100),
+    ec_order_crdate DATETIME,
+    f_after INT,
+    check_states INT,
+    chk_name VARCHAR(50),
+    chk_merchant NVARCHAR(50),
+    chk_date DATETIME,
+    sure_states INT,
+    sure_name VARCHAR(50),
+    sure_merchant NVARCHAR(50),
+    sure_date DATETIME,
+    price_date DATETIME,
+    share_bill NVARCHAR(50),
+    sure INT
+);
+
+CREATE TABLE u_retailsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    retailstyle_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    fcalcprice DECIMAL(18,2),
+    fssums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    back INT,
+    vipcentum DECIMAL(18,2),
+    vips_price DECIMAL(18,2),
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    comment NVARCHAR(500),
+    emp_id BIGINT,
+    t_dis DECIMAL(18,4),
+    t_price DECIMAL(18,2),
+    t_sums DECIMAL(18,2),
+    states INT
+);
+
+CREATE TABLE vip_type (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    states INT,
+    p1001 DECIMAL(18,4),
+    p1002 DECIMAL(18,4),
+    p1003 DECIMAL(18,4),
+    p1004 DECIMAL(18,4),
+    p1017 DECIMAL(18,4),
+    p1019 DECIMAL(18,4),
+    p1021 DECIMAL(18,4)
+);
+
+CREATE TABLE vip_user (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    vipcode VARCHAR(50),
+    mobtel VARCHAR(50),
+    name NVARCHAR(100),
+    depot_id BIGINT,
+    viptype_id BIGINT,
+    vipcard_id BIGINT,
+    employe_id BIGINT,
+    expvip_id BIGINT,
+    states INT,
+    st_sex NVARCHAR(10),
+    st_birthday DATETIME,
+    st_lx_email NVARCHAR(100),
+    st_address NVARCHAR(200),
+    comment NVARCHAR(500),
+    st_weixin NVARCHAR(50),
+    st_lx_qq NVARCHAR(50),
+    st_profession NVARCHAR(50),
+    st_idencard VARCHAR(50),
+    st_birth_year VARCHAR(10),
+    st_birth_month VARCHAR(10),
+    st_birth_day VARCHAR(10),
+    st_byconcern INT,
+    st_concernname NVARCHAR(50),
+    st_first_invitename NVARCHAR(50),
+    st_first_invitemobtel VARCHAR(50),
+    st_second_invitename NVARCHAR(50),
+    st_second_invitemobtel VARCHAR(50),
+    st_chargename NVARCHAR(50),
+    st_changemobtel VARCHAR(50),
+    image_url NVARCHAR(500),
+    centum DECIMAL(18,2),
+    centumall DECIMAL(18,2),
+    hbcount INT,
+    hbconsume DECIMAL(18,2),
+    password VARCHAR(64),
+    register_depotid BIGINT,
+    cr_date DATETIME,
+    createuserid NVARCHAR(50),
+    update_name NVARCHAR(50),
+    update_date DATETIME,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE vip_cardvip (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    cardstate INT,
+    cardtype INT,
+    viptype_id BIGINT,
+    vipuser_id BIGINT,
+    p1001 DECIMAL(18,4),
+    p1002 DECIMAL(18,4),
+    p1003 DECIMAL(18,4),
+    p1004 DECIMAL(18,4),
+    createtime DATETIME,
+    createuserid NVARCHAR(50),
+    update_name NVARCHAR(50),
+    update_date DATETIME
+);
+
+CREATE TABLE vip_account (
+    vipuser_id BIGINT NOT NULL PRIMARY KEY,
+    balance DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    centum DECIMAL(18,2),
+    sssums DECIMAL(18,2)
+);
+
+CREATE TABLE vip_account_records (
+    vipuser_id BIGINT,
+    sure_date DATETIME,
+    formtype INT,
+    centum DECIMAL(18,2),
+    balance DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    bill_id BIGINT
+);
+
+CREATE TABLE vip_jfchange (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    form_state INT,
+    set_text VARCHAR(100),
+    selltype NVARCHAR(50),
+    comment NVARCHAR(500),
+    chksure INT,
+    chkman INT,
+    chkdate DATETIME,
+    chktime DATETIME,
+    chkuserid VARCHAR(50),
+    builddate DATETIME,
+    builduserid NVARCHAR(50),
+    createtime DATETIME,
+    createuserid VARCHAR(50),
+    username NVARCHAR(50),
+    modifyuserid NVARCHAR(50),
+    modifytime DATETIME,
+    sureman NVARCHAR(50)
+);
+
+CREATE TABLE vip_jfchangesub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    jfid BIGINT,
+    vipid BIGINT,
+    centum DECIMAL(18,2),
+    createtime DATETIME,
+    createuserid NVARCHAR(50)
+);
+
+CREATE TABLE vip_balance (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    states INT,
+    typeid INT,
+    depot_id BIGINT,
+    set_date DATETIME,
+    set_text VARCHAR(100),
+    selltype NVARCHAR(50),
+    bill_code VARCHAR(100),
+    zsums DECIMAL(18,2),
+    wsums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    remark NVARCHAR(500),
+    viptype INT,
+    reserve INT,
+    chksure INT,
+    usesure INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50)
+);
+
+CREATE TABLE vip_balancesub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    vipuser_id BIGINT,
+    balance DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_date DATETIME,
+    cr_name NVARCHAR(50)
 );
 
 CREATE TABLE b_looksub (
@@ -289,93 +545,6 @@ CREATE TABLE u_orderoutstock (
     id BIGINT NOT NULL PRIMARY KEY,
     order_id BIGINT,
     depot_id BIGINT
-);
-
-CREATE TABLE u_retail (
-    id BIGINT NOT NULL PRIMARY KEY,
-    states INT,
-    pid BIGINT,
-    code VARCHAR(50),
-    bill VARCHAR(100),
-    selltype NVARCHAR(50),
-    salestype NVARCHAR(50),
-    d_type INT,
-    depot_id BIGINT,
-    vipuser_id BIGINT,
-    viptype_id BIGINT,
-    set_date DATETIME,
-    znums INT,
-    spsums DECIMAL(18,2),
-    xpsums DECIMAL(18,2),
-    jcsums DECIMAL(18,2),
-    jpsums DECIMAL(18,2),
-    ssums DECIMAL(18,2),
-    cxsums DECIMAL(18,2),
-    xjprice DECIMAL(18,2),
-    zlsums DECIMAL(18,2),
-    xssums DECIMAL(18,2),
-    zt_sums DECIMAL(18,2),
-    fcalcsums DECIMAL(18,2),
-    yhsums DECIMAL(18,2),
-    vip_balance DECIMAL(18,2),
-    vip_waysums DECIMAL(18,2),
-    act_date DATETIME,
-    retail_class NVARCHAR(50),
-    retail_weather NVARCHAR(50),
-    retail_temperature NVARCHAR(50),
-    retail_receipt NVARCHAR(50),
-    retail_card NVARCHAR(50),
-    comment NVARCHAR(500),
-    reserve INT,
-    print_times INT,
-    cr_date DATETIME,
-    cr_name NVARCHAR(50),
-    cr_merchant NVARCHAR(50),
-    use_balance DECIMAL(18,2),
-    use_waysums DECIMAL(18,2),
-    use_centum DECIMAL(18,2),
-    ec_order_code VARCHAR(100),
-    ec_sell_code VARCHAR(100),
-    ec_order_crdate DATETIME,
-    f_after INT,
-    check_states INT,
-    chk_name VARCHAR(50),
-    chk_merchant NVARCHAR(50),
-    chk_date DATETIME,
-    sure_states INT,
-    sure_name VARCHAR(50),
-    sure_merchant NVARCHAR(50),
-    sure_date DATETIME,
-    price_date DATETIME,
-    share_bill NVARCHAR(50),
-    sure INT
-);
-
-CREATE TABLE u_retailsub (
-    id BIGINT NOT NULL PRIMARY KEY,
-    code BIGINT,
-    retailstyle_id BIGINT,
-    clothing_id BIGINT,
-    nums INT,
-    j_cost DECIMAL(18,2),
-    j_price DECIMAL(18,2),
-    x_price DECIMAL(18,2),
-    discount DECIMAL(18,4),
-    s_price DECIMAL(18,2),
-    fcalcprice DECIMAL(18,2),
-    fssums DECIMAL(18,2),
-    fcalcsums DECIMAL(18,2),
-    back INT,
-    vipcentum DECIMAL(18,2),
-    vips_price DECIMAL(18,2),
-    cr_date DATETIME,
-    cr_name NVARCHAR(50),
-    comment NVARCHAR(500),
-    emp_id BIGINT,
-    t_dis DECIMAL(18,4),
-    t_price DECIMAL(18,2),
-    t_sums DECIMAL(18,2),
-    states INT
 );
 
 CREATE TABLE u_retailstyle (

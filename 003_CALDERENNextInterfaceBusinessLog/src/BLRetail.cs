@@ -741,7 +741,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                             cr_date = self.GetDate,
                             comment = "线上充值",
                             remark = "线上下单生成充值扣减记录后自动冲销",//判断是否线上生成的充值记录
-                            date = self.GetDate,
+                            set_date = self.GetDate,
                             cr_name = base.self.UserName,
                             viptype = 0,
                             reserve = 0
@@ -753,10 +753,10 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                         var balanceRecordsubObj = new
                         {
                             id = base.self.NewId,
-                            pid = balanceRecordObj.id,
+                            code = balanceRecordObj.id,
                             vipuser_id = xOrder.vipuser_id,
-                            z_sums = -1 * vc.GetDecimal("zsums"),
-                            w_sums = -1 * vc.GetDecimal("wsums"),
+                            balance = -1 * vc.GetDecimal("zsums"),
+                            waysums = -1 * vc.GetDecimal("wsums"),
                             comment = "线上下单生成充值记录后自动冲销",
                             cr_date = self.GetDate,
                             cr_name = base.self.UserName
