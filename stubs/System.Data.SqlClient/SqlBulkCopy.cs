@@ -18,16 +18,14 @@ namespace System.Data.SqlClient
 
         public void WriteToServer(DataTable table)
         {
-            using (var db = new DbBase(connectionString))
+            using (var db = new DbFactory(connectionString))
             {
-                db.BeginTransaction();
                 foreach (DataRow row in table.Rows)
                 {
                     var values = new DbObject();
                     foreach (DataColumn c in table.Columns) values[c.ColumnName] = row[c] is DBNull ? null : row[c];
                     db.Insert(DestinationTableName, values);
                 }
-                db.Commit();
             }
         }
 
