@@ -55,6 +55,8 @@ CREATE TABLE b_clothing (
     sizeid VARCHAR(50)
 );
 
+-- Besides these, the b_style columns that brilaro_V_GoodsAttribute names as attribute codes hold
+-- the style's attribute values (the major and minor category: st_dl, st_xl here).
 CREATE TABLE b_style (
     id BIGINT NOT NULL PRIMARY KEY,
     styleid VARCHAR(50),
@@ -65,6 +67,8 @@ CREATE TABLE b_style (
     st_year VARCHAR(10),
     st_month VARCHAR(10),
     st_type NVARCHAR(50),
+    st_dl NVARCHAR(50),
+    st_xl NVARCHAR(50),
     comment NVARCHAR(500),
     cr_date DATETIME,
     states INT,
@@ -74,14 +78,358 @@ CREATE TABLE b_style (
     ec_next_set INT
 );
 
+CREATE TABLE b_looksub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    name NVARCHAR(100),
+    lookid VARCHAR(50)
+);
+
 CREATE TABLE b_color (
     id BIGINT NOT NULL PRIMARY KEY,
-    colorid VARCHAR(50)
+    colorid VARCHAR(50),
+    colorname NVARCHAR(50),
+    states INT,
+    updatetime ROWVERSION
 );
 
 CREATE TABLE b_size (
     id BIGINT NOT NULL PRIMARY KEY,
-    sizeid VARCHAR(50)
+    sizeid VARCHAR(50),
+    sizename NVARCHAR(50),
+    states INT,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE view_b_stock (
+    clothing_id BIGINT,
+    depot_id BIGINT,
+    k_num INT,
+    p_num INT,
+    updatetime ROWVERSION
+);
+
+CREATE TABLE brilaro_V_GoodsAttribute (
+    AttributeCode VARCHAR(50),
+    AttributeName NVARCHAR(100),
+    Access INT,
+    Selection INT,
+    Indx INT
+);
+
+CREATE TABLE u_order (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    states INT,
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    d_type INT,
+    depot_id BIGINT,
+    setdepot_id BIGINT,
+    vipuser_id BIGINT,
+    viptype_id BIGINT,
+    customer_id BIGINT,
+    boxid INT,
+    emp_id BIGINT,
+    set_date DATETIME,
+    deliver_date DATETIME,
+    comment NVARCHAR(500),
+    reserve INT,
+    print_times INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    cr_merchant NVARCHAR(50),
+    cr_id VARCHAR(50),
+    ec_order_code VARCHAR(100),
+    ec_sell_code VARCHAR(100),
+    ec_order_crdate DATETIME,
+    chk_sure INT,
+    retail_code VARCHAR(100),
+    get_date DATETIME,
+    chk_states INT,
+    stamp DATETIME,
+    user_id NVARCHAR(50),
+    user_ids VARCHAR(50),
+    x_bill VARCHAR(100),
+    arr_date DATETIME,
+    arr_enddate DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    ssums DECIMAL(18,2),
+    cxsums DECIMAL(18,2),
+    xjprice DECIMAL(18,2),
+    zlsums DECIMAL(18,2),
+    xssums DECIMAL(18,2),
+    zt_sums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    yhsums DECIMAL(18,2),
+    vip_balance DECIMAL(18,2),
+    vip_waysums DECIMAL(18,2),
+    retail_class NVARCHAR(50),
+    retail_weather NVARCHAR(50),
+    retail_temperature NVARCHAR(50),
+    retail_receipt NVARCHAR(50),
+    retail_card NVARCHAR(50),
+    use_balance DECIMAL(18,2),
+    use_waysums DECIMAL(18,2),
+    use_centum DECIMAL(18,2),
+    sums DECIMAL(18,2),
+    waysums DECIMAL(18,2),
+    check_states INT,
+    chk_date DATETIME,
+    chk_name VARCHAR(50),
+    chk_merchant NVARCHAR(50),
+    sure_date DATETIME,
+    sure_name VARCHAR(50),
+    sure_merchant NVARCHAR(50),
+    cz_code VARCHAR(50)
+);
+
+CREATE TABLE u_ordersub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    states INT,
+    boxid INT IDENTITY(1,1),
+    clothing_id BIGINT,
+    style_id BIGINT,
+    color_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    fcalcprice DECIMAL(18,2),
+    fssums DECIMAL(18,2),
+    fcalcsums DECIMAL(18,2),
+    back INT,
+    vipcentum DECIMAL(18,2),
+    vipdiscount DECIMAL(18,4),
+    vips_price DECIMAL(18,2),
+    salex_price DECIMAL(18,2),
+    salediscount DECIMAL(18,4),
+    sales_price DECIMAL(18,2),
+    comment NVARCHAR(500),
+    cr_name NVARCHAR(50),
+    cr_date DATETIME,
+    emp_id BIGINT,
+    t_dis DECIMAL(18,4),
+    t_price DECIMAL(18,2),
+    t_sums DECIMAL(18,2)
+);
+
+CREATE TABLE u_quota (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    d_type INT,
+    chk_sure INT,
+    sure INT,
+    ov_sure INT,
+    chk_states INT,
+    retail_code BIGINT,
+    order_code VARCHAR(50),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    setmerchant_id BIGINT,
+    setdepot_id BIGINT,
+    depot_id BIGINT,
+    merchant_id BIGINT,
+    set_date DATETIME,
+    get_date DATETIME,
+    comment NVARCHAR(500),
+    comment1 NVARCHAR(500),
+    chk_check INT,
+    [check] INT,
+    stamp DATETIME,
+    user_id VARCHAR(50),
+    user_ids NVARCHAR(50),
+    backrate DECIMAL(18,4),
+    backdate DATETIME,
+    djkj_rate DECIMAL(18,4),
+    znums INT,
+    spsums DECIMAL(18,2)
+);
+
+CREATE TABLE u_quotastyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    [index] VARCHAR(20),
+    style_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2)
+);
+
+CREATE TABLE u_quotasub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    u_style_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_sell (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    d_type INT,
+    chk_sure INT,
+    sure INT DEFAULT 0,
+    getchk_sure INT,
+    get_sure INT,
+    znums INT,
+    spsums DECIMAL(18,2),
+    cz_id BIGINT,
+    byref INT,
+    bypick BIT,
+    autoprint BIT,
+    retail_code VARCHAR(100),
+    cz_code VARCHAR(50),
+    setmerchant_id BIGINT,
+    setdepot_id BIGINT,
+    merchant_id BIGINT,
+    depot_id BIGINT,
+    set_date DATETIME,
+    get_date DATETIME,
+    print_date DATETIME,
+    comment NVARCHAR(500),
+    comment1 NVARCHAR(500),
+    selltype NVARCHAR(50),
+    salestype NVARCHAR(50),
+    chk_states INT,
+    states INT,
+    print_stamp DATETIME,
+    print_user_id VARCHAR(50),
+    print_user_ids NVARCHAR(50),
+    auto_pick INT,
+    auto_check INT,
+    chk_pick INT,
+    [check] INT,
+    backrate DECIMAL(18,4),
+    backdate DATETIME,
+    djkj_rate DECIMAL(18,4),
+    chk_check INT,
+    print_states INT
+);
+
+CREATE TABLE u_sellsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    u_style_id BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_sellstyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    [index] VARCHAR(20),
+    style_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2)
+);
+
+CREATE TABLE u_sellpick (
+    code BIGINT,
+    states INT,
+    print_states INT,
+    pick_states1 INT,
+    print_user NVARCHAR(50),
+    print_date DATETIME
+);
+
+CREATE TABLE u_form_ref (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    reftype INT,
+    dtype INT,
+    refcount INT,
+    ref_type INT,
+    ref_state INT
+);
+
+CREATE TABLE u_indent (
+    id BIGINT NOT NULL PRIMARY KEY,
+    states INT,
+    x_bill BIGINT,
+    code VARCHAR(50),
+    bill VARCHAR(100),
+    selltype NVARCHAR(50),
+    dtype INT,
+    merchant_id BIGINT,
+    setdepot_id BIGINT,
+    depot_id BIGINT,
+    setmerchant_id BIGINT,
+    begin_date DATETIME,
+    end_date DATETIME,
+    znums INT,
+    spsums DECIMAL(18,2),
+    xpsums DECIMAL(18,2),
+    jcsums DECIMAL(18,2),
+    jpsums DECIMAL(18,2),
+    set_date DATETIME,
+    comment NVARCHAR(500),
+    print_num INT,
+    validate_date DATETIME,
+    arr_qty INT,
+    arr_status INT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(50),
+    cr_id VARCHAR(50),
+    chk_sure INT,
+    sure INT
+);
+
+CREATE TABLE u_indentsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    style_code BIGINT,
+    clothing_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    s_price DECIMAL(18,2),
+    comment NVARCHAR(500)
+);
+
+CREATE TABLE u_indentstyle (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    styleno VARCHAR(20),
+    style_id BIGINT,
+    nums INT,
+    j_cost DECIMAL(18,2),
+    j_price DECIMAL(18,2),
+    x_price DECIMAL(18,2),
+    s_price DECIMAL(18,2),
+    discount DECIMAL(18,4),
+    comment NVARCHAR(500)
 );
 
 CREATE TABLE u_retail (
@@ -330,11 +678,81 @@ CREATE TABLE vip_balancesub (
     cr_name NVARCHAR(50)
 );
 
-CREATE TABLE b_looksub (
+-- A coupon definition is made by hand (d_type 1), valid over a date range (set_type 1) and for
+-- members only (usetype 0) unless it says otherwise.
+CREATE TABLE vip_ticktype (
     id BIGINT NOT NULL PRIMARY KEY,
-    code INT,
+    code VARCHAR(50),
+    name NVARCHAR(50),
+    states INT,
+    dtype INT,
+    tick_shut NVARCHAR(50),
+    bycentun INT,
+    fxuetick INT,
+    byxprice INT,
+    cr_date DATETIME DEFAULT (GETDATE())
+);
+
+CREATE TABLE vip_ticket (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code VARCHAR(50),
+    ticktype_id BIGINT,
     name NVARCHAR(100),
-    lookid VARCHAR(50)
+    states INT,
+    d_type INT DEFAULT 1,
+    set_type INT DEFAULT 1,
+    usetype INT DEFAULT 0,
+    byprg INT,
+    max_nums INT,
+    ticket_value DECIMAL(18,2),
+    ticket_nums INT,
+    ticket_used INT,
+    ticket_surplus INT,
+    begdate DATETIME,
+    enddate DATETIME,
+    comment NVARCHAR(500),
+    by_depot INT,
+    by_style INT,
+    min_spsums DECIMAL(18,2),
+    get_nums INT,
+    cr_date DATETIME DEFAULT (GETDATE()),
+    upd_date DATETIME,
+    upd_user NVARCHAR(50)
+);
+
+CREATE TABLE vip_ticketsub (
+    id BIGINT NOT NULL PRIMARY KEY,
+    code BIGINT,
+    ticket_box VARCHAR(50),
+    ticket_code VARCHAR(50),
+    states INT,
+    sure INT,
+    byprg INT,
+    value DECIMAL(18,2),
+    ticktype_id BIGINT,
+    vipuser_id BIGINT,
+    begdate DATETIME,
+    enddate DATETIME,
+    ticket_used INT,
+    valid INT,
+    use_type INT,
+    use_date DATETIME,
+    use_depot_id BIGINT,
+    use_retail_id BIGINT,
+    cr_date DATETIME,
+    cr_name NVARCHAR(100),
+    upd_date DATETIME,
+    upd_user NVARCHAR(50)
+);
+
+CREATE TABLE VIP_TICKET_DEPOT (
+    CODE BIGINT,
+    DEPOT_ID BIGINT
+);
+
+CREATE TABLE VIP_TICKET_STYLE (
+    CODE BIGINT,
+    style_ID BIGINT
 );
 
 CREATE TABLE b_stock_share_records (
@@ -398,99 +816,6 @@ CREATE TABLE view_skfs (
     name NVARCHAR(50),
     byfcalc INT,
     by_set3 INT
-);
-
-CREATE TABLE u_order (
-    id BIGINT NOT NULL PRIMARY KEY,
-    code VARCHAR(50),
-    bill VARCHAR(100),
-    states INT,
-    selltype NVARCHAR(50),
-    salestype NVARCHAR(50),
-    d_type INT,
-    depot_id BIGINT,
-    setdepot_id BIGINT,
-    vipuser_id BIGINT,
-    viptype_id BIGINT,
-    customer_id BIGINT,
-    boxid INT,
-    emp_id BIGINT,
-    set_date DATETIME,
-    deliver_date DATETIME,
-    comment NVARCHAR(500),
-    reserve INT,
-    print_times INT,
-    cr_date DATETIME,
-    cr_name NVARCHAR(50),
-    cr_merchant NVARCHAR(50),
-    ec_order_code VARCHAR(100),
-    ec_sell_code VARCHAR(100),
-    ec_order_crdate DATETIME,
-    znums INT,
-    spsums DECIMAL(18,2),
-    xpsums DECIMAL(18,2),
-    jcsums DECIMAL(18,2),
-    jpsums DECIMAL(18,2),
-    ssums DECIMAL(18,2),
-    cxsums DECIMAL(18,2),
-    xjprice DECIMAL(18,2),
-    zlsums DECIMAL(18,2),
-    xssums DECIMAL(18,2),
-    zt_sums DECIMAL(18,2),
-    fcalcsums DECIMAL(18,2),
-    yhsums DECIMAL(18,2),
-    vip_balance DECIMAL(18,2),
-    vip_waysums DECIMAL(18,2),
-    retail_class NVARCHAR(50),
-    retail_weather NVARCHAR(50),
-    retail_temperature NVARCHAR(50),
-    retail_receipt NVARCHAR(50),
-    retail_card NVARCHAR(50),
-    use_balance DECIMAL(18,2),
-    use_waysums DECIMAL(18,2),
-    use_centum DECIMAL(18,2),
-    sums DECIMAL(18,2),
-    waysums DECIMAL(18,2),
-    check_states INT,
-    chk_date DATETIME,
-    chk_name VARCHAR(50),
-    chk_merchant NVARCHAR(50),
-    sure_date DATETIME,
-    sure_name VARCHAR(50),
-    sure_merchant NVARCHAR(50)
-);
-
-CREATE TABLE u_ordersub (
-    id BIGINT NOT NULL PRIMARY KEY,
-    code BIGINT,
-    states INT,
-    boxid INT IDENTITY(1,1),
-    clothing_id BIGINT,
-    style_id BIGINT,
-    color_id BIGINT,
-    nums INT,
-    j_cost DECIMAL(18,2),
-    j_price DECIMAL(18,2),
-    x_price DECIMAL(18,2),
-    discount DECIMAL(18,4),
-    s_price DECIMAL(18,2),
-    fcalcprice DECIMAL(18,2),
-    fssums DECIMAL(18,2),
-    fcalcsums DECIMAL(18,2),
-    back INT,
-    vipcentum DECIMAL(18,2),
-    vipdiscount DECIMAL(18,4),
-    vips_price DECIMAL(18,2),
-    salex_price DECIMAL(18,2),
-    salediscount DECIMAL(18,4),
-    sales_price DECIMAL(18,2),
-    comment NVARCHAR(500),
-    cr_name NVARCHAR(50),
-    cr_date DATETIME,
-    emp_id BIGINT,
-    t_dis DECIMAL(18,4),
-    t_price DECIMAL(18,2),
-    t_sums DECIMAL(18,2)
 );
 
 CREATE TABLE u_orderemp (
@@ -707,3 +1032,14 @@ CREATE TABLE u_msellstyle (
     discount DECIMAL(18,4),
     comment NVARCHAR(500)
 );
+GO
+CREATE VIEW view_vip_ticktype AS SELECT * FROM vip_ticktype
+GO
+CREATE VIEW view_vip_ticket AS SELECT * FROM vip_ticket
+GO
+CREATE VIEW view_vip_ticketsub AS SELECT * FROM vip_ticketsub
+GO
+CREATE VIEW view_b_depot AS SELECT * FROM b_depot
+GO
+CREATE VIEW view_u_retail AS SELECT * FROM u_retail
+GO

@@ -95,13 +95,13 @@ public class VipTests : JobTest
 
     private void History()
     {
-        Sql(@"insert into b_style (id, styleid) values (51, 'S01'); insert into b_color values (52, 'C01'); insert into b_size values (53, 'M');
+        Sql(@"insert into b_style (id, styleid) values (51, 'S01'); insert into b_color (id, colorid) values (52, 'C01'); insert into b_size (id, sizeid) values (53, 'M');
               insert into b_clothing (id, clothingid, style_id, color_id, size_id) values (54, 'S01C01M', 51, 52, 53);
               insert into u_retail (id, code, d_type, depot_id, vipuser_id, comment, sure, sure_date) values (61, 'R001', 0, 11, 41, '门店消费', 1, '2024-03-05 10:00'), (62, 'R002', 11, 11, 41, '内部', 1, '2024-03-06 10:00'), (63, 'R003', 0, 11, 41, null, 0, null);
               insert into u_retailsub (id, code, clothing_id, nums, s_price, fcalcprice) values (71, 61, 54, 2, 99.5, 90), (72, 62, 54, 1, 50, 50);
               insert into vip_jfchange (id, code, selltype, comment) values (81, 'J001', '门店', '手工'), (82, 'J002', 'next接口', null);
               insert into vip_balance (id, code, selltype) values (91, 'B001', '门店充值'), (92, 'B002', '线上充值');
-              insert into vip_account_records values (41, '2024-03-05 10:00', 0, 199, 0, 0, 61), (41, '2024-03-06 10:00', 0, 50, 0, 0, 62),
+              insert into vip_account_records (vipuser_id, sure_date, formtype, centum, balance, waysums, bill_id) values (41, '2024-03-05 10:00', 0, 199, 0, 0, 61), (41, '2024-03-06 10:00', 0, 50, 0, 0, 62),
                 (41, '2024-03-07 10:00', 1, 30, 0, 0, 81), (41, '2024-03-07 11:00', 1, 5, 0, 0, 82), (43, '2024-03-07 12:00', 1, 8, 0, 0, 81),
                 (41, '2024-03-08 10:00', 10, 0, 300, 30, 91), (41, '2024-03-08 11:00', 10, 0, 100, 0, 92), (41, '2024-03-09 10:00', 12, 0, -99.5, 0, 61)");
     }
