@@ -157,7 +157,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 //先删除子表用于存储过程的清空判断!jump订单明细
                 dal.delOrderSub(db, orderId);
 
-                // The line's SKU (b_clothing id) is the key the indent join below matches on.
+                // Each line written gets its own boxid, the key the indent join below matches on.
                 foreach (DbObject subDbobj in subArray)
                 {
                     var orderr = new
@@ -293,7 +293,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
             {
                 id = self.NewId,//--id Varchar(36)
                 states = t1.GetInt32("states"),//--
-                boxid = t1.GetValue("clothing_id"),//--boxid Varchar(36)
+                boxid = t1.GetValue("boxid"),//--boxid Varchar(36)
                 style_id = t1.GetString("style_id"),//--style_id
                 code = data.id,// --indent_id Varchar(36)
                 nums = t1.GetInt32("nums"),//--nums      int
@@ -304,10 +304,10 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 discount = t1.GetValue("discount"),//--discount decimal
                 comment = t1.GetValue("comment")
             }).ToList();
-            // Pairs each style row with its source order line by SKU. Duplicate SKUs in the
+            // Pairs each style row with its source order line by boxid. Duplicate boxids in the
             // order lines would pair every matching style row with every matching line, writing
             // more indent sub rows than there are order lines.
-            foreach (var sub in results.Join(orderDbArray, t1 => new { boxid = t1.boxid }, t2 => new { boxid = t2.GetValue("clothing_id") },
+            foreach (var sub in results.Join(orderDbArray, t1 => new { boxid = t1.boxid }, t2 => new { boxid = t2.GetValue("boxid") },
                 (t1, t2) => new
             {
                 id = self.NewId,
