@@ -23,6 +23,20 @@ namespace Cloud.Domain.BusinessLogic
                            FROM vip_balance b INNER JOIN vip_balancesub s ON s.code = b.id WHERE b.id = @id AND b.usesure = 1");
         }
 
+        /// <summary>A posted retail slip of a member: its real-sales value times the card type's
+        /// points rate (vip_type.p1004, 1 when unset) as points, movement type 0; the stored and
+        /// gift value it used, type 12; its real-sales value added to the member's spending.</summary>
+        public void RetailSure(DbBase db, string id)
+        {
+            Post(db, id, @"SELECT a.vipuser_id, 0 AS formtype, ISNULL(a.fcalcsums, 0) * ISNULL(t.p1004, 1) AS centum, 0 AS balance, 0 AS waysums
+                           FROM u_retail a LEFT JOIN vip_user u ON u.id = a.vipuser_id LEFT JOIN vip_cardvip c ON c.id = u.vipcard_id
+                               LEFT JOIN vip_type t ON t.id = c.viptype_id WHERE a.id = @id AND ISNULL(a.vipuser_id, '') <> ''
+                           UNION ALL SELECT vipuser_id, 12, 0, -ISNULL(use_balance, 0), -ISNULL(use_waysums, 0) FROM u_retail
+                           WHERE id = @id AND ISNULL(vipuser_id, '') <> '' AND (ISNULL(use_balance, 0) <> 0 OR ISNULL(use_waysums, 0) <> 0)");
+            db.Execute(@"UPDATE vip_account SET sssums = ISNULL(sssums, 0) + (SELECT ISNULL(fcalcsums, 0) FROM u_retail WHERE id = @id)
+                         WHERE vipuser_id = (SELECT vipuser_id FROM u_retail WHERE id = @id)", new { id });
+        }
+
         private static void Post(DbBase db, string id, string lines)
         {
             foreach (DbObject line in db.Query(lines, new { id }))
