@@ -11,24 +11,18 @@ namespace Cloud.DataService.BusinessLogic
     {
         public DSQuota(CloudParamEntity p) { }
 
-        public void ChkSure(DbBase db, string id, DateTime date, string comment) { Set(db, "u_quota", id, "chk_sure = 1", "ISNULL(chk_sure, 0) = 0", "配货单不存在或已审核!"); }
+        public void ChkSure(DbBase db, string id, DateTime date, string comment) { FormFlags.Set(db, "u_quota", id, "chk_sure = 1", "ISNULL(chk_sure, 0) = 0", "配货单不存在或已审核!"); }
 
-        public void Sure(DbBase db, string id, DateTime date, string comment) { Set(db, "u_quota", id, "sure = 1", "chk_sure = 1 AND ISNULL(sure, 0) = 0", "配货单未审核或已登帐!"); }
-
-        internal static void Set(DbBase db, string table, string id, string set, string state, string message)
-        {
-            if (db.Execute("UPDATE " + table + " SET " + set + " WHERE id = @id AND " + state, new { id }) == 0)
-                throw new ResultException(message);
-        }
+        public void Sure(DbBase db, string id, DateTime date, string comment) { FormFlags.Set(db, "u_quota", id, "sure = 1", "chk_sure = 1 AND ISNULL(sure, 0) = 0", "配货单未审核或已登帐!"); }
     }
 
     public class DSInventory
     {
         public DSInventory(CloudParamEntity p) { }
 
-        public void Chksure(DbBase db, string id, DateTime date, string comment) { DSQuota.Set(db, "u_inventory", id, "chk_sure = 1", "ISNULL(chk_sure, 0) = 0", "盘点单不存在或已审核!"); }
+        public void Chksure(DbBase db, string id, DateTime date, string comment) { FormFlags.Set(db, "u_inventory", id, "chk_sure = 1", "ISNULL(chk_sure, 0) = 0", "盘点单不存在或已审核!"); }
 
-        public void Sure(DbBase db, string id, DateTime date, string comment) { DSQuota.Set(db, "u_inventory", id, "sure = 1", "chk_sure = 1 AND ISNULL(sure, 0) = 0", "盘点单未审核或已登帐!"); }
+        public void Sure(DbBase db, string id, DateTime date, string comment) { FormFlags.Set(db, "u_inventory", id, "sure = 1", "chk_sure = 1 AND ISNULL(sure, 0) = 0", "盘点单未审核或已登帐!"); }
     }
 
     public class DSFormPublic

@@ -46,7 +46,10 @@ namespace Cloud.Domain.BusinessLogic.formchksure
 
         public void Sure(DbBase db) { FormFlags.Set(db, "vip_balance", entity.id, "usesure = 1", "chksure = 1 AND ISNULL(usesure, 0) = 0", "充值单未审核或已确认!"); }
     }
+}
 
+namespace Cloud.Public
+{
     internal static class FormFlags
     {
         /// <summary>Sets a document's flag when it is in the state the step needs; else refuses.</summary>
