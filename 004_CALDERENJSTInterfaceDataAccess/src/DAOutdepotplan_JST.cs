@@ -24,7 +24,7 @@ WHERE a.id=@id", args);
         /// </summary>
         public bool ChkWmsDpt(DbBase db, string depot_id)
         {
-            return ((DbFactory)db).ExistsSql("SELECT 1 FROM b_depot WHERE id=@depot_id AND ISNULL(ec_wms,0)=1", new { depot_id = depot_id });
+            return new DASell_JST().ChkWmsDpt(db, depot_id);
         }
 
         /// <summary>

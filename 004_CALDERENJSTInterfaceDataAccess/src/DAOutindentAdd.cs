@@ -48,16 +48,7 @@ WHERE a.order_key=@order_key AND a.io_id=@io_id AND ISNULL(a.isout,0)=0", p);
         /// <summary>
         /// 退货款式明细：按款式汇总，价格取款式资料
         /// </summary>
-        public DbArray Get_JST_RetSellStyle(DbBase db, DbObject p)
-        {
-            return ((DbFactory)db).Query(@"SELECT b.style_id,ROW_NUMBER() OVER (ORDER BY b.style_id) AS boxid,SUM(a.nums) AS nums,MAX(c.j_cost) AS j_cost,MAX(c.j_price) AS j_price,MAX(c.x_price) AS x_price,
-    CASE WHEN MAX(c.x_price)>0 THEN CAST(MAX(a.s_price) AS DECIMAL(18,4))/MAX(c.x_price) ELSE 1 END AS discount,MAX(a.s_price) AS s_price
-FROM c_jst_refundsub a
-INNER JOIN b_clothing b ON a.clothingid=b.clothingid
-INNER JOIN b_style c ON b.style_id=c.id
-WHERE a.order_key=@order_key AND a.io_id=@io_id
-GROUP BY b.style_id", p);
-        }
+        public DbArray Get_JST_RetSellStyle(DbBase db, DbObject p) { return DASellAdd.SourceStyles(db, "c_jst_refundsub", p); }
 
         public void Add_u_outindentsetstyle(DbBase db, object p)
         {
@@ -68,15 +59,7 @@ VALUES (@id,@parent_id,@boxid,@style_id,@nums,@j_cost,@j_price,@x_price,@discoun
         /// <summary>
         /// 退货SKU明细
         /// </summary>
-        public DbArray Get_JST_RetSellSub(DbBase db, DbObject p)
-        {
-            return ((DbFactory)db).Query(@"SELECT b.style_id,b.id AS clothing_id,a.nums,c.j_cost,c.j_price,c.x_price,
-    CASE WHEN c.x_price>0 THEN CAST(a.s_price AS DECIMAL(18,4))/c.x_price ELSE 1 END AS discount,a.s_price
-FROM c_jst_refundsub a
-INNER JOIN b_clothing b ON a.clothingid=b.clothingid
-INNER JOIN b_style c ON b.style_id=c.id
-WHERE a.order_key=@order_key AND a.io_id=@io_id", p);
-        }
+        public DbArray Get_JST_RetSellSub(DbBase db, DbObject p) { return DASellAdd.SourceSkus(db, "c_jst_refundsub", p); }
 
         public void Add_u_outindentsetsub(DbBase db, object p)
         {

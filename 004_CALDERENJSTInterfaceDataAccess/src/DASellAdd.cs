@@ -52,11 +52,16 @@ VALUES (@id,@bill,@code,@bill_type,@d_type,@selltype,@salestype,@setmerchant_id,
         /// <summary>
         /// 销售出库款式明细：按款式汇总，价格取款式资料
         /// </summary>
-        public DbArray Get_JST_SellStyle(DbBase db, DbObject p)
+        public DbArray Get_JST_SellStyle(DbBase db, DbObject p) { return SourceStyles(db, "c_jst_selloutsub", p); }
+
+        /// <summary>
+        /// 待处理记录的款式明细(按款式汇总,价格取款式资料),取自其明细表 lines
+        /// </summary>
+        internal static DbArray SourceStyles(DbBase db, string lines, DbObject p)
         {
             return ((DbFactory)db).Query(@"SELECT b.style_id,ROW_NUMBER() OVER (ORDER BY b.style_id) AS boxid,SUM(a.nums) AS nums,MAX(c.j_cost) AS j_cost,MAX(c.j_price) AS j_price,MAX(c.x_price) AS x_price,
     CASE WHEN MAX(c.x_price)>0 THEN CAST(MAX(a.s_price) AS DECIMAL(18,4))/MAX(c.x_price) ELSE 1 END AS discount,MAX(a.s_price) AS s_price
-FROM c_jst_selloutsub a
+FROM " + lines + @" a
 INNER JOIN b_clothing b ON a.clothingid=b.clothingid
 INNER JOIN b_style c ON b.style_id=c.id
 WHERE a.order_key=@order_key AND a.io_id=@io_id
@@ -72,11 +77,16 @@ VALUES (@id,@parent_id,@boxid,@style_id,@nums,@j_cost,@j_price,@x_price,@discoun
         /// <summary>
         /// 销售出库SKU明细
         /// </summary>
-        public DbArray Get_JST_SellSku(DbBase db, DbObject p)
+        public DbArray Get_JST_SellSku(DbBase db, DbObject p) { return SourceSkus(db, "c_jst_selloutsub", p); }
+
+        /// <summary>
+        /// 待处理记录的SKU明细,取自其明细表 lines
+        /// </summary>
+        internal static DbArray SourceSkus(DbBase db, string lines, DbObject p)
         {
             return ((DbFactory)db).Query(@"SELECT b.style_id,b.id AS clothing_id,a.nums,c.j_cost,c.j_price,c.x_price,
     CASE WHEN c.x_price>0 THEN CAST(a.s_price AS DECIMAL(18,4))/c.x_price ELSE 1 END AS discount,a.s_price
-FROM c_jst_selloutsub a
+FROM " + lines + @" a
 INNER JOIN b_clothing b ON a.clothingid=b.clothingid
 INNER JOIN b_style c ON b.style_id=c.id
 WHERE a.order_key=@order_key AND a.io_id=@io_id", p);
