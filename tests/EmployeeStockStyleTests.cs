@@ -15,7 +15,7 @@ public class EmployeeStockStyleTests : JobTest
               insert into b_style (id, styleid, s_name, j_price, x_price, ec_next_set, st_dl, st_xl, cr_date, image_url) values
                 (101, 'S01', '衬衫', 199, 159, 1, '上装', '衬衫类', '2024-03-05 10:20:30', 's01.jpg'), (102, 'S02', '裤子', 299, 0, 0, null, null, null, null);
               insert into b_clothing (id, clothingid, oldclothing, styleid, colorid, sizeid) values
-                (1001, 'S01-R-M', 'OLD1', 'S01', 'R', 'M'), (1002, 'S01-R-L', null, 'S01', 'R', 'L'), (2001, 'S02-B-M', null, 'S02', 'B', 'M');
+                (1001, 'S01-R-M', 'OLD1', 'S01', 'R', 'M'), (1002, 'S01-R-L', '', 'S01', 'R', 'L'), (2001, 'S02-B-M', null, 'S02', 'B', 'M');
               insert into view_b_stock (clothing_id, depot_id, k_num, p_num) values
                 (1001, 11, 5, 3), (1001, 12, 2, 1), (1001, 13, 7, 7), (1002, 11, 4, 4), (2001, 11, 9, 9);
               insert into brilaro_V_GoodsAttribute values ('st_dl', '款式大类', 1, 1, 1), ('st_xl', '款式小类', 1, 1, 2), ('st_type', '类型', 1, 0, 3);
@@ -94,6 +94,7 @@ public class EmployeeStockStyleTests : JobTest
     [Fact]
     public void DepotSkuListsEachListedSkuPerStore()
     {
+        // S01-R-L, not asked for, has an empty old code: an empty string is found nowhere
         var r = Data(Call("next.stock.item.depotsku", new { sku = "S01-R-M,S02-B-M" }));
         Assert.Equal(new[] { "S01-R-M:A01:3", "S01-R-M:A02:1" }, r.Select(x => x["sku"] + ":" + x["depotid"] + ":" + x["k_num"]));
     }

@@ -53,17 +53,18 @@ public class InoutWaterTests : JobTest
         Assert.Equal(new[] { "7001", "MK001", "88", "1", "1", "2", "1", "1", "1001", "5", "590", "180", "800", "280" },
             Cols(doc, "cz_id cz_code supplier_id depot_id merchant_id states chk_sure sure sure_user znums spsums jcsums xpsums jpsums"));
         // the factory order's price replaces JST's for its SKU
-        Assert.Equal(new[] { "L00001|101|70|0.7", "L00002|103|150|0.75" }, Sql("select b.[index] || '|' || a.clothing_id || '|' || a.s_price || '|' || b.discount as x from u_indepotsub a join u_indepotstyle b on a.u_style_id = b.id order by b.[index]").Select(x => x.GetString("x")));
+        Assert.Equal(new[] { "L00001|101|70|0.7", "L00002|103|150|0.75" }, Sql("select b.[index], a.clothing_id, a.s_price, b.discount from u_indepotsub a join u_indepotstyle b on a.u_style_id = b.id order by b.[index]").Select(x => string.Join("|", Cols(x, "index clothing_id s_price discount"))));
         Assert.Equal(new[] { "101|2", "103|3" }, Sql("select clothing_id || '|' || k_num as x from view_b_stock where depot_id = 1 order by clothing_id").Select(x => x.GetString("x")));
     }
 
     [Fact]
     public void FreightGoesIntoTheCostWhenAskedAndWithoutASupplierNothingIsReceived()
     {
-        Pending("K1", null, "采购进仓", "SKU-M 2 80, SKU2-M 3 150", depot: 1, supplier: 88, freight: 10);
+        // 12.00 over 8 pieces: 1.5 a piece, divided as a decimal
+        Pending("K1", null, "采购进仓", "SKU-M 2 80, SKU2-M 6 150", depot: 1, supplier: 88, freight: 12);
         Pending("K2", null, "采购进仓", "SKU-M 1 80", depot: 1);
         Assert.Equal("处理完成,本次共获取2,成功1,失败1,跳过0", Run("1").Value);
-        Assert.Equal(new[] { "32", "42" }, Sql("select j_cost from u_indepotsub order by clothing_id").Select(x => x.GetString("j_cost")));
+        Assert.Equal(new[] { "31.5", "41.5" }, Sql("select j_cost from u_indepotsub order by clothing_id").Select(x => x.GetString("j_cost")));
         Assert.Equal(new[] { "-3|供应商无效", "供应商无效" }, Marked("K2"));
     }
 
@@ -93,7 +94,7 @@ public class InoutWaterTests : JobTest
         Run();
         Assert.Equal(new[] { "1|FH001", "发货单生成成功!" }, Marked("K3"));
         Assert.Equal(new[] { "JK3", "配货", "3", "230", "1", "1", "李四", "u01" }, Cols(Row("select * from u_sell"), "bill selltype znums spsums chk_sure sure chk_name sure_user"));
-        Assert.Equal(new[] { "101|2|75", "102|1|80" }, Sql("select clothing_id || '|' || nums || '|' || s_price as x from u_sellsub order by clothing_id").Select(x => x.GetString("x")));
+        Assert.Equal(new[] { "101|2|75", "102|1|80" }, Sql("select clothing_id, nums, s_price from u_sellsub order by clothing_id").Select(x => string.Join("|", Cols(x, "clothing_id nums s_price"))));
         // closed by the job's background task, which the host lets finish
         Assert.Equal("1", Row("select ov_sure from u_quota").GetString("ov_sure"));
     }
@@ -153,7 +154,7 @@ public class InoutWaterTests : JobTest
         var move = Row("select * from u_move");
         Assert.Equal(new[] { "1|" + move.GetString("code"), "同区调拨单生成成功!" }, Marked("K5"));
         Assert.Equal(new[] { "7601", "0", "1", "2", "1", "60", "1", "1", "1", "1" }, Cols(move, "cz_id d_type setdepot_id depot_id znums spsums chk_sure sure getchk_sure get_sure"));
-        Assert.Equal("L00001|101|60", Row("select b.code || '|' || a.clothing_id || '|' || a.s_price as x from u_movesub a join u_movestyle b on a.movestyle_id = b.id").GetString("x"));
+        Assert.Equal("L00001|101|60", string.Join("|", Cols(Row("select b.code, a.clothing_id, a.s_price from u_movesub a join u_movestyle b on a.movestyle_id = b.id"), "code clothing_id s_price")));
         Assert.Empty(Sql("select id from u_logistics"));
         Assert.Equal("1", Row("select ov_sure from u_moveplan").GetString("ov_sure"));
     }

@@ -38,7 +38,8 @@ public class SellPickIndentTests : JobTest
         Assert.Equal("N001:7:1:1", quota["bill"] + ":" + quota["d_type"] + ":" + quota["chk_sure"] + ":" + quota["sure"]);
         Assert.Equal("N001:7:0:3:545:True", sell["bill"] + ":" + sell["d_type"] + ":" + sell["chk_sure"] + ":" + sell["znums"] + ":" + sell["spsums"] + ":" + sell["autoprint"]);
         Assert.Equal(quota["id"], sell["cz_id"]);
-        Assert.Equal("140:280", Row("select fcalcprice || ':' || fcalcsums as v from u_ordersub where clothing_id = 1001")["v"]);
+        var line = Row("select fcalcprice, fcalcsums from u_ordersub where clothing_id = 1001");
+        Assert.Equal("140:280", line["fcalcprice"] + ":" + line["fcalcsums"]);
         Assert.Equal(2L, Row("select count(*) as n from u_sellsub where code = " + sell["id"])["n"]);
         Assert.Equal(0, Row("select states from u_sellpick where code = " + sell["id"]).GetInt32("states"));
         Assert.Equal(1L, Row("select count(*) as n from u_form_ref where code = " + quota["id"] + " and reftype = 1013 and dtype = 1012")["n"]);

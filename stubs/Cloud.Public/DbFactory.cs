@@ -45,9 +45,11 @@ namespace Cloud.Public
             Connection = new SqliteConnection(connectionString);
             Connection.Open();
             Connection.CreateFunction("func_newid", () => BaseBusiness.NextId());
-            new SqliteCommand("PRAGMA journal_mode=WAL; PRAGMA busy_timeout=30000;", Connection).ExecuteNonQuery();
+            // a new file gets its schema once: the connection that first holds the write lock creates it
+            new SqliteCommand("PRAGMA journal_mode=WAL; PRAGMA busy_timeout=30000; BEGIN IMMEDIATE;", Connection).ExecuteNonQuery();
             if (Convert.ToInt64(new SqliteCommand("SELECT COUNT(*) FROM sqlite_master", Connection).ExecuteScalar()) == 0)
                 CreateSchema();
+            new SqliteCommand("COMMIT", Connection).ExecuteNonQuery();
         }
 
         private void CreateSchema()

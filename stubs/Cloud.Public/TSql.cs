@@ -201,6 +201,10 @@ namespace Cloud.Public
             int close = Close(t, open);
             // a column list may end with a comma
             if (Prev(t, close) is int p && t[p].IsSym(",")) t = t.Take(p).Concat(t.Skip(p + 1)).ToList();
+            // a DECIMAL, NUMERIC or MONEY column keeps a whole value as a real number, so that it
+            // divides as a decimal (SQLite's NUMERIC affinity stores 12.00 as the integer 12)
+            t = t.Select((k, j) => k.Kind == TokKind.Word && j > open && j < close && new[] { "DECIMAL", "NUMERIC", "MONEY", "SMALLMONEY" }.Contains(k.Up)
+                && Prev(t, j) is int c && t[c].Kind == TokKind.Word ? new Tok(TokKind.Word, k.Text + " REAL", k.Up) : k).ToList();
             string table = t[name].Kind == TokKind.Temp ? "CREATE TEMP TABLE " : "CREATE TABLE ";
             return table + t[name].Text + " " + Emit(t, Next(t, name).Value, t.Count);
         }
@@ -337,7 +341,8 @@ namespace Cloud.Public
                 case "LEN": return "length(" + E(a[0]) + ")";
                 case "SUBSTRING": return "substr(" + string.Join(", ", a.Select(E)) + ")";
                 case "RIGHT": return "substr(" + E(a[0]) + ", -(" + E(a[1]) + "))";
-                case "CHARINDEX": return "instr(" + E(a[1]) + ", " + E(a[0]) + ")";
+                // an empty string is found nowhere (SQLite's instr finds it at 1)
+                case "CHARINDEX": return "(CASE WHEN " + E(a[0]) + " = '' THEN 0 ELSE instr(" + E(a[1]) + ", " + E(a[0]) + ") END)";
                 case "OBJECT_ID":
                     {
                         string n = E(a[0]).Trim('\'');
