@@ -84,6 +84,15 @@ public class JstBatchTests : JobTest
     }
 
     [Fact]
+    public void EachReturnReceiptCopiesOnlyItsOwnDispatchLines()
+    {
+        Sql("insert into c_jst_refundsub values ('RK2', '2002', 'SKU-L', 2, 80)");
+        Ran("BLOutindentAdd.JSTOutindentSource", 2, 0);
+        Assert.Equal(new[] { "3:3", "2:2" }, Sql("select znums, (select sum(nums) from u_outindentsub s where s.code = h.id) as n from u_outindent h order by znums desc")
+            .Select(x => x.GetString("znums") + ":" + x.GetString("n")));
+    }
+
+    [Fact]
     public void ReturnWithoutItsUserStaysPending()
     {
         Sql("update c_jst_refund set cr_user = null");

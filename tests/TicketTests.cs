@@ -70,6 +70,9 @@ public class TicketTests : JobTest
         Assert.True(Call("next.ticket.edit.take", new { ticket_code = "NC1", depotid = "二号店", use_date = "2024-05-01 12:00:00" }).Success);
         var s = Data(Call("next.ticket.get.state", new { ticket_code = "NC1" }));
         Assert.Equal(("已使用", "A02", "2024-05-01 12:00:00"), ((string)s["getsure_desc"], (string)s["getdepotid"], (string)s["getdate"]));
+        // a used coupon is neither taken again nor given away
+        Assert.Equal("此券不存在或已使用,请核查!", Call("next.ticket.edit.take", new { ticket_code = "NC1", depotid = "A01", use_date = "2024-05-02" }).MessageInfo);
+        Assert.False(Call("next.ticket.vip.giftgiving", new { vipcode = "V002", ticket_code = "NC1" }).Success);
         Assert.Equal("此券不存在或已使用,请核查!", Call("next.ticket.edit.take", new { ticket_code = "NC3", depotid = "A01", use_date = "2024-05-01" }).MessageInfo);
         Assert.Equal("此券已使用!", Call("next.ticket.edit.take", new { ticket_code = "XX", depotid = "A01", use_date = "2024-05-01" }).MessageInfo);
     }

@@ -42,8 +42,9 @@ public class VipTests : JobTest
     [Fact]
     public void RegisterRejectsDuplicatesUnknownTypeGuideAndStore()
     {
-        Assert.Equal("此会员手机号码已经存在！", Call("next.vip.add.vipadd", new { vipcode = "138002", mobtel = "138099", viptypeid = "GOLD" }).MessageInfo);
-        Assert.Equal("此会员VIP卡档案已经存在！", Call("next.vip.add.vipadd", new { vipcode = "V001", mobtel = "138099", viptypeid = "GOLD" }).MessageInfo);
+        Assert.Equal("此会员手机号码已经存在！", Call("next.vip.add.vipadd", new { vipcode = "V099", mobtel = "138002", viptypeid = "GOLD" }).MessageInfo);
+        Sql("insert into vip_cardvip (id, code) values (45, 'V050')");
+        Assert.Equal("此会员VIP卡档案已经存在！", Call("next.vip.add.vipadd", new { vipcode = "V050", mobtel = "138099", viptypeid = "GOLD" }).MessageInfo);
         Assert.Equal("卡类型档案不存在,请核查!", Call("next.vip.add.vipadd", new { vipcode = "V009", mobtel = "138009", viptypeid = "NONE" }).MessageInfo);
         Assert.Equal("导购不存在,请核查!", Call("next.vip.add.vipadd", new { vipcode = "V009", mobtel = "138009", viptypeid = "GOLD", employeeid = "E99" }).MessageInfo);
         Sql("delete from b_depot where id = 12");

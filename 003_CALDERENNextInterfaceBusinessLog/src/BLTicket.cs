@@ -506,6 +506,7 @@ CREATE TABLE #temp1(styleid VARCHAR(1000));
                 var takeinfo = new
                 {
                     states = EnumTicketStates.YY,
+                    sure = 1,
                     use_type = 1,
                     use_depot_id = depotinfo.GetString("id"),
                     use_date = this.self.GetDbObject.GetValue("use_date"),

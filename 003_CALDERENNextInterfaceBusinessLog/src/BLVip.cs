@@ -48,8 +48,8 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 DAEmployee daemp=new DAEmployee();
 
                 var para = new {
-                    mobtel=this.self.GetDbObject.GetValue("vipcode"),
-                    vipcode=this.self.GetDbObject.GetValue("mobtel")
+                    mobtel=this.self.GetDbObject.GetValue("mobtel"),
+                    vipcode=this.self.GetDbObject.GetValue("vipcode")
                 };
 
                  // Duplicates are checked by phone number and by card, before the card type and
@@ -60,7 +60,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                      return entity;
                  }
 
-                 if (davip.GetVipCard(dataBase, para))
+                 if (davip.GetVipCard(dataBase, new { mobtel = para.vipcode }))
                  {
                      entity.MessageInfo = "此会员VIP卡档案已经存在！";
                      return entity;

@@ -97,7 +97,8 @@ INSERT INTO u_outindentsub (id,code,u_style_id,clothing_id,nums,j_cost,j_price,x
 SELECT dbo.func_newid(),@outid,c.id,a.clothing_id,a.nums,a.j_cost,a.j_price,a.x_price,a.discount,a.s_price,a.comment
 FROM u_outindentsetsub a
 INNER JOIN u_outindentsetstyle b ON a.u_style_id=b.id
-INNER JOIN u_outindentstyle c ON c.code=@outid AND c.[index]=b.[index]", new { setid = outindentsetId, outid = outindentId });
+INNER JOIN u_outindentstyle c ON c.code=@outid AND c.[index]=b.[index]
+WHERE a.code=@setid", new { setid = outindentsetId, outid = outindentId });
         }
     }
 }
