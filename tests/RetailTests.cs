@@ -74,30 +74,22 @@ public class RetailTests : JobTest
         Assert.Empty(Sent());
     }
 
-    [Fact]
-    public void StockShareChangeOccupiesOnceABillAndBarcode()
-    {
-        Assert.True(Call("next.order.stockshare.change", new { orderid = "NX1", clothingid = "SKU1", nums = 3 }).Success);
-        Assert.Equal(new[] { "NEXT订单-占用 NX1 101 3" }, Sent());
-        Sql("insert into b_stock_share_records values ('NX1', 'NEXT订单-占用', 101)");
-        Assert.Throws<Exception>(() => Call("next.order.stockshare.change", new { orderid = "NX1", clothingid = "SKU1", nums = 3 }));
-        Assert.Equal(new[] { "NEXT订单-占用失败 同一个订单同一个条码 不允许重复占用！ NX1 101" }, Log(1));
-        Assert.Single(Sent());
-    }
+    private CloudDataEntity Change(int nums) { return Call("next.order.stockshare.change", new { orderid = "NX1", clothingid = "SKU1", nums }); }
 
     [Fact]
-    public void DeductionNeedsAnOccupationAndHappensOnce()
+    public void StockShareOccupiesOnceThenDeductsOnce()
     {
-        Assert.True(Call("next.order.stockshare.change", new { orderid = "NX1", clothingid = "SKU1", nums = -2 }).Success);
+        Assert.True(Change(-2).Success);
         Assert.Equal(new[] { "NEXT订单-核减失败 没有占用不允许核减 NX1 101" }, Log(1));
-        Sql("insert into b_stock_share_records values ('NX1', 'NEXT订单-占用', 101)");
-        Call("next.order.stockshare.change", new { orderid = "NX1", clothingid = "SKU1", nums = -2 });
-        Assert.Equal(new[] { "NEXT订单-核减 NX1 101 -2" }, Sent());
+        Assert.True(Change(3).Success);
+        Assert.Equal("同一个订单同一个条码 不允许重复占用！", Assert.Throws<Exception>(() => Change(3)).Message);
+        Assert.True(Change(-2).Success);
         Assert.Equal(new[] { "NX1 101 -2" }, Rows("select billcode, clothingid, nums from c_next_stockshare_hjhistory"));
-        Sql("insert into b_stock_share_records values ('NX1', 'NEXT订单-核减', 101)");
-        Call("next.order.stockshare.change", new { orderid = "NX1", clothingid = "SKU1", nums = -2 });
-        Assert.Contains("NEXT订单-核减失败 不允许重复核减 NX1 101", Log(2));
-        Assert.Single(Sent());
+        Change(-2);
+        Assert.Contains("NEXT订单-核减失败 不允许重复核减 NX1 101", Log(3));
+        Assert.Equal(new[] { "NEXT订单-占用 NX1 101 3", "NEXT订单-核减 NX1 101 -2" }, Sent());
+        // the stock-share service records what each message books
+        Assert.Equal(new[] { "NX1 NEXT订单-占用 101", "NX1 NEXT订单-核减 101" }, Rows("select bill_code, itemname, clothing_id from b_stock_share_records"));
     }
 
     private CloudDataEntity Wholesale(string bill, string employeid = "E01", string mobtel = "138001")

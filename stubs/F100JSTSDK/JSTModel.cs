@@ -1,19 +1,18 @@
 // Stand-in for the JST (聚水潭) open-API client SDK (F100JSTSDK): the web service cannot be had
 // here, so each upload is answered as the service answers it. The request is serialized to JSON
 // (postValues), the credentials and the fields the request must carry are checked, and the answer
-// is a new JST id from a counter or a failure message. No address is called.
+// is a new JST id from a counter or a failure message. No address is called. The counter is kept in
+// the stand-in database (stub_jst_id), so that no run gives an id twice.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Threading;
+using Cloud.Public;
 using Newtonsoft.Json;
 
 namespace F100JSTSDK
 {
     public class JSTModel
     {
-        /// <summary>The service's id counter, started from the clock so that ids stay new across runs.</summary>
-        private static int lastId = (int)(DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 1000000000);
         private readonly string host, partnerId, key, token;
 
         public JSTModel(string host, string partnerId, string key, string token)
@@ -85,7 +84,20 @@ namespace F100JSTSDK
             return null;
         }
 
-        private static int NextId() { return Interlocked.Increment(ref lastId); }
+        /// <summary>The id after the last one given, in this run or an earlier one.</summary>
+        private static int NextId()
+        {
+            using (var db = new DbBase(ConfigHelper.GetValue("DbBase")))
+            {
+                db.BeginTransaction();
+                db.Execute(@"IF OBJECT_ID('stub_jst_id') IS NULL CREATE TABLE stub_jst_id (id INT)
+                             IF NOT EXISTS (SELECT 1 FROM stub_jst_id) INSERT INTO stub_jst_id VALUES (0)
+                             UPDATE stub_jst_id SET id = id + 1", null);
+                int id = db.QueryItem("SELECT id FROM stub_jst_id", null).GetInt32("id");
+                db.Commit();
+                return id;
+            }
+        }
     }
 
     public class JSTResponse
