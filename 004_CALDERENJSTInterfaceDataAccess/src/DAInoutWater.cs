@@ -77,6 +77,12 @@ UPDATE " + style + @" SET discount=CASE WHEN x_price>0 THEN CAST(s_price AS DECI
 FROM " + sub + " WHERE code=@id", new { id = id });
         }
 
+        /// <summary>Drops a document's SKU and style lines whose quantity is 0.</summary>
+        private void DeleteZeroLines(DbBase db, string sub, string style, string id)
+        {
+            ((DbFactory)db).Execute("DELETE FROM " + sub + " WHERE code=@id AND ISNULL(nums,0)=0\nDELETE FROM " + style + " WHERE code=@id AND ISNULL(nums,0)=0", new { id = id });
+        }
+
         /// <summary>
         /// 审核(states=1,chk_sure)或登帐(states=2,sure)
         /// </summary>
@@ -126,11 +132,7 @@ WHERE a.order_key=@order_key AND a.io_id=@io_id AND ISNULL(a.issell,0)=@issell",
 
         public void UpdateIndepotSummany(DbBase db, object p, string id) { ((DbFactory)db).Update("u_indepot", p, new { id = id }); }
 
-        public void DeleteInDepotSubByNumsInZero(DbBase db, string id)
-        {
-            ((DbFactory)db).Execute(@"DELETE FROM u_indepotsub WHERE code=@id AND ISNULL(nums,0)=0
-DELETE FROM u_indepotstyle WHERE code=@id AND ISNULL(nums,0)=0", new { id = id });
-        }
+        public void DeleteInDepotSubByNumsInZero(DbBase db, string id) { DeleteZeroLines(db, "u_indepotsub", "u_indepotstyle", id); }
         #endregion
 
         #region 出厂单
@@ -149,13 +151,7 @@ WHERE a.order_key=@order_key AND a.io_id=@io_id AND ISNULL(a.issell,0)=@issell",
         /// <summary>
         /// 采购退货：无通知单，供应商取流水
         /// </summary>
-        public DbObject GetOutdepotByNone(DbBase db, string order_key, string io_id, int issell)
-        {
-            return ((DbFactory)db).QueryItem(@"SELECT a.bill,a.type AS selltype,a.depot_id,d.merchant_id,a.supplier_id,a.set_date,a.comment,a.cr_date,a.cr_user,a.cr_name
-FROM c_jst_inout a
-INNER JOIN b_depot d ON a.depot_id=d.id
-WHERE a.order_key=@order_key AND a.io_id=@io_id AND ISNULL(a.issell,0)=@issell", new { order_key = order_key, io_id = io_id, issell = issell });
-        }
+        public DbObject GetOutdepotByNone(DbBase db, string order_key, string io_id, int issell) { return GetIndepotByNone(db, order_key, io_id, issell); }
 
         public void AddOutdepot(DbBase db, object p) { ((DbFactory)db).Insert("u_outdepot", p); }
 
@@ -173,11 +169,7 @@ WHERE a.order_key=@order_key AND a.io_id=@io_id AND ISNULL(a.issell,0)=@issell",
 
         public void UpdateOutdepotSummany(DbBase db, object p, string id) { ((DbFactory)db).Update("u_outdepot", p, new { id = id }); }
 
-        public void DeleteOutDepotSubByNumsInZero(DbBase db, string id)
-        {
-            ((DbFactory)db).Execute(@"DELETE FROM u_outdepotsub WHERE code=@id AND ISNULL(nums,0)=0
-DELETE FROM u_outdepotstyle WHERE code=@id AND ISNULL(nums,0)=0", new { id = id });
-        }
+        public void DeleteOutDepotSubByNumsInZero(DbBase db, string id) { DeleteZeroLines(db, "u_outdepotsub", "u_outdepotstyle", id); }
         #endregion
 
         #region 发货单
