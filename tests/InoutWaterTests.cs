@@ -131,13 +131,14 @@ public class InoutWaterTests : JobTest
     }
 
     [Fact]
-    public void OtherReturnWithADifferenceDeliveryAlreadyMadeIsSkippedAfterPosting()
+    public void OtherReturnWithADifferenceDeliveryAlreadyMadeIsSkippedWithoutPosting()
     {
         ReturnReceipt();
         Sql("insert into u_sell (id, code, cz_id, d_type) values (9, 'CY1', 7501, -1)");
         Assert.Equal("处理完成,本次共获取1,成功0,失败0,跳过1", Run().Value);
         Assert.Equal(new[] { "0|已生成差异处理单据，不允许此操作！", "已生成差异处理单据，不允许此操作！" }, Marked("K4"));
-        Assert.Equal("1", Row("select sure from u_outindent").GetString("sure"));
+        Assert.Equal("0", Row("select sure from u_outindent").GetString("sure"));
+        Assert.Empty(Sql("select id from u_outindentsub"));
         Assert.Single(Sql("select id from u_sell"));
     }
 
@@ -181,14 +182,18 @@ public class InoutWaterTests : JobTest
         Pending("K8", null, "调拨出", "SKU-M 1 80", depot: 3, setdepot: 1, modified: DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         Pending("K9", null, "调拨出", "SKU-M 1 80", depot: 2, setdepot: 1, modified: DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss"));
         Pending("K10", "DB003", "调拨出", "SKU-M 1 80");
-        Sql("update c_jst_inout set set_date = '2024-04-30' where order_key = 'K10'");
-        Assert.Equal("处理完成,本次共获取4,成功1,失败0,跳过3", Run().Value);
+        // out of a store, then out of a warehouse whose period is closed
+        Sql("insert into u_moveplan (id, code, setdepot_id, setmerchant_id, depot_id, merchant_id) values (7604, 'DB004', 1, 1, 2, 1)");
+        Pending("K11", "DB004", "调拨出", "SKU-M 1 80");
+        Sql("update c_jst_inout set set_date = '2024-04-30' where order_key in ('K10', 'K11')");
+        Assert.Equal("处理完成,本次共获取5,成功1,失败0,跳过4", Run().Value);
         Assert.Equal(new[] { "0|DB001 此同区调拨通知单对应调拨单OLD已处理！", "DB001 此同区调拨通知单对应调拨单OLD已处理！" }, Marked("K5"));
         Assert.Equal("0|聚水潭自行发起的调拨单控制次日生成", Marked("K8")[0]);
         // a transfer started in JST itself is made the next day, without a notice
         Assert.Equal(new[] { "0", null, "2" }, Cols(Row("select * from u_move where id <> 66"), "d_type cz_id depot_id"));
         Assert.Equal("1|", Marked("K9")[0].Substring(0, 2));
         Assert.Equal("0|店铺已锁账至2024-04-30，不能处理2024-04-30的单据!  6", Marked("K10")[0]);
+        Assert.Equal("0|店铺已锁账至2024-04-30，不能处理2024-04-30的单据!  6", Marked("K11")[0]);
     }
 
     [Fact]

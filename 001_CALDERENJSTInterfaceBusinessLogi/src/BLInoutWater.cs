@@ -854,13 +854,15 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
         /// <summary>
         /// Closes the quota for the given order id. It works on its own connection from GetDbBase,
-        /// and the passed connection is not used.
+        /// which it disposes, and the passed connection is not used.
         /// </summary>
         private void Task_OvSureQuota(DbBase myDb, BaseBusiness mySelf, string quota_id)
         {
-            BLFormSureDomain curBLL = new BLFormSureDomain(mySelf.Params, mySelf.GetDbBase());
-            curBLL.OvSureQuota(quota_id, mySelf.GetDate);
-
+            using (DbBase quotaDb = mySelf.GetDbBase())
+            {
+                BLFormSureDomain curBLL = new BLFormSureDomain(mySelf.Params, quotaDb);
+                curBLL.OvSureQuota(quota_id, mySelf.GetDate);
+            }
         }
         /// <summary>
         /// 流水单生成退货单
@@ -1007,22 +1009,20 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 bldomain = new BLFormSureDomain(cParams, db);
                 bldomain.ChkSureOutIndent(EnumFormSureType.Exe, strNewID, dtThisSetDate, "聚水潭退货收货单自动登帐");
 
-                // The return receipt is committed here. The difference check, the difference
-                // delivery and the source mark below run after this commit.
-                db.Commit();
+                // The return receipt, the difference check, the difference delivery and the source
+                // mark below are committed together at the end.
                 ////---------同步外配流水单完边
                 bool all = true;
 
                 string diffOut = "";
 
-                // If a difference document already exists for this return, the method returns with
-                // Tag 0 and Success false. The caller counts that as a skip, and the source mark
-                // below is not reached.
+                // If a difference document already exists for this return, nothing is kept and the
+                // method returns with Tag 0 and Success false. The caller counts that as a skip.
                 all = daInoutWater.existsOutindetnsetcy(db, strNewID);
                 if (all)
                 {
                     dataResult.MessageInfo = "已生成差异处理单据，不允许此操作！";
-
+                    db.Rollback();
                     return dataResult;
                 }
 
@@ -1074,6 +1074,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 dataResult.MessageInfo = "退货收货单生成成功!" + diffOut;//一切都处理完了
 
                 dataResult.Success = true;
+                db.Commit();
 
             }
 
@@ -1334,6 +1335,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     cParams.UserName = UserName;
                     cParams.Set("id", strNewID, CloudDataType.DataText);
                     BLFormCheckCommon blGetSellPrice = new BLFormCheckCommon(cParams);
+                    blGetSellPrice.CheckLockzmDate(db, lockZMSource, dtThisSetDate);
                     blGetSellPrice.CheckLockzmDate(db, lockZMTargetDepot, dtThisSetDate);
 
                     // For a same-area transfer, four steps must run in this order: ship approval,
@@ -1411,18 +1413,21 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
         /// <summary>
         /// Closes the same-area or the cross-area transfer plan according to d_type, on its own
-        /// connection from GetDbBase.
+        /// connection from GetDbBase, which it disposes.
         /// </summary>
         private void Task_OvSureMoveMsellplan(DbBase myDb, BaseBusiness mySelf, int d_type, string plan_id)
         {
-            BLFormSureDomain curBLL = new BLFormSureDomain(mySelf.Params, mySelf.GetDbBase());
-            if (d_type == 0)
+            using (DbBase planDb = mySelf.GetDbBase())
             {
-                curBLL.OvSureMoveplan(plan_id, self.GetDate);
-            }
-            else
-            {
-                curBLL.OvSureMsellplan(plan_id, self.GetDate);
+                BLFormSureDomain curBLL = new BLFormSureDomain(mySelf.Params, planDb);
+                if (d_type == 0)
+                {
+                    curBLL.OvSureMoveplan(plan_id, self.GetDate);
+                }
+                else
+                {
+                    curBLL.OvSureMsellplan(plan_id, self.GetDate);
+                }
             }
         }
 

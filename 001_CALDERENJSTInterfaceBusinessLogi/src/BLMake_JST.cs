@@ -58,16 +58,17 @@ namespace CALDEREN.JSTInterface.BusinessLogic
 
                     //获取生产制造单主信息
                     var item = da.GetMake(db, id);
-                    logMsg.ApiID = item.GetString("id");
-                    logMsg.ApiCode = item.GetString("code");
+                    logMsg.ApiID = item?.GetString("id");
+                    logMsg.ApiCode = item?.GetString("code");
 
                     //校验收货仓是否有wms仓
-                    if (da.ChkWmsDpt(db, item.GetString("depot_id")))
+                    if (item == null || da.ChkWmsDpt(db, item.GetString("depot_id")))
                     {
                         //获取生产制造单明细
                         var list = da.GetMakeSub(db, id);
 
-                        // An order with no detail lines is logged as a failure and is not sent.
+                        // A missing order, or one with no detail lines, is logged as a failure and is
+                        // not sent.
                         if (item != null && list != null && list.Count > 0)
                         {
                             // 组装创建采购单接口参数data数据集
