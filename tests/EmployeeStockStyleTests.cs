@@ -46,9 +46,11 @@ public class EmployeeStockStyleTests : JobTest
     [Fact]
     public void QuitWritesFreezeOnceThenReportsAlreadyLeft()
     {
-        Assert.True(Call("next.employee.item.quit", new { employeeid = "E01", freeze = 0 }).Success);
+        // freeze 1 is "left", stored as states 0, so the active list no longer has E01
+        Assert.True(Call("next.employee.item.quit", new { employeeid = "E01", freeze = 1 }).Success);
         Assert.Equal(0, Sql("select states from b_employe where code = 'E01'")[0].GetInt32("states"));
-        var again = Call("next.employee.item.quit", new { employeeid = "E01", freeze = 0 });
+        Assert.Equal(1, Call("next.employee.page.get", new { PageIndex = 1 }).RecordCount);
+        var again = Call("next.employee.item.quit", new { employeeid = "E01", freeze = 1 });
         Assert.False(again.Success);
         Assert.Equal("导购不存在或已离职!", again.MessageInfo);
     }
@@ -86,9 +88,10 @@ public class EmployeeStockStyleTests : JobTest
         Assert.Equal(2, r.RecordCount);
         Assert.Equal("S01-R-M", (string)Data(r).Single()["sku"]);
         Assert.Equal(new[] { "S01-R-M" }, Data(Call("next.stock.page.get", new { PageIndex = 1, sku = "OLD1" })).Select(x => (string)x["sku"]));
-        Sql("update view_b_stock set k_num = 6 where clothing_id = 1002");
+        // one store's row of S01-R-M changes: the SKU is listed with all its stores' stock
+        Sql("update view_b_stock set p_num = 2 where clothing_id = 1001 and depot_id = 12");
         long tsp = (long)Sql("select max(updatetime) as v from view_b_stock")[0]["v"];
-        Assert.Equal(new[] { "S01-R-L" }, Data(Call("next.stock.page.get", new { PageIndex = 1, tsp })).Select(x => (string)x["sku"]));
+        Assert.Equal(new[] { "S01-R-M:5" }, Data(Call("next.stock.page.get", new { PageIndex = 1, tsp })).Select(x => x["sku"] + ":" + x["k_num"]));
     }
 
     [Fact]
@@ -97,6 +100,8 @@ public class EmployeeStockStyleTests : JobTest
         // S01-R-L, not asked for, has an empty old code: an empty string is found nowhere
         var r = Data(Call("next.stock.item.depotsku", new { sku = "S01-R-M,S02-B-M" }));
         Assert.Equal(new[] { "S01-R-M:A01:3", "S01-R-M:A02:1" }, r.Select(x => x["sku"] + ":" + x["depotid"] + ":" + x["k_num"]));
+        // OLD1 is only a part of the code asked for
+        Assert.Equal(new[] { "S01-R-L" }, Data(Call("next.stock.item.depotsku", new { sku = "S01-R-L,OLD12" })).Select(x => (string)x["sku"]));
     }
 
     [Fact]

@@ -60,6 +60,8 @@ public class TicketTests : JobTest
     public void StateOfACouponByItsCode()
     {
         Assert.Equal("已使用", (string)Data(Call("next.ticket.get.state", new { ticket_code = "NC3" }))["getsure_desc"]);
+        Sql("insert into vip_ticketsub (id, code, ticket_box, ticket_code, states, value, ticktype_id) values (94, 81, 'NC4', 'NC4', 0, 0.9, 72)");
+        Assert.Equal("未发放", (string)Data(Call("next.ticket.get.state", new { ticket_code = "NC4" }))["getsure_desc"]);
         Assert.Equal("未找到指定券号!", Call("next.ticket.get.state", new { ticket_code = "XX" }).MessageInfo);
     }
 

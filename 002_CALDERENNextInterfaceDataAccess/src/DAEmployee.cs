@@ -81,14 +81,14 @@ namespace CALDEREN.NextInterface.DataAccess
         public int EmployeeQuit(DbFactory db, DbObject p)
         {
             // The write is skipped when states already equals the new value, so the return value
-            // is 0 for a repeat request or an unknown code. Note that freeze is written directly
-            // into states, with no inversion.
+            // is 0 for a repeat request or an unknown code. freeze is inverted into states, as the
+            // queries read it: freeze 1 (left) is states 0, freeze 0 (active) is states 1.
             string sql = "update [dbo].[b_employe] set states=@states  where code=@employeeid AND ISNULL(states,0) !=@states ";
 
             return db.Execute(sql, new
             {
                 employeeid = p.GetValue("employeeid"),
-                states = p.GetValue("freeze")
+                states = p.GetInt32("freeze") == 1 ? 0 : 1
             });
         }
         #endregion

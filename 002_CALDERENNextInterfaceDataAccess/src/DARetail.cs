@@ -456,9 +456,9 @@ UPDATE u_ordersub
 SET fcalcprice=fcalcsums / nums
 WHERE code = @code AND isnull(nums,0)<>0;
 ";
-            // The SQL reads @code but only id is passed, so the order id must reach the query
-            // under the name it expects for any line to be matched.
-            db.Execute(sql, new { id = id, spsums = spsums, fcalcsums = fcalcsums });
+            // The order id is passed as @code, the name the SQL reads; @id is the batch's own
+            // variable.
+            db.Execute(sql, new { code = id, spsums = spsums, fcalcsums = fcalcsums });
         }
         /// <summary>
         /// 刷新订单实际支付总和，合计总额

@@ -128,9 +128,10 @@ namespace CALDEREN.NextInterface.DataAccess
             }
             if (p.ContainsKey("tsp") && !string.IsNullOrEmpty(p.GetString("tsp")))
             {
-                // updatetime is cast to BIGINT so it can be compared with the caller's tsp; a tsp
-                // of 0 or less makes the left side 0, which lets every row through.
-                sql += " and (case when @tsp>0 then CAST([A].[updatetime] AS BIGINT) else 0 end)>=@tsp ";
+                // A SKU is listed when any of its stock rows changed since tsp, with all its rows
+                // summed; updatetime is cast to BIGINT so it can be compared with the caller's tsp,
+                // and a tsp of 0 or less makes the left side 0, which lets every row through.
+                sql += " and EXISTS (SELECT 1 FROM [dbo].[view_b_stock] t WHERE t.[clothing_id]=a.[clothing_id] AND (case when @tsp>0 then CAST([t].[updatetime] AS BIGINT) else 0 end)>=@tsp) ";
             }
 
             sql += " GROUP BY C.[clothingid] ";
@@ -176,7 +177,7 @@ namespace CALDEREN.NextInterface.DataAccess
                                     AND isnull(E.ec_next_set,0)=1 
                                     AND ISNULL(d.[ec_next_set],0)=1 
                                     AND ISNULL(d.[ec_vs_scale],0)>0
-                                    AND ( CHARINDEX(C.clothingid,@sku)>0 OR CHARINDEX(C.oldclothing,@sku)>0 )
+                                    AND ( CHARINDEX(','+C.clothingid+',',','+@sku+',')>0 OR CHARINDEX(','+C.oldclothing+',',','+@sku+',')>0 )
                                 ";
 
             if (p.ContainsKey("depotid") && !string.IsNullOrEmpty(p.GetString("depotid")))

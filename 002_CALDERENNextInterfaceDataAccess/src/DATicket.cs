@@ -207,7 +207,7 @@ WHEN NOT MATCHED THEN INSERT(CODE,style_ID)VALUES(BB.CODE,BB.ID);
                     FROM
                         [dbo].[vip_ticketsub] A
                         INNER JOIN [dbo].[vip_ticktype] b ON A.[ticktype_id] = b.[id]
-                        INNER JOIN [dbo].[vip_user] C ON A.[vipuser_id] = C.id
+                        LEFT JOIN [dbo].[vip_user] C ON A.[vipuser_id] = C.id
                         LEFT JOIN [dbo].[b_depot] d ON a.[use_depot_id]=d.[id]
                         LEFT JOIN [dbo].[u_retail] e (NOLOCK) ON a.[use_retail_id]=e.id 
                     WHERE
