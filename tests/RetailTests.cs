@@ -68,7 +68,7 @@ public class RetailTests : JobTest
         Assert.Equal("NEXT发货单号不存在", Assert.Throws<ResultException>(() => Routed("A01", " ", new { clothingid = "SKU1", nums = 1 })).Message);
         Assert.Equal("明细不能为空", Assert.Throws<ResultException>(() => Routed("A01", "S1")).Message);
         Sql("insert into u_orderoutstock values (501, 9001, 13); insert into b_stock_share_records values ('S1', 'NEXT订单-占用', 101)");
-        Assert.Equal("同一个订单同一个条码 不允许重复占用！", Assert.Throws<Exception>(() => Routed("A01", "S1", new { clothingid = "SKU1", nums = 1 })).Message);
+        Assert.Equal("同一个订单同一个条码 不允许重复占用！", Assert.Throws<Exception>(() => Routed("A01", "S1", new { clothingid = "SKU2", nums = 1 }, new { clothingid = "SKU1", nums = 1 })).Message);
         Assert.Equal(new[] { "NEXT订单-占用失败 同一个订单同一个条码 不允许重复占用！ S1 101" }, Log(1));
         Assert.Empty(Sql("select * from u_order_online"));
         Assert.Empty(Sent());
@@ -203,6 +203,13 @@ public class RetailTests : JobTest
         Host.SystemParams["P1001038"] = "会员所属门店";
         Assert.True(Call("next.retail.add.retail", With(Sale("RP3", "NX3"), new { vip_sign = "1", vipcode = "V1" })).Success);
         Assert.Equal(new[] { "12 11" }, Rows("select depot_id, setdepot_id from u_move where bill = 'RP3'"));
+        Assert.Equal("销售店铺不存在,请核查!", Call("next.retail.add.retail", Sale("RP4", "NX4")).MessageInfo);
+        // without a sales type the sale is an ordinary one
+        Host.SystemParams["P1001038"] = "订单店铺";
+        var plain = With(Sale("RP5", "NX5"), new { order_depotid = "A02" });
+        plain.Remove("salestype");
+        Assert.True(Call("next.retail.add.retail", plain).Success);
+        Assert.Equal(new[] { "12 11" }, Rows("select depot_id, setdepot_id from u_move where bill = 'RP5'"));
     }
 
     [Fact]
@@ -213,8 +220,11 @@ public class RetailTests : JobTest
         var account = Sql("select * from vip_account").Single();
         Assert.Equal(new[] { "50", "20", "580", "290" }, new[] { "balance", "waysums", "centum", "sssums" }.Select(k => account.GetString(k)));
         Assert.Equal(new[] { "0 580 0", "12 0 -50" }, Rows("select formtype, centum, balance from vip_account_records order by formtype"));
-        Assert.Equal("使用储值不能大于储值余额", Call("next.retail.add.retail", With(Sale("RM2"), new { vip_sign = "1", vipcode = "V1", retailSkfsModel = "[{\"skfs\":\"储值支付\",\"sums\":60}]" })).MessageInfo);
+        // the refused sale deducts none of its occupied stock
+        Sql("insert into b_stock_share_records values ('NX5', 'NEXT订单-占用', 101)");
+        Assert.Equal("使用储值不能大于储值余额", Call("next.retail.add.retail", With(Sale("RM2", "NX5"), new { vip_sign = "1", vipcode = "V1", retailSkfsModel = "[{\"skfs\":\"储值支付\",\"sums\":60}]" })).MessageInfo);
         Assert.Empty(Sql("select * from u_order where bill = 'RM2'"));
+        Assert.DoesNotContain(Sent(), m => m.Contains("NX5"));
         var r = Call("next.retail.add.retail", With(Sale("RM3"), new { vip_sign = "1", vipcode = "V9" }));
         Assert.Equal(("会员手机号码或VIP卡号不存在,请核查!", -1), (r.MessageInfo, r.Tag));
     }

@@ -35,8 +35,9 @@ public class VipTests : JobTest
         var card = Sql("select * from vip_cardvip where code = 'V009'").Single();
         Assert.Equal((long)m["id"], card.GetInt64("vipuser_id"));
         Assert.Equal(0.9m, card.GetDecimal("p1001"));
-        m = Data(Call("next.vip.add.vipadd", new { vipcode = "V010", mobtel = "138010", viptypeid = "SILVER", depotid = "一号店" }));
+        m = Data(Call("next.vip.add.vipadd", new { vipcode = "V010", mobtel = "138010", viptypeid = "SILVER", depotid = "一号店", cr_depotid = "A01", cr_guideno = "E01" }));
         Assert.Equal(("A01", "未知"), ((string)m["depotid"], (string)m["vipname"]));
+        Assert.Equal(11, Sql("select register_depotid from vip_user where vipcode = 'V010'").Single().GetInt32("register_depotid"));
     }
 
     [Fact]

@@ -61,17 +61,19 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 db.BeginTransaction();
 
                 // Each line is stored and then occupies shared stock under next_sell_code. The
-                // stock message goes out on its own connection before Commit, so it is not
-                // withdrawn if the insert transaction later fails.
+                // stock messages wait in occupations and go out after Commit, so a line that fails
+                // rolls back the whole notice and sends none of them.
+                var occupations = new List<Action>();
                 int result = da.InsertOnline(db, id, outstockorder_id, dept_dbObj.GetString("id"), next_sell_code, base.self.UserName);
                 foreach (var item in subs)
                 {
                     var sub = new { id = base.self.NewId, pid = id, clothing_id = da.GetClothingId(db, item.GetString("clothingid")), nums = item.GetInt32("nums") };
                     var result1 = da.InsertOnlineSub(db, sub);
                     //占用+核减
-                    DoChangeStockShare(next_sell_code, sub.clothing_id, sub.nums);
+                    DoChangeStockShare(next_sell_code, sub.clothing_id, sub.nums, occupations);
                 }
                 db.Commit();
+                occupations.ForEach(send => send());
             }
             return new VelretecCloudDataEntity(true, "调用成功!", 1);
         }
@@ -102,10 +104,11 @@ namespace CALDEREN.NextInterface.BusinessLogic
         /// <summary>
         /// Books an occupation (positive nums) or a deduction (negative nums) of shared store stock
         /// for one barcode on one outside bill. It opens its own connection, so the record it
-        /// writes is not part of the caller's transaction. With nums of zero none of the branches
-        /// match, and nothing is written or sent.
+        /// writes is not part of the caller's transaction. A caller inside a transaction passes
+        /// afterCommit: the stock message is added to it, to be sent once the caller commits.
+        /// With nums of zero none of the branches match, and nothing is written or sent.
         /// </summary>
-        private void DoChangeStockShare(string bill_code, string clothing_id, int nums)
+        private void DoChangeStockShare(string bill_code, string clothing_id, int nums, List<Action> afterCommit = null)
         {
             // Round-trips the request parameters through JSON so the Set calls below change a
             // separate copy rather than the live request parameters.
@@ -115,6 +118,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
             req_params.Set("bill_code", bill_code, CloudDataType.String);
             req_params.Set("clothing_id", clothing_id, CloudDataType.String);
             req_params.Set("nums", nums.ToString(), CloudDataType.String);
+            Action send = () => ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(req_params)), EnumProducterType.StockOnlineShareF100, "");
 
             DARetail da = new DARetail();
             using (DbBase db = this.self.GetDbBase())
@@ -138,7 +142,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                     }
                     // Serialises the copy once more, so the queued payload is detached from
                     // req_params.
-                    ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(req_params)), EnumProducterType.StockOnlineShareF100, "");
+                    if (afterCommit != null) afterCommit.Add(send); else send();
                     // Returns early so that the nums < 0 branches below never see a deduction that
                     // has just been accepted.
                     return;
@@ -178,7 +182,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                     {
                         // A first-time occupation is only queued here; no row is written in this
                         // method.
-                        ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(req_params)), EnumProducterType.StockOnlineShareF100, "");
+                        if (afterCommit != null) afterCommit.Add(send); else send();
                     }
                 }else if(nums<0 && !da.ExistsZY(db, bill_code))
                 {
@@ -507,8 +511,8 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 else if (choice_onlineRetailSalesPlace.Equals("会员所属门店"))
                 {
                     // Reads the member's own store from vip_dbObj, so this option depends on
-                    // vip_sign having been supplied.
-                    _sendDepotId = vip_dbObj.GetString("depotid");
+                    // vip_sign having been supplied; without it no sale store is found.
+                    _sendDepotId = vip_dbObj?.GetString("depotid");
                     if (setDepotid != _sendDepotId)
                     {
                         isApplyChoice = true;
@@ -516,7 +520,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 }
                 else if (choice_onlineRetailSalesPlace.Equals("会员专属导购门店"))
                 {
-                    _sendDepotId = vip_dbObj.GetString("emp_depotid");
+                    _sendDepotId = vip_dbObj?.GetString("emp_depotid");
                     if (setDepotid != _sendDepotId)
                     {
                         isApplyChoice = true;
@@ -533,7 +537,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 var setDeptDbObject = da_dept.getDepotInfo(db, dept_dbObject);//发货店铺信息
                 // The shipping store only has to exist when a transfer will be made. Return sales
                 // never take the forward-transfer path.
-                if (isApplyChoice && !self.GetDbObject.GetString("salestype").Contains("退货"))
+                if (isApplyChoice && !(self.GetDbObject.GetString("salestype") ?? "").Contains("退货"))
                 {
                     if (setDeptDbObject == null || setDeptDbObject.Count == 0)
                     {
@@ -682,7 +686,9 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 blRefresh.RefreshOrderFooter(db, order_id);
                 // Non-return orders deduct the shared stock that the online channel had occupied.
                 // The quantity is negated, so 2 sold becomes -2, and ec_order_code is used as the
-                // bill key that the occupation was recorded under.
+                // bill key that the occupation was recorded under. The deductions are made once the
+                // sale has committed, so a sale that rolls back deducts nothing.
+                var deductions = new List<Action>();
                 if (xOrder.salestype != null && !xOrder.salestype.Contains("退货"))
                 {
                     foreach (DbObject _dbobj in da.GetOrderSubs(db, order_id))
@@ -690,7 +696,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                         // A bill and barcode pair whose deduction already exists is logged and
                         // skipped, not failed. Because of that, re-running a sale does not deduct
                         // the same stock twice.
-                        DoChangeStockShare(orderCode, _dbobj.GetString("clothing_id"), -1 * _dbobj.GetInt32("nums"));
+                        deductions.Add(() => DoChangeStockShare(orderCode, _dbobj.GetString("clothing_id"), -1 * _dbobj.GetInt32("nums")));
                     }
                 }
 
@@ -723,7 +729,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 da.getSubSummany(db, order_id);
                 //判断是否有储值充值的记录
                 if (da.ExistsVipBalancer(db, -1, new { set_text = xOrder.ec_order_code }) &&
-                       !da.ExistsVipBalancer(db, 1, new { set_text = xOrder.ec_order_code }) && !xOrder.salestype.Contains("退货"))
+                       !da.ExistsVipBalancer(db, 1, new { set_text = xOrder.ec_order_code }) && !(xOrder.salestype ?? "").Contains("退货"))
                 {
                     //线上下单时需要自动冲销储值充值的记录
                     var vc = da.VipBalancer(db, new { set_text = xOrder.ec_order_code });
@@ -853,7 +859,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 // Forward transfer: the store booking the sale goes into depot_id and the shipping
                 // store into setdepot_id. A cross-merchant pair needs a cross-area transfer, while
                 // the same merchant uses an ordinary transfer.
-                if (isApplyChoice && !xOrder.salestype.Contains("退货"))
+                if (isApplyChoice && !(xOrder.salestype ?? "").Contains("退货"))
                 {
                     int isSetMsell = 0;
                     //跨店同商号：自动生成调拨单；调出门店为在线零售对应的门店，调入门店为订单门店
@@ -891,7 +897,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 CloudDataEntity retail_cloudData1 = new CloudDataEntity();
                 // A return moves stock only when P1001038 selects a designated store and P1001039
                 // differs from P1001040. When the two are equal, no transfer is made.
-                if (choice_onlineRetailSalesPlace.Equals("指定仓店") && !depot_id1001039.Equals(depot_id1001040) && xOrder.salestype.Contains("退货"))
+                if (choice_onlineRetailSalesPlace.Equals("指定仓店") && !depot_id1001039.Equals(depot_id1001040) && (xOrder.salestype ?? "").Contains("退货"))
                 {//指定店仓并未设置同门店调拨代表不退货
                     if (string.IsNullOrEmpty(depot_id1001039))
                     {
@@ -983,6 +989,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                     throw new Exception("订单转销售单失败！");
                 }
                 db.Commit();
+                deductions.ForEach(deduct => deduct());
             }
             return r;
         }

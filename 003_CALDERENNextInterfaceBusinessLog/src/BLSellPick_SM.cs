@@ -602,10 +602,8 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 if (da.DelSellandPick(dbase, new { bill = retail_code, reftype = 1013, dtype = 1012}) > 0)
                 {
                     result = new VelretecCloudDataEntity(true, "订单发货取消成功!", 1);
-                    // The delete is committed before the allocation is reversed, so a failure in
-                    // the reversal leaves the shipment removed while the allocation stays
-                    // confirmed.
-                    dbase.Commit();
+                    // The delete is committed together with the allocation's reversal, so a
+                    // failure in the reversal keeps the shipment.
                     // A shipment made by the direct path has no allocation, so nothing more
                     // happens after the delete.
                     DbObject to = da.CHK_CZ_Quota(dbase, retail_code);
@@ -622,6 +620,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                         dbase.Execute("exec proc_ovsure_quota @id;", overQuotaQuery);
                         LogHelper2.Add(self.UserName, self.MenuId, EnumLogType2.取消捡货, qutoaid, to.GetString("code"), self.GetDate, JsonHelper.ModelToJson(to), "");
                     }
+                    dbase.Commit();
                 }
                 else
                 {

@@ -229,7 +229,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                      st_second_invitemobtel =this.self.GetDbObject.GetString("st_second_invitemobtel"),//二级推荐人电话
                      st_chargename =this.self.GetDbObject.GetString("st_chargename"),//店长姓名
                      st_changemobtel =this.self.GetDbObject.GetString("st_changemobtel"),//店长电话
-                     register_depotid = register_guideid
+                     register_depotid = vip_depot.GetString("id")
                  };
 
                  // The member row goes in before the card row, and both are committed together.
