@@ -37,7 +37,6 @@ namespace CALDEREN.JSTInterface.BusinessLogic
             //日志对象
             DALog dalog = new DALog();
 
-            DbLog oDbLog = null;
             // step only reaches 1 in this method, so the outer error message ends in "0" or "1". A
             // failure inside a handler is caught in the per-row catch and never reaches the outer
             // catch.
@@ -48,7 +47,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
             // builds.
             using (var db = self.GetDbBase())
             {
-                oDbLog = self.GetDbLog();
+                DbLog oDbLog = self.GetDbLog();
 
                 String operateEvent = "301进出仓流水";
                 // The start entry and the start progress are written before any work begins. A run
@@ -430,11 +429,11 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 cParams.UserId = UserID;
                 cParams.UserName = UserName;
                 cParams.Set("id", strNewID, CloudDataType.DataText);
-                BLFormCheckCommon blGetSellPrice = new BLFormCheckCommon(cParams);
+                BLFormCheckCommon blFormCheck = new BLFormCheckCommon(cParams);
                 // The closed-period check runs on the target depot with the document date. If that
                 // period is locked, it is expected to throw before any approval or stock posting
                 // happens.
-                blGetSellPrice.CheckLockzmDate(db, lockZMTargetDepot, dtThisSetDate);
+                blFormCheck.CheckLockzmDate(db, lockZMTargetDepot, dtThisSetDate);
 
 
                 //完成后，删除0数量的明细
@@ -636,10 +635,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 cParams.UserId = UserID;
                 cParams.UserName = UserName;
                 cParams.Set("id", strNewID, CloudDataType.DataText);
-                BLFormCheckCommon blGetSellPrice = new BLFormCheckCommon(cParams);
+                BLFormCheckCommon blFormCheck = new BLFormCheckCommon(cParams);
                 // The lock check uses the document's depot and set_date, and it runs before
                 // approval and stock posting.
-                blGetSellPrice.CheckLockzmDate(db, lockZMTargetDepot, dtThisSetDate);
+                blFormCheck.CheckLockzmDate(db, lockZMTargetDepot, dtThisSetDate);
 
                 //完成后，删除0数量的明细
                 daInoutWater.DeleteOutDepotSubByNumsInZero(db, strNewID);
@@ -745,7 +744,6 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     return dataResult;
                 }
 
-                var Bdasfb = new Cloud.Public.DataAccess.system.DASystemFormBill();
                 string UserID = dbData.GetValue("cr_user").ToString();
                 string UserName = dbData.GetValue("cr_name").ToString();
                 string quota_id=dbData.GetString("cz_id");
@@ -997,8 +995,8 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 cParams.UserId = UserID;
                 cParams.UserName = UserName;
                 cParams.Set("id", strNewID, CloudDataType.DataText);
-                BLFormCheckCommon blGetSellPrice = new BLFormCheckCommon(cParams);
-                blGetSellPrice.CheckLockzmDate(db, lockZMTargetDepot, dtThisSetDate);
+                BLFormCheckCommon blFormCheck = new BLFormCheckCommon(cParams);
+                blFormCheck.CheckLockzmDate(db, lockZMTargetDepot, dtThisSetDate);
 
 
                 BLFormSureDomain bldomain = new BLFormSureDomain(cParams, db);
@@ -1012,14 +1010,12 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 // The return receipt, the difference check, the difference delivery and the source
                 // mark below are committed together at the end.
                 ////---------同步外配流水单完边
-                bool all = true;
-
                 string diffOut = "";
 
                 // If a difference document already exists for this return, nothing is kept and the
                 // method returns with Tag 0 and Success false. The caller counts that as a skip.
-                all = daInoutWater.existsOutindetnsetcy(db, strNewID);
-                if (all)
+                bool diffExists = daInoutWater.existsOutindetnsetcy(db, strNewID);
+                if (diffExists)
                 {
                     dataResult.MessageInfo = "已生成差异处理单据，不允许此操作！";
                     db.Rollback();
@@ -1034,8 +1030,6 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 if (daInoutWater.existsCy(db,settable))
                 {
                     string diffNewID = self.NewId;
-                    Bdasfb = new Cloud.Public.DataAccess.system.DASystemFormBill();
-
                     string diffNewCode = Bdasfb.GetID(db, EnumFormType.NewCThuoShou, UserID, diffNewID); //指定的静态类型无法强制转化成泛型
                     diffOut = "，检查到收货差异，已自动生成差异发货单：" + diffNewCode;
                     // The difference delivery is typed "退收差异" with -1. It refers back to the
@@ -1227,11 +1221,11 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     if (existsBill > 0)
                     {
                         //删除明细
-                        ((DbFactory)db).Delete("u_logistics", new { code = ds_main.GetString("id") });
-                        ((DbFactory)db).Delete(move_sub_table_name, new { code = ds_main.GetString("id") });
-                        ((DbFactory)db).Delete(move_style_table_name, new { code = ds_main.GetString("id") });
+                        db.Delete("u_logistics", new { code = ds_main.GetString("id") });
+                        db.Delete(move_sub_table_name, new { code = ds_main.GetString("id") });
+                        db.Delete(move_style_table_name, new { code = ds_main.GetString("id") });
                         //删除u_msell 或 u_move
-                        ((DbFactory)db).Delete(move_body_table_name, new { id = ds_main.GetString("id") });
+                        db.Delete(move_body_table_name, new { id = ds_main.GetString("id") });
 
                     }
 
@@ -1334,9 +1328,9 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     cParams.UserId = UserID;
                     cParams.UserName = UserName;
                     cParams.Set("id", strNewID, CloudDataType.DataText);
-                    BLFormCheckCommon blGetSellPrice = new BLFormCheckCommon(cParams);
-                    blGetSellPrice.CheckLockzmDate(db, lockZMSource, dtThisSetDate);
-                    blGetSellPrice.CheckLockzmDate(db, lockZMTargetDepot, dtThisSetDate);
+                    BLFormCheckCommon blFormCheck = new BLFormCheckCommon(cParams);
+                    blFormCheck.CheckLockzmDate(db, lockZMSource, dtThisSetDate);
+                    blFormCheck.CheckLockzmDate(db, lockZMTargetDepot, dtThisSetDate);
 
                     // For a same-area transfer, four steps must run in this order: ship approval,
                     // ship posting, receive approval, receive posting. Cross-area follows the same

@@ -24,7 +24,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
         /// 同区/跨区调拨通知单接口
         /// </summary>
         [ApiAttr("business.moveplan.datasync.allocate", "F100同步登账的同区调拨通知单至JST")]
-        public void SyncOutindentset()
+        public void SyncMoveplan()
         {
             // The status starts at 0. Success sets it to 1 and failures set it to -1.
             API_LogMsg logMsg = new API_LogMsg("F100同步登账的同区或跨区调拨通知单至JST", 0, "", "");

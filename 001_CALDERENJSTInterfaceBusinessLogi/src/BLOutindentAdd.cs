@@ -73,8 +73,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                             // This isout value goes to the lookup as part of the record key. It is
                             // never the status that gets written back.
                             dbobj.Set("isout", "10");
-                            CloudDataEntity cd = new CloudDataEntity();
-                            cd = OneAdd_GyOutindent(dbobj);
+                            CloudDataEntity cd = OneAdd_GyOutindent(dbobj);
                             // Tag is -1 when the record or its detail rows are missing, 1 on
                             // success, and 0 for any other early exit.
                             nstatus = cd.Tag;

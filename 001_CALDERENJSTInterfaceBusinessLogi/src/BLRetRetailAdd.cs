@@ -64,10 +64,9 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                             // write "1". Nothing in this method reads this value back.
                             dobj.Set("isretail", "10");
                             dobj.Set("u_outset_code", u_outset_code);
-                            CloudDataEntity result_res = new CloudDataEntity();
                             // This runs in its own connection and transaction, so one return's
                             // rollback never undoes another's sale.
-                            result_res = OneAdd_RetRetail(dobj);
+                            CloudDataEntity result_res = OneAdd_RetRetail(dobj);
                             step.WorkInfo = result_res.MessageInfo;
                             step.ZhxOrder = result_res.Data;
                             step.NowStatus = (result_res.Success == true ? 1 : -1);
@@ -212,7 +211,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 {
                     // all_s_amount = nums × s_price; for example, -2 × 59.90 = -119.80 when the
                     // return quantities are stored as negative.
-                    dal.Add_u_retailsub(db, new { a1 = self.NewId, u_sell_retail_id = u_sell_retail_id, retail_style_id = styleDobj.GetValue(dbItem.GetString("style_id")), clothing_id = dbItem.GetValue("clothing_id"), nums = dbItem.GetValue("nums"), j_cost = dbItem.GetValue("j_cost"), j_price = dbItem.GetValue("j_price"), x_price = dbItem.GetValue("x_price"), discount = dbItem.GetValue("discount"), s_price = dbItem.GetValue("s_price"), all_s_price = dbItem.GetValue("s_price"), all_s_amount = (Convert.ToDecimal(dbItem.GetValue("nums"))) * (Convert.ToDecimal(dbItem.GetValue("s_price"))), comment = dbItem.GetValue("comment"), });
+                    dal.Add_u_retailsub(db, new { retail_sub_id = self.NewId, u_sell_retail_id = u_sell_retail_id, retail_style_id = styleDobj.GetValue(dbItem.GetString("style_id")), clothing_id = dbItem.GetValue("clothing_id"), nums = dbItem.GetValue("nums"), j_cost = dbItem.GetValue("j_cost"), j_price = dbItem.GetValue("j_price"), x_price = dbItem.GetValue("x_price"), discount = dbItem.GetValue("discount"), s_price = dbItem.GetValue("s_price"), all_s_price = dbItem.GetValue("s_price"), all_s_amount = (Convert.ToDecimal(dbItem.GetValue("nums"))) * (Convert.ToDecimal(dbItem.GetValue("s_price"))), comment = dbItem.GetValue("comment"), });
                 }
                 // Totals must be recalculated after all lines are inserted and before the audit
                 // reads the header.

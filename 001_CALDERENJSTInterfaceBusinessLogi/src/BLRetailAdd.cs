@@ -66,11 +66,10 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                             // write "1". Nothing in this method reads this value back;
                             // OneAdd_Retail only uses the three codes.
                             dobj.Set("isretail", "10");
-                            CloudDataEntity result_res = new CloudDataEntity();
                             // OneAdd_Retail opens its own connection and transaction. Each record
                             // therefore commits or rolls back on its own, separate from the outer
                             // db used for the failure marking below.
-                            result_res = OneAdd_Retail(dobj);
+                            CloudDataEntity result_res = OneAdd_Retail(dobj);
                             step.WorkInfo = result_res.MessageInfo;
                             step.ZhxOrder = result_res.Data;
                             step.NowStatus = (result_res.Success == true ? 1 : -1);
@@ -216,7 +215,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                     // all_s_amount = nums × s_price; for example, 3 × 59.90 = 179.70. Both values
                     // must convert to decimal, or the record fails. A style_id with no style line
                     // gives a retail_style_id from the lookup on styleDobj.
-                    dal.Add_u_retailsub(db, new { a1 = self.NewId, u_sell_retail_id = u_sell_retail_id, retail_style_id = styleDobj.GetValue(dbItem.GetString("style_id")), clothing_id = dbItem.GetValue("clothing_id"), nums = dbItem.GetValue("nums"), j_cost = dbItem.GetValue("j_cost"), j_price = dbItem.GetValue("j_price"), x_price = dbItem.GetValue("x_price"), discount = dbItem.GetValue("discount"), s_price = dbItem.GetValue("s_price"), all_s_price = dbItem.GetValue("s_price"), all_s_amount = (Convert.ToDecimal(dbItem.GetValue("nums"))) * (Convert.ToDecimal(dbItem.GetValue("s_price"))), comment = dbItem.GetValue("comment"), });
+                    dal.Add_u_retailsub(db, new { retail_sub_id = self.NewId, u_sell_retail_id = u_sell_retail_id, retail_style_id = styleDobj.GetValue(dbItem.GetString("style_id")), clothing_id = dbItem.GetValue("clothing_id"), nums = dbItem.GetValue("nums"), j_cost = dbItem.GetValue("j_cost"), j_price = dbItem.GetValue("j_price"), x_price = dbItem.GetValue("x_price"), discount = dbItem.GetValue("discount"), s_price = dbItem.GetValue("s_price"), all_s_price = dbItem.GetValue("s_price"), all_s_amount = (Convert.ToDecimal(dbItem.GetValue("nums"))) * (Convert.ToDecimal(dbItem.GetValue("s_price"))), comment = dbItem.GetValue("comment"), });
                 }
                 // Header totals are recalculated from the lines just inserted, so this call has to
                 // come after both line loops and before the audit.

@@ -67,8 +67,7 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                             dbobj.Set("order_key", order_key);
                             dbobj.Set("io_id", io_id);
                             dbobj.Set("issell", "10");
-                            CloudDataEntity cd = new CloudDataEntity();
-                            cd = OneAdd_Sell(dbobj);
+                            CloudDataEntity cd = OneAdd_Sell(dbobj);
                             ec_pro.WorkInfo = cd.MessageInfo;
                             ec_pro.ZhxOrder = cd.Data;
                             ec_pro.NowStatus = (cd.Success ? 1 : -1);

@@ -54,16 +54,16 @@ namespace CALDEREN.JSTInterface.BusinessLogic
                 using (DbBase db = self.GetDbBase())
                 {
                     DASell_JST da = new DASell_JST();
-                    var enez = new { id = self.Get("id").Value };
+                    var id = new { id = self.Get("id").Value };
                     // dobj is used here before the null check further down, so a missing document
                     // fails in this call and lands in the catch.
-                    DbObject dobj = da.GetSell(db, enez);
+                    DbObject dobj = da.GetSell(db, id);
                     logobj.ApiID = dobj.GetString("id");
                     logobj.ApiCode = dobj.GetString("code");
                     //发货仓非WMS仓不用传聚水潭
                     if (da.ChkWmsDpt(db, dobj.GetString("setdepot_id")))
                     {
-                        DbArray subary = da.GetSellSub(db, enez);
+                        DbArray subary = da.GetSellSub(db, id);
                         if (dobj != null && subary != null && subary.Count > 0)
                         {
                             List<Model_OtherInOutUploadSku> items = new List<Model_OtherInOutUploadSku>();

@@ -68,7 +68,7 @@ WHERE a.code=@u_sell_id", p);
         public void Add_u_retailsub(DbBase db, object p)
         {
             ((DbFactory)db).Execute(@"INSERT INTO u_retailsub (id,code,retailstyle_id,clothing_id,nums,j_cost,j_price,x_price,discount,s_price,t_price,t_sums,comment)
-VALUES (@a1,@u_sell_retail_id,@retail_style_id,@clothing_id,@nums,@j_cost,@j_price,@x_price,@discount,@s_price,@all_s_price,@all_s_amount,@comment)", p);
+VALUES (@retail_sub_id,@u_sell_retail_id,@retail_style_id,@clothing_id,@nums,@j_cost,@j_price,@x_price,@discount,@s_price,@all_s_price,@all_s_amount,@comment)", p);
         }
 
         /// <summary>
