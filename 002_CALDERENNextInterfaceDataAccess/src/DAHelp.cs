@@ -74,7 +74,7 @@ namespace CALDEREN.NextInterface.DataAccess
             {
                 foreach (var op in array)
                 {
-                    bool tskel_tag = false;
+                    bool found = false;
                     foreach (KeyValuePair<string, object> kvp in option)
                     {
                         // Keys are matched with an exact, case-sensitive Equals.
@@ -84,11 +84,11 @@ namespace CALDEREN.NextInterface.DataAccess
                             {
                                 throw new Exception("参数" + kvp.Key + "的值不能为空");
                             }
-                            tskel_tag = true;
+                            found = true;
                             break;
                         }
                     }
-                    if (!tskel_tag)
+                    if (!found)
                     {
                         throw new Exception("参数" + op + "为必填项");
                     }

@@ -166,7 +166,7 @@ WHERE a.code=@id";
         /// </summary>
         public void AddIndentSub(DbBase db, object data_sub)
         {
-            (db as DbFactory).Insert("u_indentsub", data_sub);
+            db.Insert("u_indentsub", data_sub);
         }
 
         /// <summary>
@@ -174,7 +174,7 @@ WHERE a.code=@id";
         /// </summary>
         public void AddIndentStyle(DbBase db, object data_style)
         {
-            (db as DbFactory).Insert("u_indentstyle", data_style);
+            db.Insert("u_indentstyle", data_style);
         }
 
         /// <summary>
@@ -184,7 +184,7 @@ WHERE a.code=@id";
         {
             // Each sum is quantity times unit price. For example, nums 3 at s_price 10 adds 30 to
             // spsums. With no sub-rows, every total is NULL, not 0.
-            return (db as DbFactory).Single(@"SELECT
+            return db.Single(@"SELECT
                                     SUM(nums) AS znums ,
                                     SUM(nums * s_price) AS spsums ,
                                     SUM(nums * j_cost) AS jcsums ,
@@ -201,7 +201,7 @@ WHERE a.code=@id";
         /// </summary>
         public void UpdateIndentSummany(DbBase db, object data, string code)
         {
-            (db as DbFactory).Update("u_indent", data, new { code = code });
+            db.Update("u_indent", data, new { code = code });
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ WHERE a.code=@id";
         /// </summary>
         public void edit_status(DbBase db, object data, object where)
         {
-            (db as DbFactory).Update("u_indent", data, where);
+            db.Update("u_indent", data, where);
         }
     }
 }

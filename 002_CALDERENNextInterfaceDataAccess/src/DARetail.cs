@@ -241,7 +241,7 @@ WHEN MATCHED THEN UPDATE SET aa.sums=ISNULL(aa.sums,0)+ISNULL(bb.sums,0);
         {
             // Next box number for this d_type: the highest boxid plus one, so 7 gives 8. With no
             // rows MAX is null and so is the result, so callers must deal with a null boxid.
-            return ((DbFactory)db).QueryItem("SELECT TOP 1 CAST(MAX(ISNULL(a.boxid,0)) AS INT) + 1 AS boxid FROM u_order AS a WHERE a.d_type = @d_type", new { d_type = d_type });
+            return db.QueryItem("SELECT TOP 1 CAST(MAX(ISNULL(a.boxid,0)) AS INT) + 1 AS boxid FROM u_order AS a WHERE a.d_type = @d_type", new { d_type = d_type });
         }
         public DbObject GetDepot(DbFactory db, String depotid)
         {
@@ -492,7 +492,7 @@ end";
         }
         public void adducodeuse(DbLabel db, string sql)
         {
-            ((DbFactory)db).Execute(sql, null);
+            db.Execute(sql, null);
         }
         public void editempSums(DbFactory db, object p1, object p2)
         {
@@ -557,7 +557,7 @@ group by a.states,a.clothing_id,b.style_id,b.color_id,b.size_id,a.j_cost,a.j_pri
         /// <param name="data_sub"></param>
         public void AddRetailSub(DbBase db, Object data_sub)
         {
-            ((DbFactory)db).Insert("u_retailsub", data_sub);
+            db.Insert("u_retailsub", data_sub);
         }
         /// <summary>
         /// 该填的不填就是为了确保不显示到pos界面上
@@ -566,7 +566,7 @@ group by a.states,a.clothing_id,b.style_id,b.color_id,b.size_id,a.j_cost,a.j_pri
         /// <param name="data_style"></param>
         public void AddRetailStyle(DbBase db, Object data_style)
         {
-            ((DbFactory)db).Insert("u_retailstyle", data_style);
+            db.Insert("u_retailstyle", data_style);
         }
         public DbArray GetRetailSkfs(DbBase db, String id)
         {
@@ -588,7 +588,7 @@ SELECT
 FROM  dbo.u_orderskfs a
 WHERE a.code = @id
 ";
-            return ((DbFactory)db).Query(sql, new { id = id });
+            return db.Query(sql, new { id = id });
         }
         /// <summary>
         /// 该填的不填就是为了确保不显示到pos界面上
@@ -597,14 +597,14 @@ WHERE a.code = @id
         /// <param name="data_skfs"></param>
         public void AddRetailSkfs(DbBase db, Object data_skfs)
         {
-            ((DbFactory)db).Insert("u_retailskfs", data_skfs);
+            db.Insert("u_retailskfs", data_skfs);
         }
         public DbArray GetRetailEmp(DbBase db, String id)
         {
             String sql = @"SELECT id,code,a.emp_id,a.sums,a.comment,a.cr_name,a.cr_date
 FROM dbo.u_orderemp a
 WHERE a.code=@id";
-            return ((DbFactory)db).Query(sql, new { id = id });
+            return db.Query(sql, new { id = id });
         }
         /// <summary>
         /// 该填的不填就是为了确保不显示到pos界面上
@@ -613,13 +613,13 @@ WHERE a.code=@id";
         /// <param name="data_emp"></param>
         public void AddRetailEmp(DbBase db, Object data_emp)
         {
-            ((DbFactory)db).Insert("u_retailemp", data_emp);
+            db.Insert("u_retailemp", data_emp);
         }
 
         public DbObject GetRetailSummany(DbBase db, string id)
         {
             // Same totals over retail lines. An order with no lines gives nulls.
-            return ((DbFactory)db).Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
+            return db.Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
     sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums,
     sum(t_sums) as zt_sums
 from u_retailsub where code=@id
@@ -627,7 +627,7 @@ from u_retailsub where code=@id
         }
         public void UpdateRetailSummany(DbBase db, Object data, String code)
         {
-            ((DbFactory)db).Update("u_retail", data, new { id = code });
+            db.Update("u_retail", data, new { id = code });
         }
         /// <summary>
         /// 该填的不填就是为了确保不显示到pos界面上
@@ -637,30 +637,30 @@ from u_retailsub where code=@id
         /// <param name="where"></param>
         public void edit_status(DbBase db, Object data, Object where)
         {
-            ((DbFactory)db).Update("u_retail", data, where);
+            db.Update("u_retail", data, where);
         }
 
         public DbObject GetMoveSummany(DbBase db, string id)
         {
-            return ((DbFactory)db).Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
+            return db.Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
 sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_movesub where code=@id
              ", new { id = id });
         }
 
         public DbObject GetMovePlanSummany(DbBase db, string id)
         {
-            return ((DbFactory)db).Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
+            return db.Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
 sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_moveplansub where code=@id
              ", new { id = id });
         }
 
         public void UpdateMoveSummany(DbBase db, Object data, String code)
         {
-            ((DbFactory)db).Update("u_move", data, new { id = code });
+            db.Update("u_move", data, new { id = code });
         }
         public void UpdateMovePlanSummany(DbBase db, Object data, String code)
         {
-            ((DbFactory)db).Update("u_moveplan", data, new { id = code });
+            db.Update("u_moveplan", data, new { id = code });
         }
 
         public DbObject GetMovePlan(DbFactory db, String id)
@@ -674,7 +674,7 @@ WHERE a.id=@id";
         {
             // One row per style. Quantities are summed, prices are taken from b_style through MAX,
             // and discount and s_price are the largest values found among the plan lines.
-            return ((DbFactory)db).Query(@"
+            return db.Query(@"
                             SELECT b.style_id,SUM(a.nums) AS nums,MAX(c.j_cost) AS j_cost,MAX(c.j_price) AS  j_price,MAX(c.x_price) AS x_price,MAX(a.discount) AS discount,MAX(a.s_price) AS  s_price
                             FROM dbo.u_moveplansub a
                             INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
@@ -691,12 +691,12 @@ WHERE a.id=@id";
         /// <param name="data_style"></param>
         public void AddMoveStyle(DbBase db, Object data_style)
         {
-            ((DbFactory)db).Insert("u_movestyle", data_style);
+            db.Insert("u_movestyle", data_style);
         }
 
         public DbArray GetMovePlanSub(DbBase db, string code)
         {
-            return ((DbFactory)db).Query(@"
+            return db.Query(@"
                             SELECT a.clothing_id,b.style_id,a.nums,a.j_cost,a.j_price,a.x_price,a.discount,a.s_price,a.comment
                             FROM dbo.u_moveplansub a
                             INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
@@ -710,7 +710,7 @@ WHERE a.id=@id";
         /// <param name="data_sub"></param>
         public void AddMoveSub(DbBase db, Object data_sub)
         {
-            ((DbFactory)db).Insert("u_movesub", data_sub);
+            db.Insert("u_movesub", data_sub);
         }
 
         /// <summary>
@@ -720,7 +720,7 @@ WHERE a.id=@id";
         /// <param name="data_style"></param>
         public void AddMsellStyle(DbBase db, Object data_style)
         {
-            ((DbFactory)db).Insert("u_msellstyle", data_style);
+            db.Insert("u_msellstyle", data_style);
         }
 
         /// <summary>
@@ -730,19 +730,19 @@ WHERE a.id=@id";
         /// <param name="data_sub"></param>
         public void AddMsellSub(DbBase db, Object data_sub)
         {
-            ((DbFactory)db).Insert("u_msellsub", data_sub);
+            db.Insert("u_msellsub", data_sub);
         }
 
         public DbObject GetMSellSummany(DbBase db, string id)
         {
-            return ((DbFactory)db).Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
+            return db.Single(@"select sum(nums) as znums,sum(nums*s_price) as spsums,sum(nums*j_cost) as jcsums,
 sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_msellsub where code=@id
              ", new { id = id });
         }
 
         public void UpdateMSellSummany(DbBase db, Object data, String code)
         {
-            ((DbFactory)db).Update("u_msell", data, new { id = code });
+            db.Update("u_msell", data, new { id = code });
         }
         #endregion
 

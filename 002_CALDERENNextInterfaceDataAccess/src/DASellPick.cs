@@ -153,7 +153,7 @@ WHERE a.code=@id";
         /// </summary>
         public void AddSellSub(DbBase db, object data_sub)
         {
-            ((DbFactory)db).Insert("u_sellsub", data_sub);
+            db.Insert("u_sellsub", data_sub);
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ WHERE a.code=@id";
         /// </summary>
         public void AddSellStyle(DbBase db, object data_style)
         {
-            ((DbFactory)db).Insert("u_sellstyle", data_style);
+            db.Insert("u_sellstyle", data_style);
         }
 
         /// <summary>
@@ -176,20 +176,20 @@ WHERE a.code=@id";
 FROM u_sell a
 LEFT JOIN u_sellpick b ON a.id=b.code
 where a.id=@id";
-            return ((DbFactory)db).QueryItem(sql, new { id = id });
+            return db.QueryItem(sql, new { id = id });
         }
 
 
 
         public void edit(DbBase db, object data, string p)
         {
-            ((DbFactory)db).Update("u_sell", data, new { id = p });
+            db.Update("u_sell", data, new { id = p });
         }
 
 
         public void insertSellPick(DbBase db, object p)
         {
-            ((DbFactory)db).Insert("u_sellpick", p);
+            db.Insert("u_sellpick", p);
         }
 
 
@@ -199,12 +199,12 @@ where a.id=@id";
         /// </summary>
         public DbObject formrefbill(DbBase db, string id, int reftype, int dtype)
         {
-            return ((DbFactory)db).Single("SELECT 1 as op FROM u_form_ref WHERE code =@id AND reftype = '" + reftype + "' AND dtype ='" + dtype + "'", new { id = id });
+            return db.Single("SELECT 1 as op FROM u_form_ref WHERE code =@id AND reftype = '" + reftype + "' AND dtype ='" + dtype + "'", new { id = id });
         }
 
         public void AddFromRef(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_form_ref", data);
+            db.Insert("u_form_ref", data);
         }
 
         /// <summary>
@@ -212,7 +212,7 @@ where a.id=@id";
         /// </summary>
         public void UptFromRef(DbBase db, string id, int reftype)
         {
-            ((DbFactory)db).Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)+1 WHERE code=@id and reftype=@reftype",
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)+1 WHERE code=@id and reftype=@reftype",
                 new { id = id, reftype = reftype });
         }
 
@@ -223,7 +223,7 @@ where a.id=@id";
             // Lines are rolled up to one row per style: quantities are summed and prices are taken
             // from b_style with MAX, except discount and s_price, which come from the lines. Two
             // lines of 3 and 2 give nums 5.
-            return ((DbFactory)db).Query(@"
+            return db.Query(@"
                             SELECT b.style_id,SUM(a.nums) AS nums,MAX(c.j_cost) AS j_cost,MAX(c.j_price) AS  j_price,MAX(c.x_price) AS x_price,MAX(a.discount) AS discount,MAX(a.s_price) AS  s_price
                             FROM dbo.u_ordersub a
                             INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
@@ -235,7 +235,7 @@ where a.id=@id";
 
         public DbArray GetOrderSub(DbBase db, string code)
         {
-            return ((DbFactory)db).Query(@"
+            return db.Query(@"
                             SELECT a.clothing_id,b.style_id,a.nums,a.j_cost,a.j_price,a.x_price,a.discount,a.s_price,a.comment
                             FROM dbo.u_ordersub a
                             INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
@@ -325,7 +325,7 @@ end";
         /// </summary>
         public void AddQuotaStyle(DbBase db, object data_style)
         {
-            ((DbFactory)db).Insert("u_quotastyle", data_style);
+            db.Insert("u_quotastyle", data_style);
         }
 
         /// <summary>
@@ -333,18 +333,18 @@ end";
         /// </summary>
         public void AddQuotaSub(DbBase db, object data_sub)
         {
-            ((DbFactory)db).Insert("u_quotasub", data_sub);
+            db.Insert("u_quotasub", data_sub);
         }
 
         public DbObject GetQuota(DbBase db, string id)
         {
-            return ((DbFactory)db).Single("select * from dbo.u_quota where id=@id", new { id = id });
+            return db.Single("select * from dbo.u_quota where id=@id", new { id = id });
         }
 
         public DbArray GetQuotaStyle(DbBase db, string code)
         {
             // Same roll-up by style as Getstyle, but over the quota lines.
-            return ((DbFactory)db).Query(@"
+            return db.Query(@"
                             SELECT b.style_id,SUM(a.nums) AS nums,MAX(c.j_cost) AS j_cost,MAX(c.j_price) AS  j_price,MAX(c.x_price) AS x_price,MAX(a.discount) AS discount,MAX(a.s_price) AS  s_price
                             FROM dbo.u_quotasub a
                             INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
@@ -356,7 +356,7 @@ end";
 
         public DbArray GetQuotaSub(DbBase db, string code)
         {
-            return ((DbFactory)db).Query(@"
+            return db.Query(@"
                             SELECT a.clothing_id,b.style_id,a.nums,a.j_cost,a.j_price,a.x_price,a.discount,a.s_price,a.comment
                             FROM dbo.u_quotasub a
                             INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
