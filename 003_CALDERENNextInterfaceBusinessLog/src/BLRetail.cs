@@ -28,7 +28,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
         [ApiAttr("next.outstockorder.routed.do", "NEXT完成线下的缺货订单路由通知F100")]
         public CloudDataEntity Routed()
         {
-            VelretecCloudDataEntity r = new VelretecCloudDataEntity(false, "调用失败!", 0);
             DARetail da = new DARetail();
             DADepot da_dept = new DADepot();
             using (DbBase db = this.self.GetDbBase())
@@ -64,11 +63,11 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 // stock messages wait in occupations and go out after Commit, so a line that fails
                 // rolls back the whole notice and sends none of them.
                 var occupations = new List<Action>();
-                int result = da.InsertOnline(db, id, outstockorder_id, dept_dbObj.GetString("id"), next_sell_code, base.self.UserName);
+                da.InsertOnline(db, id, outstockorder_id, dept_dbObj.GetString("id"), next_sell_code, base.self.UserName);
                 foreach (var item in subs)
                 {
                     var sub = new { id = base.self.NewId, pid = id, clothing_id = da.GetClothingId(db, item.GetString("clothingid")), nums = item.GetInt32("nums") };
-                    var result1 = da.InsertOnlineSub(db, sub);
+                    da.InsertOnlineSub(db, sub);
                     //占用+核减
                     DoChangeStockShare(next_sell_code, sub.clothing_id, sub.nums, occupations);
                 }
@@ -85,7 +84,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
         [ApiAttr("next.order.stockshare.change", "NEXT占用/核减线下共享库存")]
         public CloudDataEntity StockShareChange()
         {
-            VelretecCloudDataEntity r = new VelretecCloudDataEntity(false, "调用失败!", 0);
             DARetail da = new DARetail();
             using (DbBase db = this.self.GetDbBase())
             {
@@ -274,7 +272,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 }
                 var empid = emp_dbObject.GetString("id");
                 var depotid = emp_dbObject.GetString("depot_id");
-                var _setMerchantid = emp_dbObject.GetString("merchant_id");
                 var vipuser_id=vip_dbObject.GetString("id");
                 var customer_dbArray = da.GetCustomer(db, vipuser_id);
                 // A member without a wholesale customer record gets one created automatically. A
@@ -350,10 +347,6 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                     r.MessageInfo = "F100参数P1001045设置的默认补货仓不存在，请检查!";
                     return r;
                 }
-                var _getMerchantid = dpt_to_dbObject.GetString("id");
-                var _setMerchantid1 = dpt_to_dbObject.GetString("merchant_id");//货理的商家商号
-
-                DASystemFormBill da_fromBill = new DASystemFormBill();
                 BLRefreshSummary blRefresh = new BLRefreshSummary();
 
                 var order_id = base.self.NewId;
@@ -384,7 +377,7 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 db.BeginTransaction();
                 da.AddOrder(db, xObject);
                 // The customer's discount is applied to the lines loaded from the temporary table.
-                da.AddOrderSub(db, order_id, sub_tmp_table, empid, (decimal)customer_dbObject.GetDecimal("discount"));
+                da.AddOrderSub(db, order_id, sub_tmp_table, empid, customer_dbObject.GetDecimal("discount"));
                 da.AddOrderEmp(db, order_id, empid);
                 blRefresh.RefreshOrderFooter(db, order_id);
                 db.Commit();
@@ -775,9 +768,9 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                         _para.Add("id", balanceRecordObj.id);
                         _para.Add("date", base.self.GetDate);
                         _para.Add("comment", "线上下单生成充值记录后自动冲销");
-                        var foormFormChksureBase = new BLFormChksureVipBalanceRecord(new FormChksureEntity(_para) { userid = base.self.UserId, username = base.self.UserName });
-                        foormFormChksureBase.Chksure(db);
-                        foormFormChksureBase.Sure(db);
+                        var formChksure = new BLFormChksureVipBalanceRecord(new FormChksureEntity(_para) { userid = base.self.UserId, username = base.self.UserName });
+                        formChksure.Chksure(db);
+                        formChksure.Sure(db);
 
                         new BLVipAccountDomain(self.Params).VipBalanceRecordSure(db, balanceRecordObj.id);//充值单进行账户处理
                     }
@@ -1591,7 +1584,6 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 // style_id missing from the map leaves movestyle_id empty.
                 foreach (var item in da.GetMovePlanSub(db, _moveid))
                 {
-                    var _newItemid = base.self.NewId;
                     var moveSubObj = new
                     {
                         id = base.self.NewId,
@@ -1989,7 +1981,6 @@ values(bb.customer_id,bb.brand_id,bb.selection);
                 // Detail rows point to the style rows created just above through the style_id map.
                 foreach (var item in da.GetMovePlanSub(db, _moveid))
                 {
-                    var _newItemid = base.self.NewId;
                     var moveSubObj = new
                     {
                         id = base.self.NewId,

@@ -101,9 +101,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 // rollback; from here every failure path must roll back.
                 dbase.BeginTransaction();
 
-                DASystemFormBill dafrombill = new DASystemFormBill();
                 string order_id = self.NewId;
-                string sell_id = self.NewId;
                 var paramorder = new
                 {
                     id = order_id,
@@ -283,7 +281,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
             DbArray arrysku = da.GetOrderSub(db, id);
             foreach (DbObject item in arrysku)
             {
-                string quotasubid = self.NewId;
                 var paramquotasub = new
                 {
                     id = self.NewId,
@@ -385,7 +382,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
             DbArray arrysell = da.GetOrderSub(db, id);
             foreach (DbObject item in arrysell)
             {
-                string sellsubid = self.NewId;
                 var paramsellsub = new
                 {
                     id = self.NewId,
@@ -489,7 +485,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
             DbArray arrysell = da.GetOrderSub(db, id);
             foreach (DbObject item in arrysell)
             {
-                string sellsubid = self.NewId;
                 var paramsellsub = new
                 {
                     id = self.NewId,
@@ -581,8 +576,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
             {
                 #region 声明
                 DASellPick da = new DASellPick();
-                DADepot de = new DADepot();
-                BLRefreshSummary bl = new BLRefreshSummary();
                 string retail_code = self.GetDbObject.GetString("retail");
                 //订单是否存在生成发货单
                 if (da.ExistsDelSell(dbase, new { bill = retail_code }))

@@ -100,7 +100,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 decimal min_spsums = self.GetDbObject.GetDecimal("min_spsums");
                 int max_nums = self.GetDbObject.GetInt32("max_nums");
 
-                DASystemFormBill da2 = new DASystemFormBill();
                 string ticket_id = self.NewId;
 
                 // The definition write and the store and style lists below share one transaction,
@@ -234,7 +233,6 @@ CREATE TABLE #temp1(styleid VARCHAR(1000));
             {
                 DataAccess.DATicket da = new DataAccess.DATicket();
                 DataAccess.DAVip davip = new DataAccess.DAVip();
-                DataAccess.DADepot dadepot = new DataAccess.DADepot();
 
                 var getinfo = new
                 {
@@ -438,11 +436,11 @@ CREATE TABLE #temp1(styleid VARCHAR(1000));
                 };
                 // The ticket code is looked up as the online coupon number (query type 2). A
                 // null or empty result is reported as an unknown code.
-                DbObject ttt = da.Get_vip_ticket_sub(db, getvipticketsub, 2);
-                if (ttt != null && ttt.Count > 0)
+                DbObject ticketInfo = da.Get_vip_ticket_sub(db, getvipticketsub, 2);
+                if (ticketInfo != null && ticketInfo.Count > 0)
                 {
                     result = new DataAccess.VelretecCloudDataEntity(true, "调用成功!");
-                    result.Data = JsonHelper.ModelToJson(ttt);
+                    result.Data = JsonHelper.ModelToJson(ticketInfo);
                     result.RecordCount = 1;
                 }
                 else
@@ -631,7 +629,6 @@ CREATE TABLE #temp1(styleid VARCHAR(1000));
             using (DbBase db = self.GetDbBase())
             {
                 DataAccess.DATicket da = new DataAccess.DATicket();
-                DataAccess.DADepot dadepot = new DataAccess.DADepot();
                 DataAccess.DAVip davip = new DataAccess.DAVip();
    
                 var getinfo = new

@@ -37,7 +37,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
             {
                 DAIndent dal = new DAIndent();
                 DADepot depotDa = new DADepot();
-                DAVip vipDal = new DAVip();
                 BLRefreshSummary refreshSum = new BLRefreshSummary();
                 //判断订单状态是否存在 以及是否存在订货单已存在!
                 string retailId = self.GetDbObject.GetString("retail"); //订单ID!
@@ -113,9 +112,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
                     model.MessageInfo = "setdate单据日期不能大于当前时间!";
                     return model;
                 }
-                //单据编号
-                DASystemFormBill formBillDa = new DASystemFormBill();
-
                 int d_type = self.GetDbObject.GetInt32("dtype");
                 // The range 0 to 4 matches the five form types in OrderToIndent's switch. Any
                 // other value would leave the bill number empty and bizLogType at 0.
@@ -129,7 +125,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 db.BeginTransaction();
                 //开始组装单据
                 string orderId = self.NewId;
-                string bill = self.NewId;
 
                 var orderm = new
                 {
@@ -189,9 +184,8 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 // header copies znums, spsums and the other sums from the order row, and addOrder
                 // inserted them as 0.
                 refreshSum.RefreshOrderFooter(db, orderId);
-                // The store merchant id goes as setmerchant_id and the warehouse merchant id as
-                // merchant_id. OrderToIndent then swaps them again when it fills merchant_id and
-                // setmerchant_id on the indent, so the two arguments must keep this order.
+                // The shipping warehouse's merchant becomes the indent's merchant_id and the
+                // ordering store's its setmerchant_id, beside depot_id and setdepot_id.
                 CloudDataEntity retailInfo = OrderToIndent(db, orderId, d_type, depotmerchant_id, setdepotmerchant_id);
                 // The commit happens only on success. On the failure branch the transaction
                 // started above is neither committed nor rolled back here, so the outcome rests on
@@ -216,7 +210,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
         /// 订单生成订货单
         /// </summary>
         /// <returns></returns>
-        private CloudDataEntity OrderToIndent(DbBase db, string id, int d_type, string setmerchant_id, string merchant_id)
+        private CloudDataEntity OrderToIndent(DbBase db, string id, int d_type, string merchant_id, string setmerchant_id)
         {
             CloudDataEntity retailInfo = new CloudDataEntity();
             DAIndent da = new DAIndent();
@@ -261,10 +255,10 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 bill = order.GetValue("bill"),
                 selltype = order.GetValue("selltype"),//4,//订货类型，同批发单
                 dtype = d_type,//2,//单据类型：0批发 1零售 2积分 3公关 4虚拟
-                merchant_id = setmerchant_id,
+                merchant_id = merchant_id,
                 setdepot_id = order.GetString("setdepot_id"),
                 depot_id = order.GetString("depot_id"),
-                setmerchant_id = merchant_id,
+                setmerchant_id = setmerchant_id,
                 begin_date = order.GetDateTime("set_date"),
                 end_date = order.GetDateTime("set_date"),
                 znums = order.GetValue("znums"),//14,//总数量

@@ -158,9 +158,8 @@ namespace CALDEREN.NextInterface.BusinessLogic
 
                  var billForm = new DASystemFormBill();
 
-                 // Two fresh ids are taken, one for the member record and one for the card record.
-                 // The code uses them crosswise below, so keep that pairing if either is changed.
-                 var addvipid = this.self.NewId;
+                 // Two fresh ids are taken: vipcardid for the card record, formId for the member.
+                 var vipcardid = this.self.NewId;
                  var formId = this.self.NewId;
                  var depotid = depot.GetString("id");
 
@@ -196,7 +195,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                      vipcode = this.self.GetDbObject.GetValue("vipcode"),
                      mobtel = this.self.GetDbObject.GetValue("mobtel"),
                      name = vipname,
-                     vipcard_id = addvipid,
+                     vipcard_id = vipcardid,
                      depot_id = depotid,
                      employe_id = userid,
                      expvip_id = expvipid,
@@ -238,7 +237,7 @@ namespace CALDEREN.NextInterface.BusinessLogic
                  ///增加会员卡
                  var addcardpara = new
                  {
-                     id = addvipid,
+                     id = vipcardid,
                      cardstate = 1,
                      code = this.self.GetDbObject.GetValue("vipcode"),
                      cardtype = 1,
@@ -464,8 +463,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
             using (DbBase dataBase = this.self.GetDbBase())
             {
                 DAVip davip = new DAVip();
-                DADepot dadepot = new DADepot();
-                DAEmployee daemp = new DAEmployee();
                 string vipid = "";
                 var para = new
                 {
@@ -559,8 +556,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
             using (DbBase dataBase = this.self.GetDbBase())
             {
                 DAVip davip = new DAVip();
-                DADepot dadepot = new DADepot();
-                DAEmployee daemp = new DAEmployee();
                 string vipid = "";
                 var para = new
                 {
@@ -749,8 +744,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
             using (DbBase dataBase = this.self.GetDbBase())
             {
                 DAVip davip = new DAVip();
-                DADepot dadepot = new DADepot();
-                DAEmployee daemp = new DAEmployee();
                 string vipid = "";
                 var para = new
                 {
@@ -893,7 +886,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
             {
                 DAVip davip = new DAVip();
                 DADepot dadepot = new DADepot();
-                DAEmployee daemp = new DAEmployee();
                 DASystemFormBill dabill = new DASystemFormBill();
                 var formId = this.self.NewId;
                 string vipid = "";
@@ -1044,7 +1036,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
         [ApiAttr("business.rabbitMQ.vip.tonext.byuser", "上传会员信息到NEXT")]
         public void PostHistoryVIPToNext()
         {
-            CloudDataEntity entity = new CloudDataEntity();
             // The raw data string is read before the thread starts, so the worker does not go back
             // to the request to fetch it.
             var data_str = this.self.Get("data_str").Value;
@@ -1056,8 +1047,6 @@ namespace CALDEREN.NextInterface.BusinessLogic
                 {
                     using (DbBase dataBase = this.self.GetDbBase())
                     {
-                        DAVip davip = new DAVip();
-
                         DbArray array = JsonHelper.JsonToDbArray(data_str);
 
                         // The parameters are serialized to JSON and read back so that the queued

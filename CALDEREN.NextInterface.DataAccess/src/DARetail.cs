@@ -780,12 +780,12 @@ sum(nums*x_price) as xpsums,sum(nums*j_price) as jpsums from u_msellsub where co
         #endregion
 
         #region NEXT Online
-        public int InsertOnlineSub(DbFactory db, object data)
+        public void InsertOnlineSub(DbFactory db, object data)
         {
-            return db.Insert("u_ordersub_online", data);
+            db.Insert("u_ordersub_online", data);
         }
 
-        public int InsertOnline(DbFactory db, String id, String outstockorder_id, String setdepot_id, string next_sell_code, String username)
+        public void InsertOnline(DbFactory db, String id, String outstockorder_id, String setdepot_id, string next_sell_code, String username)
         {
             // Copies order_id and depot_id from the out-stock order. When no u_orderoutstock row
             // has this id, nothing is inserted. The row's code is a fresh id, and it starts
@@ -796,7 +796,7 @@ select @id,0,0,dbo.func_newid(),a.order_id,@outstockorder_id,@setdepot_id,a.depo
 from u_orderoutstock a
 where a.id=@outstockorder_id
 ";
-            return db.Execute(sql, new { id = id, outstockorder_id = outstockorder_id, setdepot_id = setdepot_id, next_sell_code = next_sell_code, username = username });
+            db.Execute(sql, new { id = id, outstockorder_id = outstockorder_id, setdepot_id = setdepot_id, next_sell_code = next_sell_code, username = username });
         }
         #endregion
     }
