@@ -12,7 +12,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DbObject GetMake(DbBase db, object args)
         {
-            return ((DbFactory)db).Single(@"SELECT a.id,a.code,a.depot_id,a.supplier_id,a.comment,a.sure_name,a.set_date,a.sure_date,d.ec_merchantid AS merchantid
+            return db.Single(@"SELECT a.id,a.code,a.depot_id,a.supplier_id,a.comment,a.sure_name,a.set_date,a.sure_date,d.ec_merchantid AS merchantid
 FROM u_make a
 LEFT JOIN b_depot d ON a.depot_id=d.id
 WHERE a.id=@id", args);
@@ -31,7 +31,7 @@ WHERE a.id=@id", args);
         /// </summary>
         public DbArray GetMakeSub(DbBase db, object args)
         {
-            return ((DbFactory)db).Query(@"SELECT b.clothingid,a.nums,a.s_price,a.plan_date AS plan_arrive_date,a.comment AS remark FROM u_makesub a
+            return db.Query(@"SELECT b.clothingid,a.nums,a.s_price,a.plan_date AS plan_arrive_date,a.comment AS remark FROM u_makesub a
 INNER JOIN b_clothing b ON a.clothing_id=b.id
 WHERE a.code=@id", args);
         }
@@ -41,7 +41,7 @@ WHERE a.code=@id", args);
         /// </summary>
         public int EditMakejst(DbBase db, string id, string po_id)
         {
-            return ((DbFactory)db).Execute("UPDATE u_make SET ec_po_id=@po_id WHERE id=@id", new { id = id, po_id = po_id });
+            return db.Execute("UPDATE u_make SET ec_po_id=@po_id WHERE id=@id", new { id = id, po_id = po_id });
         }
     }
 }

@@ -12,7 +12,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DbObject GetMoveplan(DbBase db, object args)
         {
-            return ((DbFactory)db).QueryItem(@"SELECT a.id,a.code,a.set_date,a.comment,
+            return db.QueryItem(@"SELECT a.id,a.code,a.set_date,a.comment,
     CASE WHEN a.setmerchant_id=a.merchant_id THEN N'同区调拨' ELSE N'跨区调拨' END AS d_type_desc,
     s.ec_depotid AS setec_depotid,s.ec_merchantid AS setmerchantid,s.ec_token AS settoken,d.ec_depotid,d.ec_merchantid AS merchantid
 FROM u_moveplan a
@@ -26,7 +26,7 @@ WHERE a.id=@id", args);
         /// </summary>
         public DbArray GetMoveplanSub(DbBase db, object args)
         {
-            return ((DbFactory)db).Query(@"SELECT b.clothingid,a.nums FROM u_moveplansub a
+            return db.Query(@"SELECT b.clothingid,a.nums FROM u_moveplansub a
 INNER JOIN b_clothing b ON a.clothing_id=b.id
 WHERE a.code=@id", args);
         }
@@ -36,7 +36,7 @@ WHERE a.code=@id", args);
         /// </summary>
         public int EditMoveplanjst(DbBase db, string id)
         {
-            return ((DbFactory)db).Execute("UPDATE u_moveplan SET ec_sync=1 WHERE id=@id", new { id = id });
+            return db.Execute("UPDATE u_moveplan SET ec_sync=1 WHERE id=@id", new { id = id });
         }
     }
 }

@@ -12,7 +12,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DbObject GetOutdepotplan(DbBase db, object args)
         {
-            return ((DbFactory)db).Single(@"SELECT a.id,a.code,a.depot_id,a.supplier_id,a.comment,d.ec_merchantid AS merchantid,d.ec_depotid,m.ec_po_id AS po_id
+            return db.Single(@"SELECT a.id,a.code,a.depot_id,a.supplier_id,a.comment,d.ec_merchantid AS merchantid,d.ec_depotid,m.ec_po_id AS po_id
 FROM u_outdepotplan a
 LEFT JOIN b_depot d ON a.depot_id=d.id
 LEFT JOIN u_make m ON a.cz_id=m.id
@@ -32,7 +32,7 @@ WHERE a.id=@id", args);
         /// </summary>
         public DbArray GetOutdepotplanSub(DbBase db, object args)
         {
-            return ((DbFactory)db).Query(@"SELECT b.clothingid,a.nums FROM u_outdepotplansub a
+            return db.Query(@"SELECT b.clothingid,a.nums FROM u_outdepotplansub a
 INNER JOIN b_clothing b ON a.clothing_id=b.id
 WHERE a.code=@id", args);
         }
@@ -42,7 +42,7 @@ WHERE a.code=@id", args);
         /// </summary>
         public int EditOutdepotplanjst(DbBase db, string id, string io_id)
         {
-            return ((DbFactory)db).Execute("UPDATE u_outdepotplan SET ec_io_id=@io_id WHERE id=@id", new { id = id, io_id = io_id });
+            return db.Execute("UPDATE u_outdepotplan SET ec_io_id=@io_id WHERE id=@id", new { id = id, io_id = io_id });
         }
     }
 }

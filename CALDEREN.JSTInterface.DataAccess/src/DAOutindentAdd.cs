@@ -13,7 +13,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DataTable Sel_JSTOutindentSource(DbBase db)
         {
-            return ((DbFactory)db).QueryTable("SELECT order_key,io_id FROM c_jst_refund WHERE ISNULL(isout,0)=0 ORDER BY set_date", null);
+            return db.QueryTable("SELECT order_key,io_id FROM c_jst_refund WHERE ISNULL(isout,0)=0 ORDER BY set_date", null);
         }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public void EditOutindentState(DbBase db, DbObject p)
         {
-            ((DbFactory)db).Execute("UPDATE c_jst_refund SET isout=@isout,outsetid=@outsetid,outgetid=@outgetid WHERE order_key=@order_key AND io_id=@io_id", p);
+            db.Execute("UPDATE c_jst_refund SET isout=@isout,outsetid=@outsetid,outgetid=@outgetid WHERE order_key=@order_key AND io_id=@io_id", p);
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DbObject Get_JST_Outindent(DbBase db, DbObject p)
         {
-            return ((DbFactory)db).QueryItem(@"SELECT a.cr_user,a.cr_name,a.set_date,a.set_date AS get_date,a.bill,a.comment,a.cr_date,
+            return db.QueryItem(@"SELECT a.cr_user,a.cr_name,a.set_date,a.set_date AS get_date,a.bill,a.comment,a.cr_date,
     a.setdepot_id,s.merchant_id AS setmerchant_id,a.depot_id,d.merchant_id
 FROM c_jst_refund a
 INNER JOIN b_depot s ON a.setdepot_id=s.id
@@ -42,7 +42,7 @@ WHERE a.order_key=@order_key AND a.io_id=@io_id AND ISNULL(a.isout,0)=0", p);
         /// </summary>
         public void AddGYOutindent(DbBase db, object p)
         {
-            ((DbFactory)db).Insert("u_outindentset", p);
+            db.Insert("u_outindentset", p);
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ WHERE a.order_key=@order_key AND a.io_id=@io_id AND ISNULL(a.isout,0)=0", p);
 
         public void Add_u_outindentsetstyle(DbBase db, object p)
         {
-            ((DbFactory)db).Execute(@"INSERT INTO u_outindentsetstyle (id,code,[index],style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
+            db.Execute(@"INSERT INTO u_outindentsetstyle (id,code,[index],style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 VALUES (@id,@parent_id,@boxid,@style_id,@nums,@j_cost,@j_price,@x_price,@discount,@s_price,@comment)", p);
         }
 
@@ -63,7 +63,7 @@ VALUES (@id,@parent_id,@boxid,@style_id,@nums,@j_cost,@j_price,@x_price,@discoun
 
         public void Add_u_outindentsetsub(DbBase db, object p)
         {
-            ((DbFactory)db).Execute(@"INSERT INTO u_outindentsetsub (id,code,u_style_id,clothing_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
+            db.Execute(@"INSERT INTO u_outindentsetsub (id,code,u_style_id,clothing_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 VALUES (@id,@parent_id,@outindentsetstyleid,@clothing_id,@nums,@j_cost,@j_price,@x_price,@discount,@s_price,@comment)", p);
         }
 
@@ -72,18 +72,18 @@ VALUES (@id,@parent_id,@outindentsetstyleid,@clothing_id,@nums,@j_cost,@j_price,
         /// </summary>
         public DbObject GetOutindentSummany(DbBase db, string id)
         {
-            return ((DbFactory)db).QueryItem(@"SELECT SUM(nums) AS znums,SUM(nums*s_price) AS spsums,SUM(nums*j_cost) AS jcsums,SUM(nums*x_price) AS xpsums,SUM(nums*j_price) AS jpsums
+            return db.QueryItem(@"SELECT SUM(nums) AS znums,SUM(nums*s_price) AS spsums,SUM(nums*j_cost) AS jcsums,SUM(nums*x_price) AS xpsums,SUM(nums*j_price) AS jpsums
 FROM u_outindentsetsub WHERE code=@id", new { id = id });
         }
 
         public void UpdateOutindentSummany(DbBase db, object p, string id)
         {
-            ((DbFactory)db).Update("u_outindentset", p, new { id = id });
+            db.Update("u_outindentset", p, new { id = id });
         }
 
         public DbObject getOutindentset(DbBase db, string id)
         {
-            return ((DbFactory)db).QueryItem("SELECT a.* FROM u_outindentset a WHERE a.id=@id", new { id = id });
+            return db.QueryItem("SELECT a.* FROM u_outindentset a WHERE a.id=@id", new { id = id });
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ FROM u_outindentsetsub WHERE code=@id", new { id = id });
         /// </summary>
         public void SetOutindentsetSub(DbBase db, string outindentsetId, string outindentId)
         {
-            ((DbFactory)db).Execute(@"INSERT INTO u_outindentstyle (id,code,[index],style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
+            db.Execute(@"INSERT INTO u_outindentstyle (id,code,[index],style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 SELECT dbo.func_newid(),@outid,[index],style_id,nums,j_cost,j_price,x_price,discount,s_price,comment FROM u_outindentsetstyle WHERE code=@setid
 INSERT INTO u_outindentsub (id,code,u_style_id,clothing_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 SELECT dbo.func_newid(),@outid,c.id,a.clothing_id,a.nums,a.j_cost,a.j_price,a.x_price,a.discount,a.s_price,a.comment

@@ -12,7 +12,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DbObject GetOutindent(DbBase db, object args)
         {
-            return ((DbFactory)db).Single(@"SELECT a.id,a.code,a.depot_id,a.comment,d.ec_merchantid AS merchantid,d.ec_depotid,
+            return db.Single(@"SELECT a.id,a.code,a.depot_id,a.comment,d.ec_merchantid AS merchantid,d.ec_depotid,
     s.s_name AS get_depotid,ISNULL(s.st_phone,s.st_tel) AS get_phone,s.st_province AS get_province,s.st_add AS get_address
 FROM u_outindent a
 LEFT JOIN b_depot d ON a.depot_id=d.id
@@ -33,7 +33,7 @@ WHERE a.id=@id", args);
         /// </summary>
         public DbArray GetOutindentSub(DbBase db, string id)
         {
-            return ((DbFactory)db).Query(@"SELECT b.clothingid,a.nums FROM u_outindentsub a
+            return db.Query(@"SELECT b.clothingid,a.nums FROM u_outindentsub a
 INNER JOIN b_clothing b ON a.clothing_id=b.id
 WHERE a.code=@id", new { id = id });
         }
@@ -43,7 +43,7 @@ WHERE a.code=@id", new { id = id });
         /// </summary>
         public int EditOutindentsetjst(DbBase db, string id, string io_id)
         {
-            return ((DbFactory)db).Execute("UPDATE u_outindent SET ec_io_id=@io_id WHERE id=@id", new { id = id, io_id = io_id });
+            return db.Execute("UPDATE u_outindent SET ec_io_id=@io_id WHERE id=@id", new { id = id, io_id = io_id });
         }
     }
 }

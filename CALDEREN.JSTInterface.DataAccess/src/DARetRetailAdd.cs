@@ -13,7 +13,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DataTable Sel_JSTOutRetailSource(DbBase db)
         {
-            return ((DbFactory)db).QueryTable("SELECT order_key,io_id,outsetid FROM c_jst_refund WHERE isout=1 AND ISNULL(isretail,0)=0 ORDER BY set_date", null);
+            return db.QueryTable("SELECT order_key,io_id,outsetid FROM c_jst_refund WHERE isout=1 AND ISNULL(isretail,0)=0 ORDER BY set_date", null);
         }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public void EditJSTRetRetailState(DbBase db, DbObject p)
         {
-            ((DbFactory)db).Execute("UPDATE c_jst_refund SET isretail=@isretail,retailid=@retailid WHERE order_key=@order_key AND io_id=@io_id", p);
+            db.Execute("UPDATE c_jst_refund SET isretail=@isretail,retailid=@retailid WHERE order_key=@order_key AND io_id=@io_id", p);
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DbObject Get_u_outindentset(DbBase db, DbObject p)
         {
-            return ((DbFactory)db).QueryItem(@"SELECT id AS u_outset_id,approve_user AS cr_user,approve_name AS cr_name,approve_date AS cr_date,set_date,setdepot_id AS depot_id,selltype,salestype,comment
+            return db.QueryItem(@"SELECT id AS u_outset_id,approve_user AS cr_user,approve_name AS cr_name,approve_date AS cr_date,set_date,setdepot_id AS depot_id,selltype,salestype,comment
 FROM u_outindentset WHERE code=@u_outset_code", p);
         }
 
@@ -46,7 +46,7 @@ FROM u_outindentset WHERE code=@u_outset_code", p);
         /// </summary>
         public DbArray Get_u_outindentset_style(DbBase db, DbObject p)
         {
-            return ((DbFactory)db).Query(@"SELECT style_id,SUBSTRING([index],2,5) AS boxid,-nums AS nums,j_cost,j_price,x_price,discount,s_price,comment
+            return db.Query(@"SELECT style_id,SUBSTRING([index],2,5) AS boxid,-nums AS nums,j_cost,j_price,x_price,discount,s_price,comment
 FROM u_outindentsetstyle WHERE code=@u_outset_id", p);
         }
 
@@ -60,7 +60,7 @@ FROM u_outindentsetstyle WHERE code=@u_outset_id", p);
         /// </summary>
         public DbArray Get_u_outindentset_sub(DbBase db, DbObject p)
         {
-            return ((DbFactory)db).Query(@"SELECT b.style_id,a.clothing_id,-a.nums AS nums,a.j_cost,a.j_price,a.x_price,a.discount,a.s_price,a.comment
+            return db.Query(@"SELECT b.style_id,a.clothing_id,-a.nums AS nums,a.j_cost,a.j_price,a.x_price,a.discount,a.s_price,a.comment
 FROM u_outindentsetsub a
 INNER JOIN b_clothing b ON a.clothing_id=b.id
 WHERE a.code=@u_outset_id", p);

@@ -13,7 +13,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DataTable Sel_JSTSellSource(DbBase db)
         {
-            return ((DbFactory)db).QueryTable("SELECT order_key,io_id FROM c_jst_sellout WHERE ISNULL(issell,0)=0 ORDER BY set_date", null);
+            return db.QueryTable("SELECT order_key,io_id FROM c_jst_sellout WHERE ISNULL(issell,0)=0 ORDER BY set_date", null);
         }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public void Edit_JST_SellState(DbBase db, DbObject p)
         {
-            ((DbFactory)db).Execute("UPDATE c_jst_sellout SET issell=@issell,sellid=@sellid WHERE order_key=@order_key AND io_id=@io_id", p);
+            db.Execute("UPDATE c_jst_sellout SET issell=@issell,sellid=@sellid WHERE order_key=@order_key AND io_id=@io_id", p);
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DbObject Get_JST_Sell(DbBase db, DbObject p)
         {
-            return ((DbFactory)db).QueryItem(@"SELECT a.cr_user,a.cr_name,a.set_date,a.set_date AS get_date,a.bill,a.comment,a.cr_date,
+            return db.QueryItem(@"SELECT a.cr_user,a.cr_name,a.set_date,a.set_date AS get_date,a.bill,a.comment,a.cr_date,
     a.setdepot_id,s.merchant_id AS setmerchant_id,a.depot_id,d.merchant_id
 FROM c_jst_sellout a
 INNER JOIN b_depot s ON a.setdepot_id=s.id
@@ -43,7 +43,7 @@ WHERE a.order_key=@order_key AND a.io_id=@io_id", p);
         public void Add_JST_Sell(DbBase db, object p)
         {
             // 审核、登帐及收货审核、收货登帐标识
-            ((DbFactory)db).Execute(@"INSERT INTO u_sell (id,bill,code,bill_type,d_type,selltype,salestype,setmerchant_id,setdepot_id,depot_id,merchant_id,set_date,get_date,comment,backdate,
+            db.Execute(@"INSERT INTO u_sell (id,bill,code,bill_type,d_type,selltype,salestype,setmerchant_id,setdepot_id,depot_id,merchant_id,set_date,get_date,comment,backdate,
     chk_sure,sure,getchk_sure,get_sure,cr_date,cr_user,cr_name)
 VALUES (@id,@bill,@code,@bill_type,@d_type,@selltype,@salestype,@setmerchant_id,@setdepot_id,@depot_id,@merchant_id,@set_date,@get_date,@comment,@backdate,
     @sure,@account,@get_sure,@get_account,@cr_date,@cr_user,@cr_name)", p);
@@ -59,7 +59,7 @@ VALUES (@id,@bill,@code,@bill_type,@d_type,@selltype,@salestype,@setmerchant_id,
         /// </summary>
         internal static DbArray SourceStyles(DbBase db, string lines, DbObject p)
         {
-            return ((DbFactory)db).Query(@"SELECT b.style_id,ROW_NUMBER() OVER (ORDER BY b.style_id) AS boxid,SUM(a.nums) AS nums,MAX(c.j_cost) AS j_cost,MAX(c.j_price) AS j_price,MAX(c.x_price) AS x_price,
+            return db.Query(@"SELECT b.style_id,ROW_NUMBER() OVER (ORDER BY b.style_id) AS boxid,SUM(a.nums) AS nums,MAX(c.j_cost) AS j_cost,MAX(c.j_price) AS j_price,MAX(c.x_price) AS x_price,
     CASE WHEN MAX(c.x_price)>0 THEN CAST(MAX(a.s_price) AS DECIMAL(18,4))/MAX(c.x_price) ELSE 1 END AS discount,MAX(a.s_price) AS s_price
 FROM " + lines + @" a
 INNER JOIN b_clothing b ON a.clothingid=b.clothingid
@@ -70,7 +70,7 @@ GROUP BY b.style_id", p);
 
         public void Add_JST_SellStyle(DbBase db, object p)
         {
-            ((DbFactory)db).Execute(@"INSERT INTO u_sellstyle (id,code,[index],style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
+            db.Execute(@"INSERT INTO u_sellstyle (id,code,[index],style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 VALUES (@id,@parent_id,@boxid,@style_id,@nums,@j_cost,@j_price,@x_price,@discount,@s_price,@comment)", p);
         }
 
@@ -84,7 +84,7 @@ VALUES (@id,@parent_id,@boxid,@style_id,@nums,@j_cost,@j_price,@x_price,@discoun
         /// </summary>
         internal static DbArray SourceSkus(DbBase db, string lines, DbObject p)
         {
-            return ((DbFactory)db).Query(@"SELECT b.style_id,b.id AS clothing_id,a.nums,c.j_cost,c.j_price,c.x_price,
+            return db.Query(@"SELECT b.style_id,b.id AS clothing_id,a.nums,c.j_cost,c.j_price,c.x_price,
     CASE WHEN c.x_price>0 THEN CAST(a.s_price AS DECIMAL(18,4))/c.x_price ELSE 1 END AS discount,a.s_price
 FROM " + lines + @" a
 INNER JOIN b_clothing b ON a.clothingid=b.clothingid
@@ -94,7 +94,7 @@ WHERE a.order_key=@order_key AND a.io_id=@io_id", p);
 
         public void Add_JST_SellSub(DbBase db, object p)
         {
-            ((DbFactory)db).Execute(@"INSERT INTO u_sellsub (id,code,u_style_id,clothing_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
+            db.Execute(@"INSERT INTO u_sellsub (id,code,u_style_id,clothing_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 VALUES (@id,@parent_id,@sellstyleid,@clothing_id,@nums,@j_cost,@j_price,@x_price,@discount,@s_price,@comment)", p);
         }
 
@@ -103,13 +103,13 @@ VALUES (@id,@parent_id,@sellstyleid,@clothing_id,@nums,@j_cost,@j_price,@x_price
         /// </summary>
         public DbObject Get_JST_SellSummany(DbBase db, string id)
         {
-            return ((DbFactory)db).QueryItem(@"SELECT SUM(nums) AS znums,SUM(nums*s_price) AS spsums,SUM(nums*j_cost) AS jcsums,SUM(nums*x_price) AS xpsums,SUM(nums*j_price) AS jpsums
+            return db.QueryItem(@"SELECT SUM(nums) AS znums,SUM(nums*s_price) AS spsums,SUM(nums*j_cost) AS jcsums,SUM(nums*x_price) AS xpsums,SUM(nums*j_price) AS jpsums
 FROM u_sellsub WHERE code=@id", new { id = id });
         }
 
         public void Update_JST_Summany(DbBase db, object p, string id)
         {
-            ((DbFactory)db).Update("u_sell", p, new { id = id });
+            db.Update("u_sell", p, new { id = id });
         }
     }
 }

@@ -12,7 +12,7 @@ namespace CALDEREN.JSTInterface.DataAccess
         /// </summary>
         public DbObject GetSell(DbBase db, object args)
         {
-            return ((DbFactory)db).Single(@"SELECT a.id,a.code,a.setdepot_id,a.comment,s.ec_merchantid AS merchantid,s.ec_depotid,
+            return db.Single(@"SELECT a.id,a.code,a.setdepot_id,a.comment,s.ec_merchantid AS merchantid,s.ec_depotid,
     d.s_name AS get_depotid,ISNULL(d.st_phone,d.st_tel) AS get_phone,d.st_province AS get_province,d.st_add AS get_address
 FROM u_sell a
 LEFT JOIN b_depot s ON a.setdepot_id=s.id
@@ -25,7 +25,7 @@ WHERE a.id=@id", args);
         /// </summary>
         public bool ChkWmsDpt(DbBase db, string depot_id)
         {
-            return ((DbFactory)db).ExistsSql("SELECT 1 FROM b_depot WHERE id=@depot_id AND ISNULL(ec_wms,0)=1", new { depot_id = depot_id });
+            return db.ExistsSql("SELECT 1 FROM b_depot WHERE id=@depot_id AND ISNULL(ec_wms,0)=1", new { depot_id = depot_id });
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ WHERE a.id=@id", args);
         /// </summary>
         public DbArray GetSellSub(DbBase db, object args)
         {
-            return ((DbFactory)db).Query(@"SELECT b.clothingid,a.nums FROM u_sellsub a
+            return db.Query(@"SELECT b.clothingid,a.nums FROM u_sellsub a
 INNER JOIN b_clothing b ON a.clothing_id=b.id
 WHERE a.code=@id", args);
         }
@@ -43,7 +43,7 @@ WHERE a.code=@id", args);
         /// </summary>
         public int EditSelljst(DbBase db, string id, string io_id)
         {
-            return ((DbFactory)db).Execute("UPDATE u_sell SET ec_io_id=@io_id WHERE id=@id", new { id = id, io_id = io_id });
+            return db.Execute("UPDATE u_sell SET ec_io_id=@io_id WHERE id=@id", new { id = id, io_id = io_id });
         }
     }
 }
