@@ -71,7 +71,10 @@ UPDATE " + sub + @" SET discount=CASE WHEN x_price>0 THEN CAST(s_price AS DECIMA
 UPDATE " + style + @" SET discount=CASE WHEN x_price>0 THEN CAST(s_price AS DECIMAL(18,4))/x_price ELSE 1 END WHERE " + styleKey + "=@id", p);
         }
 
-        private DbObject GetSummany(DbBase db, string sub, string id)
+        /// <summary>
+        /// 单据合计，取自其SKU明细表 sub
+        /// </summary>
+        internal static DbObject GetSummany(DbBase db, string sub, string id)
         {
             return db.QueryItem(@"SELECT SUM(nums) AS znums,SUM(nums*s_price) AS spsums,SUM(nums*j_cost) AS jcsums,SUM(nums*x_price) AS xpsums,SUM(nums*j_price) AS jpsums
 FROM " + sub + " WHERE code=@id", new { id = id });

@@ -70,11 +70,7 @@ VALUES (@id,@parent_id,@outindentsetstyleid,@clothing_id,@nums,@j_cost,@j_price,
         /// <summary>
         /// 退货发货单合计
         /// </summary>
-        public DbObject GetOutindentSummany(DbBase db, string id)
-        {
-            return db.QueryItem(@"SELECT SUM(nums) AS znums,SUM(nums*s_price) AS spsums,SUM(nums*j_cost) AS jcsums,SUM(nums*x_price) AS xpsums,SUM(nums*j_price) AS jpsums
-FROM u_outindentsetsub WHERE code=@id", new { id = id });
-        }
+        public DbObject GetOutindentSummany(DbBase db, string id) { return DAInoutWater.GetSummany(db, "u_outindentsetsub", id); }
 
         public void UpdateOutindentSummany(DbBase db, object p, string id)
         {

@@ -101,11 +101,7 @@ VALUES (@id,@parent_id,@sellstyleid,@clothing_id,@nums,@j_cost,@j_price,@x_price
         /// <summary>
         /// 发货单合计
         /// </summary>
-        public DbObject Get_JST_SellSummany(DbBase db, string id)
-        {
-            return db.QueryItem(@"SELECT SUM(nums) AS znums,SUM(nums*s_price) AS spsums,SUM(nums*j_cost) AS jcsums,SUM(nums*x_price) AS xpsums,SUM(nums*j_price) AS jpsums
-FROM u_sellsub WHERE code=@id", new { id = id });
-        }
+        public DbObject Get_JST_SellSummany(DbBase db, string id) { return DAInoutWater.GetSummany(db, "u_sellsub", id); }
 
         public void Update_JST_Summany(DbBase db, object p, string id)
         {
