@@ -387,13 +387,10 @@ VALUES (@id,@code,@u_style_id,@clothing_id,@nums,@j_cost,@j_price,@x_price,@disc
         #endregion
 
         #region 盘点单
-        public DbObject GetInventoryByNone(DbBase db, string order_key, string io_id, int issell)
-        {
-            return db.QueryItem(@"SELECT a.bill,a.type AS selltype,a.depot_id,d.merchant_id,a.set_date,a.comment,a.cr_date,a.cr_user,a.cr_name
-FROM c_jst_inout a
-INNER JOIN b_depot d ON a.depot_id=d.id
-WHERE a.order_key=@order_key AND a.io_id=@io_id AND ISNULL(a.issell,0)=@issell", new { order_key = order_key, io_id = io_id, issell = issell });
-        }
+        /// <summary>
+        /// 盘点：盘点仓取流水，与无订货的采购进仓同一查询
+        /// </summary>
+        public DbObject GetInventoryByNone(DbBase db, string order_key, string io_id, int issell) { return GetIndepotByNone(db, order_key, io_id, issell); }
 
         public void AddInventory(DbBase db, object p) { db.Insert("u_inventory", p); }
 
